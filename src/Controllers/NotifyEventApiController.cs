@@ -8,7 +8,6 @@ using epswebapp.Resources;
 using epswebapp.ViewModels.Api;
 using MySql.Data.MySqlClient;
 
-using epswebapp.LanguagePack;
 using System.Text;
 
 namespace epswebapp.Controllers

@@ -46,6 +46,12 @@ namespace epswebapp.Util
             return DateTime.ParseExact(arr[0] + "-" + GetMonthNumberByLocalizedName(arr[1]).ToString("00") + "-" + arr[2], "d-MM-yyyy", null);
         }
 
+        public static string ConvertSystemDateToLocalizedDate(DateTime systemDate)
+        {
+            // Date only, as in "05 " + month name + " 2019".
+            return ConvertSystemDateToLocalizedDate(systemDate, false);
+        }
+
         public static string ConvertSystemDateToLocalizedDate(DateTime systemDate, bool withTime)
         {
             // DateTime.MinValue is treated as "no date" and shown as an empty string.
