@@ -25,6 +25,36 @@ CREATE TABLE client_master (
     GroupId INT NOT NULL DEFAULT 0
 );
 
+-- Operating system of each client; OsPlatform 0 = Windows, 1 = Mac, 2 = Linux.
+CREATE TABLE clientos (
+    guid VARCHAR(64) NOT NULL PRIMARY KEY,
+    OsPlatform INT NOT NULL DEFAULT 0,
+    OsID INT NOT NULL DEFAULT 0,
+    OsVersion VARCHAR(255) NOT NULL DEFAULT '',
+    IS_SERVER_OS INT NOT NULL DEFAULT 0
+);
+
+-- Hardware inventory of each client (the code spells it SysInfo and sysinfo).
+CREATE TABLE SysInfo (
+    ClientGuid VARCHAR(64) NOT NULL PRIMARY KEY,
+    ComputerName VARCHAR(255) NULL,
+    PlatformID INT NOT NULL DEFAULT 0,
+    OSID INT NOT NULL DEFAULT 0,
+    OSName VARCHAR(255) NULL,
+    SystemManufacturer VARCHAR(255) NULL,
+    ProcessorName VARCHAR(255) NULL,
+    PhysicalRam DECIMAL(10,2) NOT NULL DEFAULT 0,
+    SystemLastShutDownTime DATETIME NULL
+);
+
+-- Software installed on each client (the code spells it Installed_Programs and installed_programs).
+CREATE TABLE Installed_Programs (
+    ClientGuid VARCHAR(64) NOT NULL,
+    Name VARCHAR(255) NOT NULL,
+    Version VARCHAR(64) NOT NULL DEFAULT '',
+    Publisher VARCHAR(255) NOT NULL DEFAULT ''
+);
+
 -- The policy each client reports it has applied, and that policy's status.
 CREATE TABLE client_policy_status (
     client_guid VARCHAR(64) NOT NULL PRIMARY KEY,
