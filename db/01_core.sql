@@ -103,6 +103,43 @@ CREATE TABLE pm_patch_download_status_dim (
     PRIMARY KEY (patch_id, pmserver_id)
 );
 
+-- Patch categories of the patch catalogue.
+CREATE TABLE pm_patch_categories_master (
+    category_id INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+    category_guid VARCHAR(64) NOT NULL UNIQUE,
+    category_name VARCHAR(255) NULL
+);
+
+-- The patch catalogue, synchronised from the patch management server. severity_id 0 = Low, 1 = Moderate,
+-- 2 = Important, 3 = Critical, 4 = Unspecified; restart_required 0 = no, 1 = yes, 2 = may require.
+CREATE TABLE pm_patch_master (
+    patch_id INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+    patch_guid VARCHAR(64) NOT NULL,
+    patch_revision INT NOT NULL,
+    patch_title VARCHAR(1024) NULL,
+    patch_desc TEXT NULL,
+    category VARCHAR(255) NULL,
+    severity_id INT NULL,
+    kb_article_no VARCHAR(64) NULL,
+    application_name VARCHAR(255) NULL,
+    application_family VARCHAR(255) NULL,
+    bulletin_id VARCHAR(64) NULL,
+    vendor VARCHAR(255) NULL,
+    loc_lang VARCHAR(64) NULL,
+    superseded TEXT NULL,
+    superseding TEXT NULL,
+    ref_links TEXT NULL,
+    restart_required INT NULL,
+    eula_accept_required TINYINT(1) NULL,
+    eula_url VARCHAR(1024) NULL,
+    eula_accepted INT NULL,
+    eula_agreement LONGTEXT NULL,
+    eula_downloaded TINYINT(1) NOT NULL DEFAULT 0,
+    max_download_size BIGINT NULL,
+    vulnerabilities_targeted TEXT NULL,
+    UNIQUE KEY (patch_guid, patch_revision)
+);
+
 DELIMITER //
 
 CREATE PROCEDURE policy_update_policy_status(IN par_client_guid VARCHAR(64), IN par_policy_guid VARCHAR(64), IN par_policy_status INT)
