@@ -13,11 +13,11 @@ namespace epswebapp
             // them.
             routes.IgnoreRoute("{resource}.axd/{*pathInfo}");
 
-            // The literal path "default" always opens Home/Index.
+            // The literal path "default" always opens Home/Dashboard.
             routes.MapRoute(
                         "HomeIndex",
                         "default",
-                         new { controller = "Home", action = "Index" }
+                         new { controller = "Home", action = "Dashboard" }
                     );
 
             // URLs carry an .aspx suffix on the controller segment; a bare root goes to

@@ -4,7 +4,6 @@ using System.Web.Mvc;
 using epswebapp.ViewModels.Home;
 using MySql.Data.MySqlClient;
 using epswebapp.DBHelpers;
-using epswebapp.LanguagePack;
 using epswebapp.Filters;
 using epswebapp.Util;
 
