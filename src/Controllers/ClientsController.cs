@@ -387,7 +387,7 @@ namespace epswebapp.Controllers {
                     // Only a non-empty agreement is saved, so a failed fetch is tried again on the
                     // next visit.
                     if(pData.EulaAgreement != "") {
-                        ClientsDbHelper.SetPatchEulaAgreement(pData.PatchId,MyFormat.replaceSpecialCharactorsForMySql(pData.EulaAgreement));
+                        ClientsDbHelper.SetPatchEulaAgreement(pData.PatchId,pData.EulaAgreement);
                     }
                 }
                 return View(pData);

@@ -8,7 +8,6 @@ using System.Linq;
 using System.Net;
 using System.Text;
 using epswebapp.Models;
-using epswebapp.Models.Exclusions;
 using epswebapp.Util;
 using epswebapp.ViewModels.Clients;
 using MySql.Data.MySqlClient;
@@ -875,10 +874,11 @@ namespace epswebapp.DBHelpers
                 strMysqlStatement.AppendLine("AND b.computer_name LIKE CONCAT('%', @computer_name_ip, '%')");
 
                 // A non-empty computerName narrows both halves to that exact name, so the IP half
-                // returns only that machine's address.
+                // returns only that machine's address. The name comes LIKE-escaped, so it is
+                // compared with LIKE.
                 if (computerName != "" && computerName != null)
                 {
-                    strMysqlStatement.AppendLine("AND b.computer_name = @computer_name");
+                    strMysqlStatement.AppendLine("AND b.computer_name LIKE @computer_name");
                 }
 
                 strMysqlStatement.AppendLine("AND patch_id = " + patchId);
@@ -891,7 +891,7 @@ namespace epswebapp.DBHelpers
 
                 if (computerName != "" && computerName != null)
                 {
-                    strMysqlStatement.AppendLine("AND b.computer_name = @computer_name");
+                    strMysqlStatement.AppendLine("AND b.computer_name LIKE @computer_name");
                 }
 
                 strMysqlStatement.AppendLine("AND patch_id = " + patchId + ";");
@@ -1081,9 +1081,9 @@ namespace epswebapp.DBHelpers
             {
                 StringBuilder strMysqlStatement = new StringBuilder();
                 strMysqlStatement.AppendLine("UPDATE client_master");
-                // XOR flips bits 512 and 1024, so the result depends on their current state. For a
-                // status of 1536 both bits are cleared, giving 0. A bit that was not set gets set.
-                strMysqlStatement.AppendLine("SET client_status = client_status ^ 512 ^ 1024");
+                // Bits 512 and 1024 are both cleared: the client leaves the list and is no longer
+                // excluded from installation.
+                strMysqlStatement.AppendLine("SET client_status = client_status & ~512 & ~1024");
                 strMysqlStatement.AppendLine("WHERE client_id in (" + string.Join(",", clientIds) + ");");
 
 
@@ -1229,7 +1229,8 @@ namespace epswebapp.DBHelpers
 
             // This runs after the exclude-below step, so for server-OS clients its result wins.
             // Clearing is limited to clients without bit 512, so the exclusion-list clients keep
-            // the 1024 that the previous step gave them.
+            // the 1024 that the previous step gave them, and to rows that have 1024 set, so the
+            // XOR only turns bits off.
             using (MySqlConnection mySqlConnection1 = GetConnection())
             {
 
@@ -1246,7 +1247,8 @@ namespace epswebapp.DBHelpers
                     strMysqlStatement1.AppendLine("SET a.client_status = a.client_status ^ 1024");
                     strMysqlStatement1.AppendLine("WHERE a.guid = b.guid");
                     strMysqlStatement1.AppendLine("AND b.IS_SERVER_OS =1");
-                    strMysqlStatement1.AppendLine("AND client_status & 512 <> 512;");
+                    strMysqlStatement1.AppendLine("AND client_status & 512 <> 512");
+                    strMysqlStatement1.AppendLine("AND client_status & 1024 = 1024;");
                 }
                 mySqlConnection1.Open();
                 using (MySqlCommand mySqlCommand1 = new MySqlCommand(strMysqlStatement1.ToString(), mySqlConnection1))
