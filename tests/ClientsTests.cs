@@ -145,18 +145,33 @@ namespace epswebapp.Tests
         }
 
         [Fact]
-        public void LicenceAgreementsAreListedShownAndAnswered()
+        public void LicenceAgreementsAreListedFetchedOnceAndAnswered()
         {
             string id = App.NewId("j42");
+            string pms = App.NewId("pms");
+            App.Exec("INSERT INTO pm_server_info(pm_server_guid, pm_server, pm_server_name, port, ssl_enable) VALUES(@p0, '127.0.0.1', @p0, 8091, 0)", pms);
+            int client = AddClient(id + "-pc", 0);
             int first = AddPatch(id + "a", 3, 0, "", true);
             int second = AddPatch(id + "b", 3, 0, "", true, 1);
-            App.Exec("UPDATE pm_patch_master SET eula_agreement='Stored terms of use', eula_downloaded=1 WHERE patch_id=@p0", first);
+            App.Exec("UPDATE pm_patch_master SET eula_url=CONCAT('http://pms.example', @p1) WHERE patch_id=@p0", first, "/eula/windows-updates.txt");
+            App.Exec("UPDATE pm_patch_master SET eula_url=CONCAT('http://pms.example', @p1) WHERE patch_id=@p0", second, "/eula/" + id + ".txt");
+            Scan(client, first, pms);
+            Scan(client, second, pms);
 
             Assert.Contains("<p>1</p>", Get("PatchEULAList?sendDownloadRequest=1"));
             string list = Post("PatchEULAListTable", "eulaNotAcceptedPatchIds", first + "$" + second + "$");
             Assert.Contains(">" + id + "a title</a></td><td>Not Accepted</td>", list);
             Assert.Contains(">" + id + "b title</a></td><td>Accepted</td>", list);
-            Assert.Contains("<pre>Stored terms of use</pre>", Get("PatchEULA?patchId=" + first));
+
+            // The first view fetches the text from the patch server and stores it; later views read it back.
+            string text = "MICROSOFT SOFTWARE SUPPLEMENTAL LICENSE TERMS.";
+            Assert.Contains("<pre>" + text, Get("PatchEULA?patchId=" + first));
+            Assert.StartsWith(text, (string)App.Scalar("SELECT eula_agreement FROM pm_patch_master WHERE patch_id=@p0 AND eula_downloaded=1", first));
+            // A text the server does not have is not stored, so it is asked for again next time.
+            Assert.Contains("<pre></pre>", Get("PatchEULA?patchId=" + second));
+            Assert.Equal(0, Convert.ToInt32(App.Scalar("SELECT eula_downloaded FROM pm_patch_master WHERE patch_id=@p0", second)));
+            App.Exec("UPDATE pm_server_info SET status=3 WHERE pm_server_guid=@p0", pms);
+            Assert.Contains("<pre>" + text, Get("PatchEULA?patchId=" + first));
 
             Assert.Equal("1", Post("AcceptDenyEula", "patchId", first, "eulaStatus", 1));
             Assert.Equal(1, Convert.ToInt32(App.Scalar("SELECT eula_accepted FROM pm_patch_master WHERE patch_id=@p0", first)));
