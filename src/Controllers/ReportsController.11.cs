@@ -4,36 +4,19 @@ using System.Dynamic;
 using System.IO;
 using System.Net;
 using System.Text;
-using epswebapp.ClassLibrary.Extensions;
 using epswebapp.DBHelpers;
-using epswebapp.Decorator;
 using epswebapp.Util;
 using epswebapp.Models;
 using epswebapp.Filters;
-using epswebapp.LanguageSupport;
 using epswebapp.ViewModels.Reports;
-using epswebapp.ClassLibrary;
 using epswebapp.Enums;
-using epswebapp.Security;
 using System.Web.Mvc;
 using epswebapp.Resources;
 
 namespace epswebapp.Controllers
 {
-    [EPSTextLog]
-    public class ReportsController : Controller
+    public partial class ReportsController : Controller
     {
-        /// <summary>
-        /// Page size for the on-screen tables. GetStartIndex uses it to turn a page number into a
-        /// row offset.
-        /// </summary>
-        private const int RecordsPerPage = 20;
-        /// <summary>
-        /// Maximum rows fetched per query during an export, which bounds the size of each result
-        /// list held in memory.
-        /// </summary>
-        private const int CSVRecordsPerBatch = 100000;
-
         public ActionResult VulnScan()
         {
             try

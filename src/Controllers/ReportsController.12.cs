@@ -5,14 +5,11 @@ using System.Text;
 using System.Web;
 using System.Web.Mvc;
 using epswebapp.DBHelpers;
-using epswebapp.ViewModels.Shared;
 using epswebapp.Models;
 using epswebapp.Filters;
 using System.Web.Routing;
 using epswebapp.Util;
 using System.IO;
-using ReadOnlyRestService.Models;
-using epswebapp.ViewModels.Client;
 using epswebapp.ViewModels.Reports;
 using System.Web.UI;
 

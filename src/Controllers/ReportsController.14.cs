@@ -11,16 +11,11 @@ using epswebapp.Util;
 using epswebapp.Resources;
 using epswebapp.ViewModels.Clients;
 using epswebapp.ViewModels.Reports;
-using epswebapp.Util.Cache;
 
 namespace epswebapp.Controllers
 {
-    [EPSTextLog]
-
-    public class ReportsController : Controller
+    public partial class ReportsController : Controller
     {
-        private const int RecordsPerPage = 20;
-        private const int CSVRecordsPerBatch = 100000;
 
         [HttpGet]
         public ActionResult DlpOAContentTypeDetails(int contentTypeId, int recordCount)

@@ -20,13 +20,8 @@ using System.Xml;
 
 namespace epswebapp.Controllers
 {
-    [Filters.EPSTextLog]
-    public class ReportsController : Controller
+    public partial class ReportsController : Controller
     {
-        const int RecordsPerPage = 20;
-        const int CSVRecordsPerBatch = 100000;
-
-        private string TimeOutUrl;                  // HTTP time out url
         
 
         public void DlpODChartDetailsTableExportCSV(ReportsFilter reportFilter)

@@ -10,7 +10,6 @@ using epswebapp.DBHelpers;
 using System.IO;
 using epswebapp.Filters;
 using epswebapp.Resources;
-using epswebapp.Models.MasterDB;
 
 namespace epswebapp.Controllers
 {

@@ -6,8 +6,6 @@ using epswebapp.ViewModels.Reports;
 using epswebapp.DBHelpers;
 using System.Text;
 using epswebapp.Resources;
-using epswebapp.ActionResults;
-using epswebapp.ViewModels.Common;
 using epswebapp.Util;
 using epswebapp.Filters;
 using epswebapp.Models;

@@ -10,12 +10,9 @@ using System.Web.UI;
 using epswebapp.App_Start;
 using epswebapp.ViewModels;
 using epswebapp.ViewModels.Reports;
-using epswebapp.ViewModels.DeviceControl;
-using epswebapp.ViewModels.Login;
 using epswebapp.Models;
 using epswebapp.Filters;
 using epswebapp.DBHelpers;
-using epswebapp.EPOServices;
 using epswebapp.Util;
 
 namespace epswebapp.Controllers

@@ -305,7 +305,7 @@ namespace epswebapp.Controllers
         {
             try
             {
-                List<List<object>> lstAntiMalwareChart = ReportsDbHelper.GetAntiMalwareReportsChart(reportsFilter);
+                var lstAntiMalwareChart = ReportsDbHelper.GetAntiMalwareReportsChart(reportsFilter);
                 return Json(lstAntiMalwareChart);
             }
             catch (Exception ex)

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using MySql.Data.MySqlClient;
-using epswebapp.Utilities;
 using epswebapp.Models;
 using System.Data;
 using Newtonsoft.Json;

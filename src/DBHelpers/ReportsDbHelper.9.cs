@@ -581,5 +581,105 @@ namespace epswebapp.DBHelpers
             }
             return listCount;
         }
+    
+
+        /// <summary>
+        /// Returns one page of the patches of one endpoint (ClientId) that have the given patch
+        /// status.
+        /// </summary>
+        public static List<PMPatchWisePopupTable> GetPMPatchListPopupTable(ReportsFilter reportFilter)
+        {
+            List<PMPatchWisePopupTable> list = new List<PMPatchWisePopupTable>();
+            using (var connection = GetConnection())
+            {
+                String sql = "pm_rpt_get_patchlist_popup_table_pr";
+
+                connection.Open();
+
+                using (MySqlCommand cmd = new MySqlCommand(sql, connection))
+                {
+                    cmd.CommandType = CommandType.StoredProcedure;
+                    cmd.Parameters.Add("@par_start_date", MySqlDbType.Date).Value = reportFilter.GetStartDateTime();
+                    cmd.Parameters.Add("@par_end_date", MySqlDbType.Date).Value = reportFilter.GetEndDateTime();
+                    cmd.Parameters.Add("@par_group_id", MySqlDbType.Int32).Value = reportFilter.GroupId;
+                    cmd.Parameters.Add("@par_client_id", MySqlDbType.Int32).Value = reportFilter.ClientId;
+                    cmd.Parameters.Add("@par_severity_id", MySqlDbType.Int32).Value = reportFilter.SeverityId;
+                    cmd.Parameters.Add("@par_patch_status", MySqlDbType.Int32).Value = reportFilter.PatchStatus;
+                    cmd.Parameters.Add("@par_start_index", MySqlDbType.String).Value = reportFilter.StartIndex;
+                    cmd.Parameters.Add("@par_max_records", MySqlDbType.String).Value = reportFilter.MaxRecords;
+                    cmd.CommandTimeout = ReportsDbHelper.CommandTimeout;
+
+                    MySqlDataReader dr = cmd.ExecuteReader();
+                    while (dr.Read())
+                    {
+                        PMPatchWisePopupTable pMPatchWisePopupTable = new PMPatchWisePopupTable();
+                        pMPatchWisePopupTable.Patch = new Patch
+                        {
+                            PatchId = dr.GetInt32("patch_id"),
+                            PatchTitle = dr.GetString("patch_title"),
+                            SeverityId = dr.GetInt32("severity_id"),
+                            Application = dr.GetString("application_name"),
+                            Category = dr.GetString("category"),
+                        };
+                        pMPatchWisePopupTable.IncDateTime = dr.GetDateTime("incident_date");
+                        pMPatchWisePopupTable.ScanType = dr.GetInt32("scan_type");
+                        pMPatchWisePopupTable.InstallationErrorcode = dr.GetInt32("status_error_code");
+                        list.Add(pMPatchWisePopupTable);
+                    }
+                    dr.Close();
+                    dr.Dispose();
+                }
+            }
+            return list;
+        }
+
+        /// <summary>
+        /// Returns one page of the endpoints on which one patch (PatchId) has the given patch
+        /// status.
+        /// </summary>
+        public static List<PMClientWisePopupTable> GetPMClientListPopupTable(ReportsFilter reportFilter)
+        {
+            List<PMClientWisePopupTable> list = new List<PMClientWisePopupTable>();
+            using (var connection = GetConnection())
+            {
+                String sql = "pm_rpt_get_clientlist_popup_table_pr";
+
+                connection.Open();
+
+                using (MySqlCommand cmd = new MySqlCommand(sql, connection))
+                {
+                    cmd.CommandType = CommandType.StoredProcedure;
+                    cmd.Parameters.Add("@par_start_date", MySqlDbType.Date).Value = reportFilter.GetStartDateTime();
+                    cmd.Parameters.Add("@par_end_date", MySqlDbType.Date).Value = reportFilter.GetEndDateTime();
+                    cmd.Parameters.Add("@par_group_id", MySqlDbType.Int32).Value = reportFilter.GroupId;
+                    cmd.Parameters.Add("@par_client_name", MySqlDbType.String).Value = reportFilter.ComputerName == null ? "" : reportFilter.ComputerName;
+                    cmd.Parameters.Add("@par_patch_id", MySqlDbType.Int32).Value = reportFilter.PatchId;
+                    cmd.Parameters.Add("@par_patch_status", MySqlDbType.Int32).Value = reportFilter.PatchStatus;
+                    cmd.Parameters.Add("@par_start_index", MySqlDbType.String).Value = reportFilter.StartIndex;
+                    cmd.Parameters.Add("@par_max_records", MySqlDbType.String).Value = reportFilter.MaxRecords;
+                    cmd.CommandTimeout = ReportsDbHelper.CommandTimeout;
+
+                    MySqlDataReader dr = cmd.ExecuteReader();
+                    while (dr.Read())
+                    {
+                        PMClientWisePopupTable pMClientWisePopupTable = new PMClientWisePopupTable();
+                        pMClientWisePopupTable.Client = new Client
+                        {
+                            ClientId = dr.GetInt32("client_id"),
+                            ComputerName = dr.GetString("computer_name"),
+                            DomainName = dr.GetString("domain_name"),
+                            IPAddress = dr.GetString("str_ip_address"),
+                            Group = new Group { Name = dr.GetString("group_name") },
+                        };
+                        pMClientWisePopupTable.IncDateTime = dr.GetDateTime("incident_date");
+                        pMClientWisePopupTable.ScanType = dr.GetInt32("scan_type");
+                        list.Add(pMClientWisePopupTable);
+                    }
+                    dr.Close();
+                    dr.Dispose();
+                }
+            }
+            return list;
+        }
     }
 }

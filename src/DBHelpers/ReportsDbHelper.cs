@@ -14,6 +14,11 @@ namespace epswebapp.DBHelpers
     public static partial class ReportsDbHelper
     {
         /// <summary>
+        /// Set command timeout
+        /// </summary>
+        private static int CommandTimeout = 1800;
+
+        /// <summary>
         /// Each call builds a new connection from the "EpsDbConnection" entry, and every method
         /// disposes it through its own using block. If that entry is missing from configuration,
         /// the indexer returns null and ToString throws a NullReferenceException before any
@@ -22,6 +27,17 @@ namespace epswebapp.DBHelpers
         private static MySqlConnection GetConnection()
         {
             return (new MySqlConnection(ConfigurationManager.ConnectionStrings["EpsDbConnection"].ToString()));
+        }
+
+        /// <summary>
+        /// Opens a connection to the database; throws when the database can't be reached.
+        /// </summary>
+        public static void CheckDatabaseConnection()
+        {
+            using (MySqlConnection oMySQLConn = GetConnection())
+            {
+                oMySQLConn.Open();
+            }
         }
 
         /// <summary>
