@@ -57,6 +57,24 @@ BEGIN
         AND (par_location_id = 0 OR f.location_id = par_location_id);
 END //
 
+-- The chart: per event id, the count of that event on local, removable and network drives (the four integer columns
+-- Util.CustomJSon.getFamChartJSon reads).
+CREATE PROCEDURE fam_rpt_get_chart_pr(IN par_start_date DATE, IN par_end_date DATE, IN par_group_id INT,
+    IN par_client_name VARCHAR(255), IN par_username VARCHAR(255), IN par_event_id INT, IN par_location_id INT)
+BEGIN
+    SELECT f.event_id, SUM(f.location_id = 1) AS files_count1, SUM(f.location_id = 2) AS files_count2,
+        SUM(f.location_id = 3) AS files_count3
+    FROM fam_incident f JOIN client_master c ON c.client_id = f.client_id JOIN fam_user_master u ON u.user_id = f.user_id
+    WHERE f.incident_date >= par_start_date AND f.incident_date < par_end_date + INTERVAL 1 DAY
+        AND (par_group_id = 0 OR c.GroupId = par_group_id)
+        AND (par_client_name = '' OR c.computer_name = par_client_name)
+        AND (par_username = '' OR u.username = par_username)
+        AND (par_event_id = 0 OR f.event_id = par_event_id)
+        AND (par_location_id = 0 OR f.location_id = par_location_id)
+    GROUP BY f.event_id
+    ORDER BY f.event_id;
+END //
+
 -- One row per user and endpoint active in the period. With a given event and location: username, computer name,
 -- user id, client id and that count; with event 0: the counts of copy, delete and rename (in the given location,
 -- or all); else with location 0: the counts in local, removable and network drives of the given event.
