@@ -1,0 +1,37 @@
+-- Server event log report (event_log of 01_core.sql) and the deleting of stored reports. event_log.log_date is
+-- epoch seconds, read and compared in UTC whatever the session's time zone. Category 1 = information,
+-- 2 = error, any other value = all; start = end = 1970-01-01 in the count means no date limit (the export check).
+
+DELIMITER //
+
+CREATE PROCEDURE eventlogs_rpt_get_table_pr(IN par_start_date DATE, IN par_end_date DATE, IN par_category_id INT,
+    IN par_start_index INT, IN par_max_records INT)
+BEGIN
+    SELECT TIMESTAMP '1970-01-01 00:00:00' + INTERVAL e.log_date SECOND AS log_date, e.log_type, e.message
+    FROM event_log e
+    WHERE e.log_date >= TIMESTAMPDIFF(SECOND, '1970-01-01', par_start_date)
+        AND e.log_date < TIMESTAMPDIFF(SECOND, '1970-01-01', par_end_date + INTERVAL 1 DAY)
+        AND (par_category_id NOT IN (1, 2) OR e.log_type = par_category_id)
+    ORDER BY e.log_date DESC, e.log_id DESC
+    LIMIT par_start_index, par_max_records;
+END //
+
+CREATE PROCEDURE eventlogs_rpt_get_count_pr(IN par_start_date DATE, IN par_end_date DATE, IN par_category INT)
+BEGIN
+    SELECT COUNT(*) AS record_count
+    FROM event_log e
+    WHERE ((par_start_date = '1970-01-01' AND par_end_date = '1970-01-01')
+            OR (e.log_date >= TIMESTAMPDIFF(SECOND, '1970-01-01', par_start_date)
+                AND e.log_date < TIMESTAMPDIFF(SECOND, '1970-01-01', par_end_date + INTERVAL 1 DAY)))
+        AND (par_category NOT IN (1, 2) OR e.log_type = par_category);
+END //
+
+CREATE PROCEDURE delete_server_event_log_rpt_pr(IN par_start_date DATE, IN par_end_date DATE, IN par_category INT)
+BEGIN
+    DELETE FROM event_log
+    WHERE log_date >= TIMESTAMPDIFF(SECOND, '1970-01-01', par_start_date)
+        AND log_date < TIMESTAMPDIFF(SECOND, '1970-01-01', par_end_date + INTERVAL 1 DAY)
+        AND (par_category NOT IN (1, 2) OR log_type = par_category);
+END //
+
+DELIMITER ;
