@@ -1,0 +1,131 @@
+using epswebapp.Resources;
+using epswebapp.Tests.Support;
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Text;
+using System.Text.RegularExpressions;
+using Xunit;
+
+namespace epswebapp.Tests
+{
+    /// <summary>
+    /// The server event log report, the report settings kept by the console CGI, the export check and the
+    /// deleting of stored reports.
+    /// </summary>
+    public class ServerReportsTests
+    {
+        private static readonly Random random = new Random();
+
+        /// <summary>
+        /// A day that no other test writes event log rows on.
+        /// </summary>
+        private static DateTime FreshDay()
+        {
+            return new DateTime(2040, 1, 1).AddDays(random.Next(0, 365 * 50));
+        }
+
+        private static string Text(DateTime day)
+        {
+            return day.ToString("dd MMM yyyy", CultureInfo.InvariantCulture);
+        }
+
+        private static void AddEvents(DateTime at, int type, string message, int count = 1)
+        {
+            App.Exec("INSERT INTO event_log(log_date, log_type, message) SELECT TIMESTAMPDIFF(SECOND, '1970-01-01', @p0) + seq, @p1, CONCAT(@p2, seq) FROM seq_1_to_" + count,
+                at, type, message);
+        }
+
+        private static int EventCount(string message)
+        {
+            return Convert.ToInt32(App.Scalar("SELECT COUNT(*) FROM event_log WHERE message = @p0", message));
+        }
+
+        private static KeyValuePair<string, string>[] Dates(DateTime start, DateTime end, params KeyValuePair<string, string>[] more)
+        {
+            return new[] { App.Field("StartDate", Text(start)), App.Field("EndDate", Text(end)) }.Concat(more).ToArray();
+        }
+
+        /// <summary>
+        /// The cells of each row of a table view.
+        /// </summary>
+        private static List<string[]> Rows(HttpResponseMessage response)
+        {
+            Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+            return Regex.Matches(App.Text(response), "<tr>(.*?)</tr>").Cast<Match>()
+                .Select(m => Regex.Matches(m.Groups[1].Value, "<td>(.*?)</td>").Cast<Match>().Select(c => c.Groups[1].Value).ToArray())
+                .Where(cells => cells.Length > 0).ToList();
+        }
+
+        private static string Line(params string[] cells)
+        {
+            return "\"" + string.Join("\"\t\"", cells) + "\"";
+        }
+
+        private static HttpResponseMessage EventTable(DateTime day, int category, int page = 1)
+        {
+            return App.PostForm("/Reports.aspx/EventLogsTable", Dates(day, day, App.Field("CategoryId", category), App.Field("GetCount", true), App.Field("PageNumber", page)));
+        }
+
+        [Fact]
+        public void EventLogReportListsExportsAndDeletesTheDaysEvents()
+        {
+            DateTime day = FreshDay();
+            string user = App.NewId("user");
+            AddEvents(day.AddHours(8), 1, "info ", 20);
+            AddEvents(day.AddHours(9), 2, "error \"x\" ");
+            AddEvents(day.AddDays(1), 1, "next day ");
+
+            Assert.Contains(Common.EventLogs, App.Text(App.Get("/Reports.aspx/ServerReport")));
+            string page = App.Text(App.Get("/Reports.aspx/EventLogs"));
+            Assert.Contains("<option value=\"2\">" + Common.Error + "</option>", page);
+            var page2 = EventTable(day, 0, 2);
+            Assert.Contains(Common.RecordsFound + ": 21<", App.Text(page2));
+            Assert.Equal(new[] { Text(day) + " (08:00:01)", Common.Information, "info 1" }, Rows(page2).Single());
+
+            HttpResponseMessage export = App.PostForm("/Reports.aspx/EventLogsTableExportCSV", Dates(day, day, App.Field("CategoryId", 0), App.Field("RecordCount", 21),
+                App.Field("LoggedInUser", "admin"), App.Field("ProductType", 1)));
+            string text = Encoding.Unicode.GetString(export.Content.ReadAsByteArrayAsync().Result);
+            Assert.StartsWith("\uFEFF" + Line(Common.EventLogsReport), text);
+            string[] csv = text.Split(new[] { "\r\n", "\n" }, StringSplitOptions.RemoveEmptyEntries);
+            Assert.Contains(Line(Common.Category, Common.All), csv);
+            Assert.Contains(Line(Common.RecordsFound, "21"), csv);
+            int header = Array.IndexOf(csv, Line(Common.DateAndTime, Common.Category, Common.Message));
+            Assert.Equal(Line(Text(day) + " (09:00:01)", Common.Error, "error \"\"x\"\" 1"), csv[header + 1]);
+            Assert.Equal(21, csv.Length - header - 1);
+
+            Assert.Equal("True", App.Text(App.PostForm("/Reports.aspx/DeleteEventLogs", Dates(day, day, App.Field("CategoryId", 1), App.Field("UserName", user)))));
+            Assert.Equal(new[] { "error &quot;x&quot; 1" }, Rows(EventTable(day, 0)).Select(r => r[2]));
+            Assert.Single(Rows(EventTable(day.AddDays(1), 0)));
+            Assert.Equal(1, EventCount(string.Format(Common.EventLogEntriesDeleted, Text(day), Text(day), user)));
+
+            Assert.Equal("False", App.Text(App.PostForm("/Reports.aspx/DeleteEventLogs", App.Field("StartDate", "01 Foo 2024"), App.Field("EndDate", Text(day)), App.Field("UserName", user))));
+            Assert.Single(Rows(EventTable(day, 0)));
+        }
+
+        [Fact]
+        public void EventLogCategoryOneIsInformationTwoIsErrorAndAnyOtherIsAll()
+        {
+            DateTime day = FreshDay();
+            AddEvents(day.AddHours(1), 1, "info ", 2);
+            AddEvents(day.AddHours(2), 2, "error ", 3);
+
+            string i = Common.Information, e = Common.Error;
+            var expected = new Dictionary<int, string[]> { { 1, new[] { i, i } }, { 2, new[] { e, e, e } }, { 0, new[] { e, e, e, i, i } }, { 3, new[] { e, e, e, i, i } }, { -1, new[] { e, e, e, i, i } } };
+            foreach (var category in expected)
+            {
+                var table = EventTable(day, category.Key);
+                Assert.Contains(Common.RecordsFound + ": " + category.Value.Length + "<", App.Text(table));
+                Assert.Equal(category.Value, Rows(table).Select(r => r[1]));
+            }
+
+            App.PostForm("/Reports.aspx/DeleteEventLogs", Dates(day, day, App.Field("CategoryId", 2), App.Field("UserName", "admin")));
+            Assert.Equal(new[] { i, i }, Rows(EventTable(day, 0)).Select(r => r[1]));
+            App.PostForm("/Reports.aspx/DeleteEventLogs", Dates(day, day, App.Field("CategoryId", 0), App.Field("UserName", "admin")));
+            Assert.Empty(Rows(EventTable(day, 0)));
+        }
+    }
+}
