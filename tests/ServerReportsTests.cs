@@ -44,6 +44,19 @@ namespace epswebapp.Tests
             return Convert.ToInt32(App.Scalar("SELECT COUNT(*) FROM event_log WHERE message = @p0", message));
         }
 
+        private static int AddClient(string computerName)
+        {
+            int group = Convert.ToInt32(App.Scalar("INSERT INTO groups(GroupName) VALUES(@p0); SELECT LAST_INSERT_ID()", App.NewId("group")));
+            App.Exec("INSERT INTO client_master(guid, computer_name, domain_name, GroupId) VALUES(@p0, @p1, 'corp', @p2)", App.NewId("guid"), computerName, group);
+            return group;
+        }
+
+        private static void AddVirus(string computerName, DateTime at, int count = 1)
+        {
+            App.Exec("INSERT INTO virus_incidents(client_id, incident_date, virus_name) SELECT client_id, @p1, 'EICAR' FROM client_master, seq_1_to_" + count + " WHERE computer_name = @p0",
+                computerName, at);
+        }
+
         private static KeyValuePair<string, string>[] Dates(DateTime start, DateTime end, params KeyValuePair<string, string>[] more)
         {
             return new[] { App.Field("StartDate", Text(start)), App.Field("EndDate", Text(end)) }.Concat(more).ToArray();
@@ -126,6 +139,29 @@ namespace epswebapp.Tests
             Assert.Equal(new[] { i, i }, Rows(EventTable(day, 0)).Select(r => r[1]));
             App.PostForm("/Reports.aspx/DeleteEventLogs", Dates(day, day, App.Field("CategoryId", 0), App.Field("UserName", "admin")));
             Assert.Empty(Rows(EventTable(day, 0)));
+        }
+
+        [Fact]
+        public void ExportCheckIsTrueUpTo50000RecordsOfTheChosenModulesAndFalseOver()
+        {
+            DateTime day = FreshDay();
+            string pc = App.NewId("pc");
+            int group = AddClient(pc);
+            AddEvents(day.AddHours(1), 1, App.NewId("export"), 30000);
+            AddVirus(pc, day.AddHours(2), 20000);
+            Func<KeyValuePair<string, string>[], string> check = modules => App.Text(App.PostForm("/Reports.aspx/CheckReportExportCount",
+                Dates(day, day, App.Field("AllReports", 0), App.Field("GroupId", group)).Concat(modules).ToArray()));
+
+            Assert.Contains(Common.VirusScan, App.Text(App.Get("/Reports.aspx/ReportExport")));
+            Assert.Equal("true", check(new[] { App.Field("ServerReport", 1), App.Field("VirusScan", 1) }));
+            AddVirus(pc, day.AddHours(3));
+            Assert.Equal("false", check(new[] { App.Field("ServerReport", 1), App.Field("VirusScan", 1) }));
+            Assert.Equal("true", check(new[] { App.Field("ServerReport", 1), App.Field("VirusScan", 0), App.Field("AntiMalware", 1) }));
+            Assert.Equal("true", check(new[] { App.Field("VirusScan", 1) }));
+
+            // All reports: no date, group or computer limit, whatever the page sends.
+            Assert.Equal("false", App.Text(App.PostForm("/Reports.aspx/CheckReportExportCount", Dates(day.AddDays(1), day.AddDays(1),
+                App.Field("AllReports", 1), App.Field("GroupId", group + 1), App.Field("ComputerName", "none"), App.Field("ServerReport", 1), App.Field("VirusScan", 1)))));
         }
     }
 }
