@@ -7,6 +7,10 @@ the console makes (inventory/actions.md section 4.2):
        </ClientGUID>...</GUIDs></patchinstall>: records the clients and scan types, answers <Response>count</Response>
   GET  /cgi/clntmngr.cgi?req=installrequests        the install requests recorded so far, as JSON
        [{"random": R, "clients": [{"guid": ..., "scantype": n}]}]
+  POST /cgi/rptmng.cgi?req=Settings&type=save&random=R&session=S  form body xml=<ManageRpt><Settings><Chk_Del_Rpt>n
+       </Chk_Del_Rpt>...</Settings></ManageRpt>: keeps the report settings it is sent, answers <Response>OK</Response>
+  GET  /cgi/rptmng.cgi?req=Settings&type=show&random=R&session=S  the settings last saved (the defaults below before
+       any save), as <ManageSettings><ChkDelRpt>n</ChkDelRpt>...</ManageSettings>
 """
 import json
 import xml.etree.ElementTree as ET
@@ -14,6 +18,19 @@ from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 from urllib.parse import parse_qs, urlsplit
 
 INSTALL_REQUESTS = []
+
+# The name of each report setting in a save request, and in the show reply; with the value kept before any save.
+SETTINGS = [('Chk_Del_Rpt', 'ChkDelRpt', '0'), ('Cmb_DelRpt_Days', 'CmbDelRptDays', '60'),
+            ('Chk_RptEmails', 'ChkRptMails', '0'), ('Cmb_RptEmail_Days', 'CmbRptEmailsDays', '1'),
+            ('Txt_EmailID', 'TxtEmailIds', ''), ('Cmb_Days', 'CmbFreqDays', '0'), ('Cmb_Hours', 'CmbFreqTime', '0'),
+            ('Chk_ServerRpt', 'ChkServer', '0'), ('Chk_ClientRpt', 'ChkClient', '0'),
+            ('Chk_VirusScanRpt', 'ChkVirus', '0'), ('Chk_AntimalwareRpt', 'ChkAntimalware', '0'),
+            ('Chk_WebSecRpt', 'ChkWebsec', '0'), ('Chk_TuneupRpt', 'ChkTuneup', '0'), ('Chk_DeviceRpt', 'ChkDevice', '0'),
+            ('Chk_AppRpt', 'ChkAppCtrl', '0'), ('Chk_IDSRpt', 'ChkIdsIps', '0'), ('Chk_FirewallRpt', 'ChkFirewall', '0'),
+            ('Chk_VulnScanRpt', 'ChkVulnScan', '0'), ('Chk_DLPRpt', 'ChkDataLeakPrev', '0'),
+            ('Chk_FileActMntrRpt', 'ChkFileActMntr', '0'), ('Chk_AssetRpt', 'ChkAsset', '0'),
+            ('Chk_DLPRptOnDmnd', 'ChkDataLeakPrevOnDmnd', '0'), ('Chk_PatchScanRpt', 'ChkPatchManagement', '0')]
+REPORT_SETTINGS = {shown: value for _, shown, value in SETTINGS}
 
 
 def install_patch(query, form):
@@ -27,9 +44,28 @@ def install_requests(query, form):
     return 'application/json', json.dumps(INSTALL_REQUESTS)
 
 
+def save_settings(query, form):
+    if query['type'] != ['save']:
+        raise ValueError(query['type'])
+    settings = ET.fromstring(form['xml'][0]).find('Settings')
+    REPORT_SETTINGS.update({shown: settings.find(sent).text or '' for sent, shown, _ in SETTINGS})
+    return 'text/xml', '<Response>OK</Response>'
+
+
+def show_settings(query, form):
+    if query['type'] != ['show']:
+        raise ValueError(query['type'])
+    root = ET.Element('ManageSettings')
+    for _, shown, _ in SETTINGS:
+        ET.SubElement(root, shown).text = REPORT_SETTINGS[shown]
+    return 'text/xml', ET.tostring(root, encoding='unicode')
+
+
 CALLS = {
     ('POST', '/cgi/clntmngr.cgi', 'installpatch'): install_patch,
     ('GET', '/cgi/clntmngr.cgi', 'installrequests'): install_requests,
+    ('POST', '/cgi/rptmng.cgi', 'Settings'): save_settings,
+    ('GET', '/cgi/rptmng.cgi', 'Settings'): show_settings,
 }
 
 
@@ -53,7 +89,7 @@ class Handler(BaseHTTPRequestHandler):
         form = parse_qs(self.rfile.read(length).decode('utf-8').replace('+', '%2B')) if length else {}
         try:
             self.answer(200, *call(query, form))
-        except (KeyError, ValueError, TypeError, ET.ParseError) as error:
+        except (KeyError, ValueError, TypeError, AttributeError, ET.ParseError) as error:
             self.answer(400, 'text/plain', 'bad request: %r' % error)
 
     def do_GET(self):

@@ -163,5 +163,30 @@ namespace epswebapp.Tests
             Assert.Equal("false", App.Text(App.PostForm("/Reports.aspx/CheckReportExportCount", Dates(day.AddDays(1), day.AddDays(1),
                 App.Field("AllReports", 1), App.Field("GroupId", group + 1), App.Field("ComputerName", "none"), App.Field("ServerReport", 1), App.Field("VirusScan", 1)))));
         }
+
+        [Fact]
+        public void ReportSettingsShowTheSettingsLastSaved()
+        {
+            Func<string> settings = () => App.Text(App.Get("/Reports.aspx/ReportSettings?sessionId=7&random=0.5"));
+            Func<string, List<string>> checkedFlags = text => Regex.Matches(text, "name=\"(\\w+)\" value=\"1\" checked").Cast<Match>().Select(m => m.Groups[1].Value).ToList();
+            Func<string, string, string> selected = (text, name) => Regex.Match(text, "name=\"" + name + "\">.*?<option value=\"(\\d+)\" selected", RegexOptions.Singleline).Groups[1].Value;
+            string email = App.NewId("admin") + "@example.com";
+            int hour = random.Next(1, 24);
+
+            Assert.Contains("/Reports.aspx/ReportSettings", App.Text(App.Get("/Reports.aspx/ManageReport")));
+            Assert.Equal("OK", App.Text(App.PostForm("/Reports.aspx/SaveSettings", App.Field("ChkAutoDeleteReport", 1), App.Field("AutoDeleteReportDay", 120),
+                App.Field("ChkAutoEmailReports", 1), App.Field("AutoEmailReportsDay", 14), App.Field("EmailAddress", email), App.Field("DaysId", 3), App.Field("TimeId", hour),
+                App.Field("ServerReport", 1), App.Field("VirusScan", 1), App.Field("DataAtRestScan", 1), App.Field("PatchMgmt", 1), App.Field("SessionId", 7), App.Field("RandomNumber", 0.25))));
+            string page = settings();
+            Assert.Equal(new[] { "ChkAutoDeleteReport", "ChkAutoEmailReports", "ServerReport", "VirusScan", "DataAtRestScan", "PatchMgmt" }, checkedFlags(page));
+            Assert.Equal(new[] { "120", "14", "3", hour.ToString() }, new[] { "AutoDeleteReportDay", "AutoEmailReportsDay", "DaysId", "TimeId" }.Select(n => selected(page, n)));
+            Assert.Contains("name=\"EmailAddress\" value=\"" + email + "\"", page);
+
+            App.PostForm("/Reports.aspx/SaveSettings", App.Field("AutoDeleteReportDay", 60), App.Field("AutoEmailReportsDay", 1), App.Field("EmailAddress", ""),
+                App.Field("DaysId", 0), App.Field("TimeId", 0), App.Field("FAM", 1), App.Field("SessionId", 7), App.Field("RandomNumber", 0.5));
+            page = settings();
+            Assert.Equal(new[] { "FAM" }, checkedFlags(page));
+            Assert.Equal("60", selected(page, "AutoDeleteReportDay"));
+        }
     }
 }
