@@ -34,4 +34,44 @@ BEGIN
         AND (par_category NOT IN (1, 2) OR log_type = par_category);
 END //
 
+-- Deletes the reports dated before par_before. Report type 0 = server and client reports, 1 = client reports
+-- only (the incidents and scans of every report family), 2 = server reports only (the event log). Lookup and
+-- catalogue tables (users, vulnerabilities, vendors) stay.
+CREATE PROCEDURE delete_rpt_before_pr(IN par_before DATETIME, IN par_report_type INT)
+BEGIN
+    IF par_report_type <> 1 THEN
+        DELETE FROM event_log WHERE log_date < TIMESTAMPDIFF(SECOND, '1970-01-01', par_before);
+    END IF;
+    IF par_report_type <> 2 THEN
+        DELETE FROM virus_incidents WHERE incident_date < par_before;
+        DELETE FROM web_security_incidents WHERE incident_date < par_before;
+        DELETE FROM antimalware_incidents WHERE incident_date < par_before;
+        DELETE FROM fam_incident WHERE incident_date < par_before;
+        DELETE FROM firewall_rpt WHERE incident_date < par_before;
+        DELETE FROM wifi_rpt WHERE incident_date < par_before;
+        DELETE FROM tuneup_rpt WHERE incident_date < par_before;
+        DELETE FROM assets_rpt WHERE incident_date < par_before;
+        DELETE FROM appcon_oa_rpt WHERE incident_date < par_before;
+        DELETE FROM appcon_od_applications_rpt
+        WHERE scan_info_id IN (SELECT scan_info_id FROM appcon_od_rpt WHERE incident_date < par_before);
+        DELETE FROM appcon_od_rpt WHERE incident_date < par_before;
+        DELETE FROM vuln_incident WHERE incident_date < par_before;
+        DELETE FROM dlp_oa_incident WHERE incident_date < par_before;
+        DELETE FROM dlp_od_incident
+        WHERE scan_info_id IN (SELECT scan_info_id FROM dlp_od_scan WHERE scan_start_date < par_before);
+        DELETE FROM dlp_od_scan WHERE scan_start_date < par_before;
+    END IF;
+END //
+
+CREATE PROCEDURE delete_all_rpt_pr(IN par_report_type INT)
+BEGIN
+    CALL delete_rpt_before_pr('9999-12-31 23:59:59', par_report_type);
+END //
+
+-- Reports older than the days back: dated before the start of that day.
+CREATE PROCEDURE delete_rpt_by_days_pr(IN par_X_days_back INT, IN par_report_type INT)
+BEGIN
+    CALL delete_rpt_before_pr(CURDATE() - INTERVAL par_X_days_back DAY, par_report_type);
+END //
+
 DELIMITER ;

@@ -188,5 +188,54 @@ namespace epswebapp.Tests
             Assert.Equal(new[] { "FAM" }, checkedFlags(page));
             Assert.Equal("60", selected(page, "AutoDeleteReportDay"));
         }
+
+        [Fact]
+        public void ReportDeleteRemovesTheReportsOlderThanTheDaysChosenAndLogsIt()
+        {
+            string pc = App.NewId("pc"), old = App.NewId("old"), recent = App.NewId("recent"), oldScan = App.NewId("scan"), newScan = App.NewId("scan"), user = App.NewId("user");
+            AddClient(pc);
+            AddVirus(pc, DateTime.Now.AddDays(-61));
+            AddVirus(pc, DateTime.Now.AddDays(-59));
+            AddEvents(DateTime.UtcNow.AddDays(-61), 2, old);
+            AddEvents(DateTime.UtcNow.AddDays(-59), 2, recent);
+            foreach (var scan in new[] { Tuple.Create(oldScan, -61), Tuple.Create(newScan, -59) })
+            {
+                App.Exec("INSERT INTO dlp_od_scan(scan_info_id, client_id, scan_start_date) SELECT @p0, client_id, NOW() + INTERVAL @p1 DAY FROM client_master WHERE computer_name = @p2", scan.Item1, scan.Item2, pc);
+                App.Exec("INSERT INTO dlp_od_incident(scan_info_id, incident_date, content_type_id, matched_item_id) VALUES(@p0, NOW(), 2, 1)", scan.Item1);
+            }
+
+            Assert.Contains("<option value=\"60\">60</option>", App.Text(App.Get("/Reports.aspx/ReportDelete")));
+            Assert.Equal("True", App.Text(App.PostForm("/Reports.aspx/ReportDeleteAction", App.Field("DeleteAllReports", false), App.Field("DeleteReportDays", 60),
+                App.Field("DeleteClientReports", true), App.Field("DeleteServerReports", true), App.Field("UserName", user))));
+            string logged = string.Format(Common.EventLogDaywiseReportsDeleted, 60, user);
+            for (int i = 0; i < 60 && EventCount(logged) == 0; i++)
+            {
+                System.Threading.Thread.Sleep(500);
+            }
+            Assert.Equal(1, EventCount(logged));
+            Assert.Equal("1|1", App.Scalar("SELECT CONCAT(COUNT(*), '|', SUM(v.incident_date > NOW() - INTERVAL 60 DAY)) FROM virus_incidents v JOIN client_master c ON c.client_id = v.client_id WHERE c.computer_name = @p0", pc));
+            Assert.Equal(new[] { 0, 1 }, new[] { old, recent }.Select(m => EventCount(m + "1")));
+            Assert.Equal(newScan + "|" + newScan, App.Scalar("SELECT CONCAT_WS('|', GROUP_CONCAT(DISTINCT s.scan_info_id), GROUP_CONCAT(i.scan_info_id)) FROM dlp_od_scan s LEFT JOIN dlp_od_incident i ON i.scan_info_id = s.scan_info_id WHERE s.scan_info_id IN (@p0, @p1)", oldScan, newScan));
+        }
+
+        [Fact]
+        public void DeletingAllReportsKeepsTheKindNotChosenAndLogsWhoDeletedThem()
+        {
+            DateTime day = FreshDay();
+            string pc = App.NewId("pc"), message = App.NewId("event"), serverUser = App.NewId("user"), clientUser = App.NewId("user");
+            Func<int> virusCount = () => Convert.ToInt32(App.Scalar("SELECT COUNT(*) FROM virus_incidents v JOIN client_master c ON c.client_id = v.client_id WHERE c.computer_name = @p0", pc));
+            AddClient(pc);
+            AddVirus(pc, day);
+            AddEvents(day, 1, message);
+
+            Assert.Equal("True", App.Text(App.PostForm("/Reports.aspx/ReportDeleteAction", App.Field("DeleteAllReports", true), App.Field("DeleteServerReports", true), App.Field("UserName", serverUser))));
+            Assert.Equal(0, EventCount(message + "1"));
+            Assert.Equal(1, virusCount());
+            Assert.Equal(1, EventCount(string.Format(Common.EventLogAllReportsDeleted, serverUser)));
+
+            App.PostForm("/Reports.aspx/ReportDeleteAction", App.Field("DeleteAllReports", true), App.Field("DeleteClientReports", true), App.Field("UserName", clientUser));
+            Assert.Equal(0, virusCount());
+            Assert.Equal(new[] { 1, 1 }, new[] { serverUser, clientUser }.Select(u => EventCount(string.Format(Common.EventLogAllReportsDeleted, u))));
+        }
     }
 }
