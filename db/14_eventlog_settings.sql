@@ -60,6 +60,7 @@ BEGIN
         DELETE FROM dlp_od_incident
         WHERE scan_info_id IN (SELECT scan_info_id FROM dlp_od_scan WHERE scan_start_date < par_before);
         DELETE FROM dlp_od_scan WHERE scan_start_date < par_before;
+        DELETE FROM pm_patch_scan_fact WHERE incident_date < par_before;
     END IF;
 END //
 
