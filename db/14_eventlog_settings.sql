@@ -47,6 +47,10 @@ BEGIN
         DELETE FROM web_security_incidents WHERE incident_date < par_before;
         DELETE FROM antimalware_incidents WHERE incident_date < par_before;
         DELETE FROM fam_incident WHERE incident_date < par_before;
+        DELETE FROM device_incident WHERE incident_date < par_before;
+        DELETE FROM ips_incident WHERE incident_date < par_before;
+        DELETE FROM portscan_incident WHERE incident_date < par_before;
+        DELETE FROM ddos_incident WHERE incident_date < par_before;
         DELETE FROM firewall_rpt WHERE incident_date < par_before;
         DELETE FROM wifi_rpt WHERE incident_date < par_before;
         DELETE FROM tuneup_rpt WHERE incident_date < par_before;
