@@ -36,7 +36,8 @@ END //
 
 -- Deletes the reports dated before par_before. Report type 0 = server and client reports, 1 = client reports
 -- only (the incidents and scans of every report family), 2 = server reports only (the event log). Lookup and
--- catalogue tables (users, vulnerabilities, vendors) stay.
+-- catalogue tables (users, vulnerabilities, vendors) stay, and so do the patch scan records, which the patch
+-- install module works on.
 CREATE PROCEDURE delete_rpt_before_pr(IN par_before DATETIME, IN par_report_type INT)
 BEGIN
     IF par_report_type <> 1 THEN
@@ -64,7 +65,6 @@ BEGIN
         DELETE FROM dlp_od_incident
         WHERE scan_info_id IN (SELECT scan_info_id FROM dlp_od_scan WHERE scan_start_date < par_before);
         DELETE FROM dlp_od_scan WHERE scan_start_date < par_before;
-        DELETE FROM pm_patch_scan_fact WHERE incident_date < par_before;
     END IF;
 END //
 
