@@ -1,15 +1,10 @@
 namespace epswebapp.Models
 {
     /// <summary>
-    /// Data loss prevention channel ids; 0 is all channels.
+    /// Data loss prevention channel ids (0 is all channels, 2 the applications channel).
     /// </summary>
     public enum ChannelType
     {
-        RemovableDevices = 1,
-        Application = 2,
-        NetworkShare = 3,
-        Clipboard = 4,
-        PrintScreen = 5,
-        PrinterActivity = 6
+        Application = 2
     }
 }

@@ -3,12 +3,11 @@ namespace epswebapp.Models
     public static class Constants
     {
         /// <summary>
-        /// Patch status ids; -1 is all statuses.
+        /// Patch status ids; -1 is all statuses, 1 installed.
         /// </summary>
         public enum PATCH_STATUS
         {
-            MISSING = 0,
-            INSTALLED = 1
+            MISSING = 0
         }
 
         /// <summary>
