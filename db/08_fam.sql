@@ -125,16 +125,18 @@ BEGIN
     LIMIT par_start_index, par_max_records;
 END //
 
--- The number of file extensions in the period (the code sends no event or location here).
+-- The number of file extensions that fam_rpt_get_chart_details_pr lists, over the same filter.
 CREATE PROCEDURE fam_rpt_get_chart_details_count_pr(IN par_start_date DATE, IN par_end_date DATE, IN par_group_id INT,
-    IN par_client_name VARCHAR(255), IN par_username VARCHAR(255))
+    IN par_client_name VARCHAR(255), IN par_username VARCHAR(255), IN par_event_id INT, IN par_location_id INT)
 BEGIN
     SELECT COUNT(DISTINCT f.file_extension) AS total_records
     FROM fam_incident f JOIN client_master c ON c.client_id = f.client_id JOIN fam_user_master u ON u.user_id = f.user_id
     WHERE f.incident_date >= par_start_date AND f.incident_date < par_end_date + INTERVAL 1 DAY
         AND (par_group_id = 0 OR c.GroupId = par_group_id)
         AND (par_client_name = '' OR c.computer_name = par_client_name)
-        AND (par_username = '' OR u.username = par_username);
+        AND (par_username = '' OR u.username = par_username)
+        AND (par_event_id = 0 OR f.event_id = par_event_id)
+        AND (par_location_id = 0 OR f.location_id = par_location_id);
 END //
 
 -- The events of one user on one endpoint.

@@ -94,12 +94,12 @@ namespace epswebapp.Tests
             Assert.Contains("<td>ann</td><td>" + pcName + "</td>", chart);
             Assert.Contains("<td>" + Common.DeviceType_7 + "</td>", chart);
 
-            // The summary keeps only device types with both counts: type 1 (1 and 1), not type 7.
+            // The summary keeps a device type when either count is set, as the chart does.
             string summary = App.Text(App.PostForm("/Reports.aspx/DeviceControlChartSummary", Filter(group)));
             int ann = summary.IndexOf(Row("ann", pcName, "2"));
             Assert.True(0 <= ann && ann < summary.IndexOf(Row("ben", pcName, "1")));
             Assert.Contains(Row(Common.DeviceType_1, "1", "1"), summary);
-            Assert.DoesNotContain(Common.DeviceType_7, summary);
+            Assert.Contains(Row(Common.DeviceType_7, "1", "0"), summary);
 
             string table = App.Text(App.PostForm("/Reports.aspx/DeviceControlTable", Filter(group, App.Field("GetCount", true), App.Field("PageNumber", 1))));
             Assert.Equal(new[] { "3", "2", "1" }, new[] { Span(table, "total"), Span(table, "accessDenied"), Span(table, "writeAccessDenied") });

@@ -135,7 +135,7 @@ namespace epswebapp.Tests
             Assert.Contains("name=\"EventId\" value=\"1\"", details);
 
             string table = App.Text(App.PostForm("/Reports.aspx/FamChartDetailsTable", s.Filter("EventId", 1, "GetCount", true, "PageNumber", 1)));
-            Assert.Contains(Common.RecordsFound + ": 3", table);
+            Assert.Contains(Common.RecordsFound + ": 1", table);
             Assert.Contains("<tr><td>doc</td><td>2</td><td>1</td><td>0</td></tr>", table);
             Assert.DoesNotContain("<td>txt</td>", table);
 
@@ -193,6 +193,10 @@ namespace epswebapp.Tests
             string summary = App.Text(App.PostForm("/Reports.aspx/FamChartSummary", s.Filter("EventId", 1, "LocationId", 2)));
             Assert.Contains("userName=" + s.User1 + "&amp;endpointName=" + s.Computer + "&amp;recordCount=1", summary);
             Assert.Contains("userName=" + s.User2 + "&amp;endpointName=" + s.Computer + "&amp;recordCount=0", summary);
+
+            summary = App.Text(App.PostForm("/Reports.aspx/FamChartSummary", s.Filter("UserName", s.User2)));
+            Assert.Contains("userName=" + s.User2, summary);
+            Assert.DoesNotContain(s.User1, summary);
 
             summary = App.Text(App.PostForm("/Reports.aspx/FamChartSummary", s.Filter("EventId", 1, "LocationId", 2, "UserName", s.User2)));
             Assert.Contains(Common.CopyActivityinRemovableDrives, summary);

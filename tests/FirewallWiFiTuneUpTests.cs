@@ -65,7 +65,7 @@ namespace epswebapp.Tests
         /// </summary>
         private static string[] Csv(string action, params KeyValuePair<string, string>[] fields)
         {
-            HttpResponseMessage response = App.PostForm("/Reports.aspx/" + action, fields.Concat(new[] { App.Field("LoggedInUser", "admin"), App.Field("ProductType", 1) }).ToArray());
+            HttpResponseMessage response = App.PostForm("/Reports.aspx/" + action, fields.Concat(new[] { App.Field("LoggedInUser", "admin"), App.Field("ProductType", 3) }).ToArray());
             string text = Encoding.Unicode.GetString(response.Content.ReadAsByteArrayAsync().Result);
             Assert.StartsWith("\uFEFF", text);
             return text.Substring(1).Split(new[] { "\r\n", "\n" }, StringSplitOptions.RemoveEmptyEntries);
@@ -168,6 +168,7 @@ namespace epswebapp.Tests
             {
                 string[] chosen = Csv(action, Filter(groupA, "05 May 2026", App.Field("GroupName", nameA), App.Field("RecordCount", 100000)));
                 Assert.Contains(Line(Common.Group, nameA), chosen);
+                Assert.Contains(Line(Common.ProductName, Common.EndpointSecurity + " - " + Common.Sme), chosen);
                 Assert.Single(chosen, l => l.Contains(pcA));
                 Assert.DoesNotContain(chosen, l => l.Contains(pcB));
 

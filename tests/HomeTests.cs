@@ -235,8 +235,8 @@ namespace epswebapp.Tests
             List<DashboardChart> linuxOnly = MyFormat.GetAllPlatformsIncluded(new List<DashboardChart> { new DashboardChart { Key = Common.Linux, Value = 4, Id = 2 } });
             List<DashboardChart> none = MyFormat.GetAllPlatformsIncluded(new List<DashboardChart>());
 
-            Assert.Equal(new[] { Common.Linux + "=4", Common.Windows + "=0", Common.Mac + "=0" }, linuxOnly.Select(x => x.Key + "=" + x.Value));
-            Assert.Equal(new[] { Common.Windows + "=0", Common.Mac + "=0", Common.Linux + "=0" }, none.Select(x => x.Key + "=" + x.Value));
+            Assert.Equal(new[] { "2:" + Common.Linux + "=4", "0:" + Common.Windows + "=0", "1:" + Common.Mac + "=0" }, linuxOnly.Select(x => x.Id + ":" + x.Key + "=" + x.Value));
+            Assert.Equal(new[] { "0:" + Common.Windows + "=0", "1:" + Common.Mac + "=0", "2:" + Common.Linux + "=0" }, none.Select(x => x.Id + ":" + x.Key + "=" + x.Value));
         }
 
         [Theory]
@@ -246,8 +246,8 @@ namespace epswebapp.Tests
         [InlineData(0, 10, "Windows10")]
         [InlineData(0, 100, "Mac100")]
         [InlineData(0, 15, null)]
-        [InlineData(1, 3, "Linux3")]
-        [InlineData(2, 1012, "Mac1012")]
+        [InlineData(2, 3, "Linux3")]
+        [InlineData(1, 1012, "Mac1012")]
         [InlineData(2, 101, null)]
         [InlineData(3, 0, null)]
         public void OsNameFollowsThePlatformsNumbering(int osPlatform, int osId, string resourceName)

@@ -26,14 +26,16 @@ namespace epswebapp.Controllers
             {
                 List<string> summaryTableTitleList = new List<string>();
                 List<KeyValuePair<int, int>> eventLocationList = new List<KeyValuePair<int, int>>();
-                // The query runs against a copy of the request filter. Its EventId and LocationId
-                // are overwritten repeatedly below, and the caller's values must stay intact for
-                // the branch tests and for ViewBag.FamEventId and FamLocationId.
+                // The query runs against a copy of the request filter (dates, group, computer and
+                // user). Its EventId and LocationId are overwritten repeatedly below, and the
+                // caller's values must stay intact for the branch tests and for ViewBag.FamEventId
+                // and FamLocationId.
                 ReportsFilter filter = new ReportsFilter();
                 filter.StartDate = reportsFilter.StartDate;
                 filter.EndDate = reportsFilter.EndDate;
                 filter.GroupId = reportsFilter.GroupId;
                 filter.ComputerName = reportsFilter.ComputerName;
+                filter.UserName = reportsFilter.UserName;
                 filter.EventId = reportsFilter.EventId;
                 filter.LocationId = reportsFilter.LocationId;
                 

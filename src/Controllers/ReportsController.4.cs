@@ -229,8 +229,7 @@ namespace epswebapp.Controllers
 
         /// <summary>
         /// Same streaming CSV layout as the firewall export, with Wi-Fi columns. The product line
-        /// here uses ProductType 1 for Business and every other value for Total, rather than
-        /// MyFormat.GetProductType.
+        /// uses MyFormat.GetProductType, as the firewall export does.
         /// </summary>
         public void WiFiTableExportCSV(ReportsFilter reportFilter)
         {
@@ -254,14 +253,7 @@ namespace epswebapp.Controllers
             _httpResponseBody.WriteLine("\uFEFF" + String.Format("\"{0}\"", Common.MonitorWiFiNetworkReport));
 
             string _string = Common.EndpointSecurity;
-            if (reportFilter.ProductType == 1)
-            {
-                _string = _string + " - " + Common.Business;
-            }
-            else
-            {
-                _string = _string + " - " + Common.Total;
-            }
+            _string = _string + " - " + MyFormat.GetProductType(reportFilter.ProductType);
 
             _httpResponseBody.WriteLine(String.Format("\"{0}\"\t\"{1}\"", Common.ProductName, _string));
             _httpResponseBody.WriteLine(String.Format("\"{0}\"\t\"{1}\"", Common.Generatedon, MyFormat.ConvertSystemDateToLocalizedDate(DateTime.Now, false)));

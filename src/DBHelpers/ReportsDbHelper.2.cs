@@ -130,9 +130,9 @@ namespace epswebapp.DBHelpers
 
         #region charts and table
         /// <summary>
-        /// Returns the total number of rows behind the file-activity chart. It sends only the date,
-        /// group and name filters, so the event, location and paging values in ReportsFilter have
-        /// no effect on it.
+        /// Returns the total number of rows behind the file-activity chart. It sends the date,
+        /// group, name, event and location filters; the paging values in ReportsFilter have no
+        /// effect on it.
         /// </summary>
         public static int GetFamChartDetailsCount(ReportsFilter reportFilter)
         {
@@ -149,6 +149,8 @@ namespace epswebapp.DBHelpers
                     cmd.Parameters.Add("@par_group_id", MySqlDbType.Int32).Value = reportFilter.GroupId;
                     cmd.Parameters.Add("@par_client_name", MySqlDbType.String).Value = reportFilter.ComputerName ?? "";
                     cmd.Parameters.Add("@par_username", MySqlDbType.String).Value = reportFilter.UserName ?? "";
+                    cmd.Parameters.Add("@par_event_id", MySqlDbType.Int32).Value = reportFilter.EventId;
+                    cmd.Parameters.Add("@par_location_id", MySqlDbType.Int32).Value = reportFilter.LocationId;
                     cmd.CommandTimeout = CommandTimeout;
 
                     MySqlDataReader dr_reader = cmd.ExecuteReader();

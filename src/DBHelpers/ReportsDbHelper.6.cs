@@ -235,8 +235,8 @@ namespace epswebapp.DBHelpers
                     {
                         // This keeps a device type when either count is nonzero. For example,
                         // access 3 and write 0 is kept here. GetDeviceControlSummary2 uses the
-                        // same procedure but keeps only rows where both counts are nonzero, so the
-                        // two lists can differ for the same filter.
+                        // same procedure and the same rule, so the two lists agree for the same
+                        // filter.
                         if (reader.GetInt32("access_blocked_record_count") != 0 || reader.GetInt32("write_access_blocked_record_count") != 0)
                         {
                             ReportChartSummary reportChartSummary = new ReportChartSummary();
@@ -425,10 +425,9 @@ namespace epswebapp.DBHelpers
                     MySqlDataReader reader = command.ExecuteReader();
                     while (reader.Read())
                     {
-                        // Both counts must be nonzero for a row to be kept. For example, access 3
-                        // and write 0 is dropped here, although the chart's device type table
-                        // keeps it.
-                        if (reader.GetInt32("access_blocked_record_count") != 0 && reader.GetInt32("write_access_blocked_record_count") != 0)
+                        // A row is kept when either count is nonzero. For example, access 3 and
+                        // write 0 is kept here, as in the chart's device type table.
+                        if (reader.GetInt32("access_blocked_record_count") != 0 || reader.GetInt32("write_access_blocked_record_count") != 0)
                         {
                             ReportChartSummary reportChartSummary = new ReportChartSummary();
                             reportChartSummary.DeviceType = MyFormat.GetDeviceTypeName(reader.GetInt32("device_type_id"));

@@ -448,7 +448,7 @@ namespace epswebapp.Util
 
             string name = "";
 
-            // osPlatform selects which numbering osId uses: -1 gives a generic family, 0, 2 and 1
+            // osPlatform selects which numbering osId uses: -1 gives a generic family, 0, 1 and 2
             // each have their own table. Any other platform, or an id with no case, yields "".
             if (osPlatform == -1 && osPlatform != null)
             {
@@ -510,7 +510,7 @@ namespace epswebapp.Util
 
                 }
             }
-            else if (osPlatform == 2 && osPlatform != null)
+            else if (osPlatform == 1 && osPlatform != null)
             {
                 switch (osId)
                 {
@@ -532,7 +532,7 @@ namespace epswebapp.Util
 
                 }
             }
-            else if (osPlatform == 1 && osPlatform != null)
+            else if (osPlatform == 2 && osPlatform != null)
             {
                 switch (osId)
                 {
@@ -561,9 +561,9 @@ namespace epswebapp.Util
             if (chartList.Find(x => x.Id == 0) == null)
                 chartList.Add(new DashboardChart() { Key = Common.Windows, Value = 0 });
             if (chartList.Find(x => x.Id == 1) == null)
-                chartList.Add(new DashboardChart() { Key = Common.Mac, Value = 0 });
+                chartList.Add(new DashboardChart() { Id = 1, Key = Common.Mac, Value = 0 });
             if (chartList.Find(x => x.Id == 2) == null)
-                chartList.Add(new DashboardChart() { Key = Common.Linux, Value = 0 });
+                chartList.Add(new DashboardChart() { Id = 2, Key = Common.Linux, Value = 0 });
             return chartList;
         }
 
