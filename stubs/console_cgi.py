@@ -2,7 +2,7 @@
 """Stand-in for the console's CGI server, another host that can't be had here.
 
 Serves on http://127.0.0.1:8090/ (appSettings UrlScheme/UrlAuthority/UrlDirectory of src/Web.config) the calls
-the console makes (inventory/actions.md section 4.2):
+the console makes:
   POST /cgi/clntmngr.cgi?req=installpatch&random=R  form body xml=<patchinstall><GUIDs><ClientGUID scantype='n'>guid
        </ClientGUID>...</GUIDs></patchinstall>: records the clients and scan types, answers <Response>count</Response>
   GET  /cgi/clntmngr.cgi?req=installrequests        the install requests recorded so far, as JSON

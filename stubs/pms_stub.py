@@ -1,7 +1,7 @@
 #!/usr/bin/env python3
 """Stand-in for the patch management server (PMS), which can't be had here.
 
-Serves on http://127.0.0.1:8091/ the calls the console makes (inventory/actions.md section 4.1), answered
+Serves on http://127.0.0.1:8091/ the calls the console makes, answered
 from the catalogue pms_catalogue.json beside this file:
   GET  /pmsvc/PMInterface.svc/GetPatchSyncSettings?anchor=A  categories, products and languages changed after A
   POST /pmsvc/PMInterface.svc/GetPatchIdList {"Anchor":A}    ids of the patches changed after A

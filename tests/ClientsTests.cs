@@ -104,7 +104,7 @@ namespace epswebapp.Tests
         [Fact]
         public void PatchesForInstallAreListedSuggestedAndExported()
         {
-            string id = App.NewId("j40");
+            string id = App.NewId("patchlist");
             int category = Insert("INSERT INTO pm_patch_categories_master(category_guid, category_name) VALUES(@p0, @p0)", id);
             int group = AddGroup(id, 0);
             int sub = AddGroup(id + "-sub", group);
@@ -132,7 +132,7 @@ namespace epswebapp.Tests
         [Fact]
         public void PatchDetailsShowThePatch()
         {
-            string id = App.NewId("j41");
+            string id = App.NewId("patchinfo");
             int patch = AddPatch(id, 2, 0, "Security Updates", true, 1);
 
             string page = Get("PatchDetails?patchId=" + patch);
@@ -147,7 +147,7 @@ namespace epswebapp.Tests
         [Fact]
         public void LicenceAgreementsAreListedFetchedOnceAndAnswered()
         {
-            string id = App.NewId("j42");
+            string id = App.NewId("eula");
             string pms = App.NewId("pms");
             App.Exec("INSERT INTO pm_server_info(pm_server_guid, pm_server, pm_server_name, port, ssl_enable) VALUES(@p0, '127.0.0.1', @p0, 8091, 0)", pms);
             int client = AddClient(id + "-pc", 0);
@@ -166,7 +166,9 @@ namespace epswebapp.Tests
             // The first view fetches the text from the patch server and stores it; later views read it back.
             string text = "MICROSOFT SOFTWARE SUPPLEMENTAL LICENSE TERMS.";
             Assert.Contains("<pre>" + text, Get("PatchEULA?patchId=" + first));
-            Assert.StartsWith(text, (string)App.Scalar("SELECT eula_agreement FROM pm_patch_master WHERE patch_id=@p0 AND eula_downloaded=1", first));
+            string stored = (string)App.Scalar("SELECT eula_agreement FROM pm_patch_master WHERE patch_id=@p0 AND eula_downloaded=1", first);
+            Assert.StartsWith(text, stored);
+            Assert.EndsWith("original licence's terms apply.", stored);
             // A text the server does not have is not stored, so it is asked for again next time.
             Assert.Contains("<pre></pre>", Get("PatchEULA?patchId=" + second));
             Assert.Equal(0, Convert.ToInt32(App.Scalar("SELECT eula_downloaded FROM pm_patch_master WHERE patch_id=@p0", second)));
@@ -180,7 +182,7 @@ namespace epswebapp.Tests
         [Fact]
         public void AffectedEndpointsAreListedFoundExportedAndChosen()
         {
-            string id = App.NewId("j43");
+            string id = App.NewId("affected");
             int group = AddGroup(id, 0);
             string pms = App.NewId("pms");
             App.Exec("INSERT INTO pm_server_info(pm_server_guid, pm_server, pm_server_name, port) VALUES(@p0, '127.0.0.1', @p0, 8091)", pms);
@@ -224,7 +226,7 @@ namespace epswebapp.Tests
         [Fact]
         public void EndpointsAreAddedToAndRemovedFromTheExclusionList()
         {
-            string id = App.NewId("j46");
+            string id = App.NewId("exclusion");
             int group = AddGroup(id, 0);
             int one = AddClient(id + "-one", group);
             int two = AddClient(id + "-two", group);

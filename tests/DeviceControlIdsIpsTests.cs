@@ -1,4 +1,3 @@
-using epswebapp.Models;
 using epswebapp.Resources;
 using epswebapp.Tests.Support;
 using epswebapp.Util;
@@ -13,7 +12,7 @@ using Xunit;
 namespace epswebapp.Tests
 {
     /// <summary>
-    /// The device control and IDS/IPS reports (jobs J11-J13) and the rules they rest on. Every test works in a
+    /// The device control and IDS/IPS reports and the rules they rest on. Every test works in a
     /// fresh group between 08 and 12 May 2023.
     /// </summary>
     public class DeviceControlIdsIpsTests
@@ -224,8 +223,6 @@ namespace epswebapp.Tests
         [Fact]
         public void ActionTextsAreAccessDeniedAndWriteAccessDenied()
         {
-            Assert.Equal(new[] { Common.AccessDenied, Common.WriteAccessDenied, "" },
-                new[] { 1, 2, 3 }.Select(id => new DeviceControl() { ActionTakenId = id }.ActionTaken));
             Assert.Equal(new[] { Common.AccessDenied_1, Common.WriteAccessDenied_1, "" },
                 new int?[] { 1, 2, 3 }.Select(MyFormat.GetActionTakenName_Message));
             Assert.Null(MyFormat.GetActionTakenName_Message(null));

@@ -16,5 +16,11 @@ namespace epswebapp.Tests
             Assert.Equal("05 Jan", MyFormat.ConvertSystemDateToLocalizedShortDate(date));
             Assert.Equal("", MyFormat.ConvertSystemDateToLocalizedDate(DateTime.MinValue, true));
         }
+
+        [Fact]
+        public void AnUnknownMonthIsNotALocalizedDate()
+        {
+            Assert.Throws<FormatException>(() => MyFormat.ConvertLocalizedDateToSystemDate("07 March 2024"));
+        }
     }
 }

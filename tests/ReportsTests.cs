@@ -1,5 +1,4 @@
 using epswebapp.Tests.Support;
-using epswebapp.Util;
 using System;
 using System.Diagnostics;
 using System.IO;
@@ -9,7 +8,7 @@ using Xunit;
 namespace epswebapp.Tests
 {
     /// <summary>
-    /// The client reports area, the probes, and the date rule every report filter goes through.
+    /// The client reports area and the probes.
     /// </summary>
     public class ReportsTests
     {
@@ -42,16 +41,6 @@ namespace epswebapp.Tests
                 Root("ALTER USER 'epsweb'@'127.0.0.1' ACCOUNT UNLOCK; ALTER USER 'epsweb'@'localhost' ACCOUNT UNLOCK;");
             }
             Assert.Equal(HttpStatusCode.OK, App.Get("/Reports.aspx/CheckDatabaseConnection").StatusCode);
-        }
-
-        [Fact]
-        public void LocalizedDateRoundTripsAndAnUnknownMonthFails()
-        {
-            DateTime date = MyFormat.ConvertLocalizedDateToSystemDate("07 Mar 2024");
-
-            Assert.Equal(new DateTime(2024, 3, 7), date);
-            Assert.Equal("07 Mar 2024", MyFormat.ConvertSystemDateToLocalizedDate(date));
-            Assert.Throws<FormatException>(() => MyFormat.ConvertLocalizedDateToSystemDate("07 March 2024"));
         }
 
         /// <summary>

@@ -17,6 +17,17 @@ namespace epswebapp.Controllers
 {
     public partial class ReportsController : Controller
     {
+        /// <summary>
+        /// Page size for the on-screen tables. GetStartIndex uses it to turn a page number into a
+        /// row offset.
+        /// </summary>
+        private const int RecordsPerPage = 20;
+        /// <summary>
+        /// Maximum rows fetched per query during an export, which bounds the size of each result
+        /// list held in memory.
+        /// </summary>
+        private const int CSVRecordsPerBatch = 100000;
+
         public ActionResult VulnScan()
         {
             try

@@ -20,9 +20,6 @@ namespace epswebapp.Controllers
     [EPSTextLog]
     public partial class ReportsController : Controller
     {
-        private const int RecordsPerPage = 20;
-        private const int CSVRecordsPerBatch = 100000;
-
         public string DummyAction()
         {
             return "Done";

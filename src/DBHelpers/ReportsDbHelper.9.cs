@@ -581,7 +581,6 @@ namespace epswebapp.DBHelpers
             }
             return listCount;
         }
-    
 
         /// <summary>
         /// Returns one page of the patches of one endpoint (ClientId) that have the given patch
