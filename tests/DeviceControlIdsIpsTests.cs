@@ -94,7 +94,7 @@ namespace epswebapp.Tests
             Assert.Contains("<td>" + Common.DeviceType_7 + "</td>", chart);
 
             // The summary keeps a device type when either count is set, as the chart does.
-            string summary = App.Text(App.PostForm("/Reports.aspx/DeviceControlChartSummary", Filter(group)));
+            string summary = Regex.Replace(App.Text(App.PostForm("/Reports.aspx/DeviceControlChartSummary", Filter(group))), "<a [^>]*>|</a>", "");
             int ann = summary.IndexOf(Row("ann", pcName, "2"));
             Assert.True(0 <= ann && ann < summary.IndexOf(Row("ben", pcName, "1")));
             Assert.Contains(Row(Common.DeviceType_1, "1", "1"), summary);

@@ -176,8 +176,8 @@ namespace epswebapp.Tests
             Assert.Contains("<option value=\"3\">" + Common.UserDefinedDictionary + "</option>", App.Text(App.Get("/Reports.aspx/DlpOnDemand")));
 
             string chart = Post("DlpOnDemandScanChart", Range + "&GroupId=" + group + "&ContentTypeId=0");
-            Assert.Contains("<tr><td>item1</td><td><a href=\"" + Link("DlpODChartDetails", "matchedItemId=1&matchedItem=item1&contentTypeId=2&recordCount=2") + "\">2</a></td></tr>", chart);
-            Assert.Contains("<tr><td>item9</td><td><a href=\"" + Link("DlpODChartDetails", "matchedItemId=9&matchedItem=item9&contentTypeId=3&recordCount=1") + "\">1</a></td></tr>", chart);
+            Assert.Contains("<tr><td>item1</td><td><a href=\"" + Link("DlpODChartDetails", "matchedItemId=1&matchedItem=item1&contentTypeId=2&recordCount=2") + "&amp;", chart);
+            Assert.Contains("<tr><td>item9</td><td><a href=\"" + Link("DlpODChartDetails", "matchedItemId=9&matchedItem=item9&contentTypeId=3&recordCount=1") + "&amp;", chart);
 
             string table = Post("DlpOnDemandScanTable", Range + "&GroupId=" + group + "&ContentTypeId=0&GetCount=true&PageNumber=1");
             Assert.Contains(Common.RecordsFound + ": 1", table);
@@ -291,7 +291,7 @@ namespace epswebapp.Tests
             string filter = Range + "&GroupId=" + group;
 
             string chart = Post("DlpOnDemandScanChart", filter + "&ContentTypeId=0");
-            Assert.Contains("<tr><td>" + Common.Other + "</td><td><a href=\"" + Link("DlpODChartDetails", "matchedItemId=-1&matchedItem=" + Common.Other + "&contentTypeId=2&recordCount=2&otherItemIds=0%2C1%2C2%2C3%2C4%2C5") + "\">2</a></td></tr>", chart);
+            Assert.Contains("<tr><td>" + Common.Other + "</td><td><a href=\"" + Link("DlpODChartDetails", "matchedItemId=-1&matchedItem=" + Common.Other + "&contentTypeId=2&recordCount=2&otherItemIds=0%2C1%2C2%2C3%2C4%2C5") + "&amp;", chart);
             Assert.DoesNotContain("item6", chart);
             Assert.Equal(2, chart.Split(new[] { "<tr><td>" + Common.Other + "</td>" }, StringSplitOptions.None).Length);
 

@@ -195,12 +195,12 @@ namespace epswebapp.Tests
             Assert.Contains("userName=" + s.User2 + "&amp;endpointName=" + s.Computer + "&amp;recordCount=0", summary);
 
             summary = App.Text(App.PostForm("/Reports.aspx/FamChartSummary", s.Filter("UserName", s.User2)));
-            Assert.Contains("userName=" + s.User2, summary);
+            Assert.Contains("<td>" + s.User2 + "</td>", summary);
             Assert.DoesNotContain(s.User1, summary);
 
             summary = App.Text(App.PostForm("/Reports.aspx/FamChartSummary", s.Filter("EventId", 1, "LocationId", 2, "UserName", s.User2)));
             Assert.Contains(Common.CopyActivityinRemovableDrives, summary);
-            Assert.DoesNotContain(s.User2, summary);
+            Assert.DoesNotContain("<td>" + s.User2 + "</td>", summary);
         }
     }
 }

@@ -193,7 +193,7 @@ namespace epswebapp.Tests
             }
 
             string assets = Html(App.Get("/Home.aspx/Assets"));
-            Assert.Contains("<p>" + Common.HardwareChanges + ": 20</p>", assets);
+            Assert.Contains("<p>" + Common.HardwareChanges + ": <a href=\"/Home.aspx/AssetsDetails?assetType=1&amp;recordCount=20\">20</a></p>", assets);
             Assert.Contains("<tr><td>" + program + "</td><td>2</td></tr>", assets);
             JArray platforms = Json(App.PostForm("/Home.aspx/AssetsPlatformChart", App.Field("osPlatform", 0)));
             Assert.Equal(3, (int)platforms.Single(x => (int)x["Id"] == osId)["Value"]);

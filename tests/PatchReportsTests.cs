@@ -69,12 +69,12 @@ namespace epswebapp.Tests
         }
 
         /// <summary>
-        /// The cells of each row of a table view.
+        /// The text of the cells of each row of a table view.
         /// </summary>
         private static List<string[]> Rows(string html)
         {
             return Regex.Matches(html, "<tr>(.*?)</tr>").Cast<Match>()
-                .Select(m => Regex.Matches(m.Groups[1].Value, "<td>(.*?)</td>").Cast<Match>().Select(c => WebUtility.HtmlDecode(c.Groups[1].Value)).ToArray())
+                .Select(m => Regex.Matches(m.Groups[1].Value, "<td>(.*?)</td>").Cast<Match>().Select(c => WebUtility.HtmlDecode(Regex.Replace(c.Groups[1].Value, "<[^>]*>", ""))).ToArray())
                 .Where(cells => cells.Length > 0).ToList();
         }
 
@@ -226,6 +226,27 @@ namespace epswebapp.Tests
                 Assert.Equal(e.Value.Select(s => titles[s]).OrderBy(s => s), rows.Select(r => r[column]).OrderBy(s => s));
             }
             Assert.Equal(new[] { new[] { pc, "corp", "5", "2", "1", "1" } }, Rows(Post("PMClientWiseTable", Filter(group, "PageNumber", 1))));
+        }
+
+        [Fact]
+        public void ThePatchListPopupOfAClientWiseCountListsThatManyPatches()
+        {
+            string t = App.NewId("t");
+            int group = AddGroup(App.NewId("group")), client = AddClient(group, App.NewId("pc"));
+            foreach (int severity in new[] { 0, 2, 3 })
+            {
+                Record(client, AddPatch(severity + "-" + t, severity), 0, 10);
+            }
+
+            string table = Post("PMClientWiseTable", Filter(group, "PageNumber", 1));
+            string link = Regex.Match(table, "<a href=\"(/Reports.aspx/PMPatchListPopup\\?patchStatus=0&amp;[^\"]*)\">3</a>").Groups[1].Value;
+            string popup = App.Text(App.Get(WebUtility.HtmlDecode(link)));
+            var fields = Regex.Matches(popup, "name=\"([^\"]*)\" value=\"([^\"]*)\"").Cast<Match>()
+                .Select(m => App.Field(m.Groups[1].Value, WebUtility.HtmlDecode(m.Groups[2].Value))).ToArray();
+            string list = Post("PMPatchListPopupTable", fields);
+
+            Assert.Equal("3", Count(list));
+            Assert.Equal(3, Rows(list).Count);
         }
 
         [Fact]

@@ -21,6 +21,8 @@ namespace epswebapp.Tests
             Assert.Contains(">VirusScan<", page);
             Assert.Contains("http://127.0.0.1:8090/html/pgmain/timeout.htm", page);
             Assert.Contains(">Fam<", root);
+            Assert.Contains("<strong><a href=\"/Reports.aspx/Fam\">", root);
+            Assert.Contains("<a href=\"/Reports.aspx/PatchMgmt\">", root);
         }
 
         [Fact]
