@@ -89,6 +89,24 @@ BEGIN
     SELECT COUNT(DISTINCT patch_id) AS record_count FROM tmp_install_rows;
 END //
 
+-- The number of live endpoints missing a patch of the filter: -1 = any severity, restart or licence acceptance
+-- requirement, 0 = any group, '' = any endpoint.
+CREATE PROCEDURE pm_get_clients_count_for_install_pr(IN par_severity_id INT, IN par_restart_required INT,
+    IN par_lic_accept_required INT, IN par_group_id INT, IN par_client_name VARCHAR(255))
+BEGIN
+    SELECT COUNT(DISTINCT f.client_id) AS record_count
+    FROM pm_patch_scan_fact AS f
+    JOIN client_master AS c ON c.client_id = f.client_id
+    JOIN pm_patch_master AS p ON p.patch_id = f.patch_id
+    WHERE (c.client_status & 8) <> 8
+    AND IFNULL(f.installation_status, 0) <> 8
+    AND (par_severity_id = -1 OR p.severity_id = par_severity_id)
+    AND (par_restart_required = -1 OR p.restart_required = par_restart_required)
+    AND (par_lic_accept_required = -1 OR IFNULL(p.eula_accept_required, 0) = par_lic_accept_required)
+    AND (par_group_id = 0 OR c.GroupId = par_group_id)
+    AND (par_client_name = '' OR c.computer_name = par_client_name);
+END //
+
 -- One page of the grid: each patch with the number of its endpoints and whether it is downloaded on
 -- every patch management server of those endpoints. par_order_by names a result column, par_order is
 -- ASC or DESC.

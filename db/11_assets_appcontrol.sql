@@ -240,16 +240,14 @@ BEGIN
     LIMIT par_start_index, par_max_records;
 END //
 
--- Installed applications of the scans in the date range, group and computer.
+-- The number of applications of one scan that appcon_od_rpt_get_applications_installed_pr lists.
 CREATE PROCEDURE appcon_ApplicationInstalled_details_rpt_get_count_pr(IN par_start_date DATE, IN par_end_date DATE,
-    IN par_group_id INT, IN par_client_name VARCHAR(255))
+    IN par_scan_info_id VARCHAR(64), IN par_scan_info_type INT)
 BEGIN
     SELECT COUNT(*) AS record_count
-    FROM appcon_od_applications_rpt a JOIN appcon_od_rpt d ON d.scan_info_id = a.scan_info_id
-    JOIN client_master cm ON cm.client_id = d.client_id
-    WHERE d.incident_date >= par_start_date AND d.incident_date < par_end_date + INTERVAL 1 DAY
-      AND (par_group_id = 0 OR cm.GroupId = par_group_id)
-      AND (par_client_name = '' OR cm.computer_name LIKE CONCAT('%', par_client_name, '%'));
+    FROM appcon_od_applications_rpt a
+    WHERE a.scan_info_id = par_scan_info_id
+      AND (par_scan_info_type = 0 OR a.app_status = par_scan_info_type);
 END //
 
 DELIMITER ;

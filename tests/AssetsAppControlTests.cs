@@ -342,6 +342,7 @@ namespace epswebapp.Tests
             Assert.Contains("Torrent", installed);
             Assert.Contains("Office", installed);
             Assert.Contains(Common.RecordsFound + ": 3", Post("AppConApplicationInstalledDetailsTable", App.Field("ComputerName", pc), App.Field("ScanInfoId", scan)));
+            Assert.Contains(Common.RecordsFound + ": 1", Post("AppConApplicationInstalledDetailsTable", App.Field("ScanInfoId", scan), App.Field("ScanInfoType", 1)));
 
             var head = Head(Common.ApplicationControlApplicationInstalledReport);
             string columns = Line(Common.ApplicationName, Common.Version, Common.ApplicationCategory, Common.ApplicationPath);

@@ -766,7 +766,7 @@ namespace epswebapp.DBHelpers
 
             using (MySqlConnection mySqlConnection = GetConnection())
             {
-                string strMysqlStatement = "pm_get_patchlist_count_for_install_pr";
+                string strMysqlStatement = "pm_get_clients_count_for_install_pr";
                 mySqlConnection.Open();
                 using (MySqlCommand mySqlCommand = new MySqlCommand(strMysqlStatement, mySqlConnection))
                 {

@@ -641,9 +641,8 @@ namespace epswebapp.DBHelpers
                 query.AppendLine("FROM vulnscan_optm_summary AS a, client_master AS b");
                 query.AppendLine("WHERE (incident_date >= UNIX_TIMESTAMP(GetCurrentDate() - INTERVAL 6 DAY) AND incident_date < UNIX_TIMESTAMP(GetCurrentDate() + INTERVAL 1 DAY))");
                 query.AppendLine("AND a.m_id = b.guid");
-                // This is an equality test on the whole status value, not the bit test used in the
-                // other client filters.
-                query.AppendLine("AND b.client_status <> 8;");
+                // The deleted bit is tested, as in the other client filters.
+                query.AppendLine("AND b.client_status & 8 <> 8;");
 
                 using (MySqlCommand mySqlCommand = new MySqlCommand(query.ToString(), mySqlConnection))
                 {
@@ -1492,14 +1491,14 @@ namespace epswebapp.DBHelpers
                 }
 
                 var query = new StringBuilder();
-                query.AppendLine("SELECT SysInfo.ComputerName, ip_address");
+                query.AppendLine("SELECT computer_name, ip_address, OSName AS OsVersion");
                 query.AppendLine("FROM Installed_Programs, SysInfo, client_master");
                 query.AppendLine("WHERE");
                 query.AppendLine("SysInfo.ClientGuid = Installed_Programs.ClientGuid and SysInfo.ClientGuid = client_master.guid");
                 if (filter.OsPlatform == -1)
                 {
                     query.AppendLine("AND");
-                    query.AppendLine("OsPlatform = " + filter.OsId);
+                    query.AppendLine("PlatformID = " + filter.OsId);
                 }
                 else
                 {

@@ -219,6 +219,7 @@ namespace epswebapp.DBHelpers
                     cmd.Parameters.Add("@par_end_date", MySqlDbType.Date).Value = reportFilter.GetEndDateTime();
                     cmd.Parameters.Add("@par_group_id", MySqlDbType.Int32).Value = reportFilter.GroupId;
                     cmd.Parameters.Add("@par_client_name", MySqlDbType.String).Value = reportFilter.ComputerName ?? "";
+                    cmd.Parameters.Add("@par_username", MySqlDbType.String).Value = reportFilter.UserName ?? "";
                     cmd.Parameters.Add("@par_vuln_id", MySqlDbType.Int32).Value = rowId;
                     cmd.CommandTimeout = CommandTimeout;
                     MySqlDataReader objMyDataReader = cmd.ExecuteReader();

@@ -59,9 +59,8 @@ namespace epswebapp.DBHelpers
         }
 
         /// <summary>
-        /// Total used to page the installed applications report. It filters on group and client
-        /// name, while the table query filters on ScanInfoId and ScanInfoType, so the two can
-        /// disagree for the same filter.
+        /// Total used to page the installed applications report. It filters on ScanInfoId and
+        /// ScanInfoType, as the table query does, so the two describe the same set.
         /// </summary>
         public static int GetAppConAppInstalledDetailsCount(ReportsFilter reportFilter)
         {
@@ -77,10 +76,8 @@ namespace epswebapp.DBHelpers
                     cmd.CommandType = CommandType.StoredProcedure;
                     cmd.Parameters.Add("@par_start_date", MySqlDbType.Date).Value = reportFilter.GetStartDateTime();
                     cmd.Parameters.Add("@par_end_date", MySqlDbType.Date).Value = reportFilter.GetEndDateTime();
-                    cmd.Parameters.Add("@par_group_id", MySqlDbType.Int32).Value = reportFilter.GroupId;
-                    // A null ComputerName is sent as an empty string so the procedure always
-                    // receives a value for the client name, never NULL.
-                    cmd.Parameters.Add("@par_client_name", MySqlDbType.String).Value = reportFilter.ComputerName == null ? "" : reportFilter.ComputerName;
+                    cmd.Parameters.Add("@par_scan_info_id", MySqlDbType.String).Value = reportFilter.ScanInfoId;
+                    cmd.Parameters.Add("@par_scan_info_type", MySqlDbType.Int32).Value = reportFilter.ScanInfoType;
                     cmd.CommandTimeout = ReportsDbHelper.CommandTimeout;
 
                     MySqlDataReader dr = cmd.ExecuteReader();
@@ -232,9 +229,8 @@ namespace epswebapp.DBHelpers
         public static void DeleteReports(DeleteSetting deleteSetting)
         {
             // The two delete flags collapse into the report type the procedures take: both set
-            // gives 0, client only gives 1, and every other case, including neither flag set,
-            // gives 2. Server reports are therefore targeted even when DeleteServerReports is
-            // false.
+            // gives 0, client only gives 1, server only gives 2, and with neither flag set
+            // nothing is deleted.
             int reportType = 0;
             if (deleteSetting.DeleteServerReports && deleteSetting.DeleteClientReports)
             {
@@ -244,9 +240,13 @@ namespace epswebapp.DBHelpers
             {
                 reportType = 1; //client reports only
             }
-            else
+            else if (deleteSetting.DeleteServerReports)
             {
                 reportType = 2; //server reports only
+            }
+            else
+            {
+                return; //no reports chosen
             }
 
             using (var connection = GetConnection())
