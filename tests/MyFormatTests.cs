@@ -18,6 +18,12 @@ namespace epswebapp.Tests
         }
 
         [Fact]
+        public void DoubleQuotesAreEscapedForDisplayAndSlashesKept()
+        {
+            Assert.Equal("a/b &quot;c&quot;", MyFormat.ReplaceSpecialCharactors("a/b \"c\""));
+        }
+
+        [Fact]
         public void AnUnknownMonthIsNotALocalizedDate()
         {
             Assert.Throws<FormatException>(() => MyFormat.ConvertLocalizedDateToSystemDate("07 March 2024"));

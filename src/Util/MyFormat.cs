@@ -395,10 +395,10 @@ namespace epswebapp.Util
             inStr = inStr.Replace("&", "&amp;");
             inStr = inStr.Replace("<", "&lt;");
             inStr = inStr.Replace(">", "&gt;");
-            inStr = inStr.Replace("/", "&quot;");
+            inStr = inStr.Replace("\"", "&quot;");
             inStr = inStr.Replace("'", "&apos;");
 
-            //& => &amp;, < => &lt;, > => &gt;, / => &quot;,' => &apos;
+            //& => &amp;, < => &lt;, > => &gt;, " => &quot;,' => &apos;
 
             return inStr;
         }
@@ -408,14 +408,15 @@ namespace epswebapp.Util
             if (inStr == null)
                 return inStr;
 
-            // Reverses the replacements made by ReplaceSpecialCharactors, one entity per step.
-            inStr = inStr.Replace("&amp;", "&");
+            // Reverses the replacements made by ReplaceSpecialCharactors, one entity per step. The
+            // ampersand comes last, so that an escaped "&amp;lt;" gives back "&lt;", not "<".
             inStr = inStr.Replace("&lt;", "<");
             inStr = inStr.Replace("&gt;", ">");
-            inStr = inStr.Replace("&quot;", "/");
-            inStr = inStr.Replace("&apos;", @"\'");
+            inStr = inStr.Replace("&quot;", "\"");
+            inStr = inStr.Replace("&apos;", "'");
+            inStr = inStr.Replace("&amp;", "&");
 
-            //& => &amp;, < => &lt;, > => &gt;, / => &quot;,' => &apos;
+            //& => &amp;, < => &lt;, > => &gt;, " => &quot;,' => &apos;
 
             return inStr;
         }
@@ -599,24 +600,20 @@ namespace epswebapp.Util
                 // The length must be the UTF-8 byte count, not the string length. It must be set
                 // before GetRequestStream is called.
                 request.ContentLength = byteArray.Length;
-                Stream stream = request.GetRequestStream();
-                stream.Write(byteArray, 0, byteArray.Length);
-                stream.Close();
+                using (Stream stream = request.GetRequestStream())
+                {
+                    stream.Write(byteArray, 0, byteArray.Length);
+                }
 
-                //output from web service
-                WebResponse serviceRes = request.GetResponse();
-                stream = serviceRes.GetResponseStream();
-                StreamReader streamRead = new StreamReader(stream);
+                //output from web service; the using blocks close all instances, also when a read fails
+                using (WebResponse serviceRes = request.GetResponse())
+                using (StreamReader streamRead = new StreamReader(serviceRes.GetResponseStream()))
+                {
+                    //readable format
+                    string serviceResOutput = HttpUtility.UrlDecode(streamRead.ReadToEnd());
 
-                //readable format
-                string serviceResOutput = HttpUtility.UrlDecode(streamRead.ReadToEnd());
-
-                //close all instances
-                streamRead.Close();
-                stream.Close();
-                serviceRes.Close();
-
-                return serviceResOutput;
+                    return serviceResOutput;
+                }
             }
             catch (Exception ex)
             {
@@ -651,20 +648,15 @@ namespace epswebapp.Util
                 HttpWebRequest request = (HttpWebRequest)WebRequest.Create(urlAddress);
                 request.Timeout = 600000;
 
-                //output from web service
-                WebResponse serviceRes = request.GetResponse();
-                Stream stream = serviceRes.GetResponseStream();
-                StreamReader streamRead = new StreamReader(stream);
+                //output from web service; the using blocks close all instances, also when a read fails
+                using (WebResponse serviceRes = request.GetResponse())
+                using (StreamReader streamRead = new StreamReader(serviceRes.GetResponseStream()))
+                {
+                    //readable format
+                    string serviceResOutput = HttpUtility.UrlDecode(streamRead.ReadToEnd());
 
-                //readable format
-                string serviceResOutput = HttpUtility.UrlDecode(streamRead.ReadToEnd());
-
-                //close all instances
-                streamRead.Close();
-                stream.Close();
-                serviceRes.Close();
-
-                return serviceResOutput;
+                    return serviceResOutput;
+                }
             }
             catch (Exception ex)
             {
@@ -704,20 +696,15 @@ namespace epswebapp.Util
                 HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url);
                 request.Method = "GET";
 
-                //output from web service
-                WebResponse serviceRes = request.GetResponse();
-                Stream stream = serviceRes.GetResponseStream();
-                StreamReader streamRead = new StreamReader(stream);
+                //output from web service; the using blocks close all instances, also when a read fails
+                using (WebResponse serviceRes = request.GetResponse())
+                using (StreamReader streamRead = new StreamReader(serviceRes.GetResponseStream()))
+                {
+                    //readable format
+                    string serviceResOutput = HttpUtility.UrlDecode(streamRead.ReadToEnd());
 
-                //readable format
-                string serviceResOutput = HttpUtility.UrlDecode(streamRead.ReadToEnd());
-
-                //close all instances
-                streamRead.Close();
-                stream.Close();
-                serviceRes.Close();
-
-                return serviceResOutput;
+                    return serviceResOutput;
+                }
             }
             catch (Exception ex)
             {

@@ -23,8 +23,7 @@ namespace epswebapp.ViewModels.Reports
         public List<ReportChartSummary> dlpUserDefinedDictSummary { get; set; }
 
         /// <summary>
-        /// Each JSON builder appends to its field rather than to a local, so the text builds up on
-        /// the instance.
+        /// Each JSON builder starts its field anew on every call and appends to it.
         /// </summary>
         private String confidentialDataJSON;
         private String UserDefineDictionaryJSON;
@@ -41,7 +40,7 @@ namespace epswebapp.ViewModels.Reports
                 return "[]";
             }
 
-            confidentialDataJSON += "[";
+            confidentialDataJSON = "[";
 
             for (int x = 0; x < keyValuePairListForConfData.Count; x++)
             {
@@ -72,7 +71,7 @@ namespace epswebapp.ViewModels.Reports
                 return "[]";
             }
 
-            UserDefineDictionaryJSON += "[";
+            UserDefineDictionaryJSON = "[";
 
             for (int x = 0; x < keyValuePairListForUserDefinedDict.Count; x++)
             {
