@@ -1,6 +1,7 @@
 using epswebapp.Resources;
 using epswebapp.Tests.Support;
 using System;
+using System.Net;
 using Xunit;
 
 namespace epswebapp.Tests
@@ -25,6 +26,7 @@ namespace epswebapp.Tests
 
             Assert.True(response.IsSuccessStatusCode);
             Assert.Equal(3, Convert.ToInt32(App.Scalar("SELECT policy_status FROM client_policy_status WHERE client_guid=@p0 AND policy_guid='policy-7'", clientGuid)));
+            Assert.Equal(HttpStatusCode.InternalServerError, App.PostJson("/api/PolicyApi.aspx", "{\"PolicyGUID\":\"policy-7\",\"PolicyStatus\":3}").StatusCode);
         }
 
         [Fact]

@@ -7,6 +7,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
 using System.Threading;
 using Xunit;
 
@@ -52,6 +53,19 @@ namespace epswebapp.Tests
             }
             Assert.Equal("0", answer);
             for (int i = 0; Convert.ToInt32(App.Scalar("SELECT last_sync_status FROM pm_server_info WHERE pm_server_guid=@p0", server)) != 2 && i < 600; i++)
+            {
+                Thread.Sleep(100);
+            }
+        }
+
+        private static int Status(string server)
+        {
+            return Convert.ToInt32(App.Scalar("SELECT last_sync_status FROM pm_server_info WHERE pm_server_guid=@p0", server));
+        }
+
+        private static void WaitWhile(string server, int status)
+        {
+            for (int i = 0; Status(server) == status && i < 100; i++)
             {
                 Thread.Sleep(100);
             }
@@ -119,16 +133,79 @@ namespace epswebapp.Tests
             // A server that takes the connection and never answers keeps the first sync running.
             TcpListener silent = new TcpListener(IPAddress.Loopback, 0);
             silent.Start();
+            string server;
             try
             {
-                string server = AddServer(((IPEndPoint)silent.LocalEndpoint).Port, 0);
+                server = AddServer(((IPEndPoint)silent.LocalEndpoint).Port, 0);
 
                 Assert.Equal("0", Notify("\"" + server + "\""));
                 Assert.Equal("8002", Notify("\"" + server + "\""));
+                WaitWhile(server, 0);
             }
             finally
             {
                 silent.Stop();
+            }
+
+            // The server gone, the sync ends: it no longer shows as running, and the next one may start.
+            WaitWhile(server, 1);
+            Assert.Equal(0, Status(server));
+            string answer = Notify("\"" + server + "\"");
+            for (int i = 0; answer == "8002" && i < 50; i++)
+            {
+                Thread.Sleep(100);
+                answer = Notify("\"" + server + "\"");
+            }
+            Assert.Equal("0", answer);
+        }
+
+        [Fact]
+        public void SyncEndsWithoutSavingTheAnchorWhenTheServerSendsNoMetadata()
+        {
+            TcpListener free = new TcpListener(IPAddress.Loopback, 0);
+            free.Start();
+            int port = ((IPEndPoint)free.LocalEndpoint).Port;
+            free.Stop();
+            // A server that lists one new patch but sends no metadata for it.
+            HttpListener pms = new HttpListener();
+            pms.Prefixes.Add("http://127.0.0.1:" + port + "/");
+            pms.Start();
+            ManualResetEvent asked = new ManualResetEvent(false);
+            new Thread(() =>
+            {
+                try
+                {
+                    while (true)
+                    {
+                        HttpListenerContext call = pms.GetContext();
+                        string path = call.Request.Url.AbsolutePath;
+                        byte[] data = Encoding.UTF8.GetBytes(path.EndsWith("GetPatchIdList") ? "{\"UpdateIds\":[{\"updateID\":\"" + Guid.NewGuid() + "\",\"revisionNumber\":1}],\"NewAnchor\":\"9\",\"MaxUpdatesPerRequest\":2}"
+                            : path.EndsWith("GetPatchMetadata") ? "[]" : "{\"Anchor\":\"\"}");
+                        call.Response.OutputStream.Write(data, 0, data.Length);
+                        call.Response.Close();
+                        if (path.EndsWith("GetPatchMetadata"))
+                        {
+                            asked.Set();
+                        }
+                    }
+                }
+                catch (Exception)
+                {
+                }
+            }).Start();
+            try
+            {
+                string server = AddServer(port, 0);
+
+                Assert.Equal("0", Notify("\"" + server + "\""));
+                Assert.True(asked.WaitOne(10000));
+                WaitWhile(server, 1);
+                Assert.Equal(0, Status(server));
+                Assert.NotEqual("9", App.Scalar("SELECT sync_anchor FROM pm_server_info WHERE pm_server_guid=@p0", server));
+            }
+            finally
+            {
+                pms.Stop();
             }
         }
     }

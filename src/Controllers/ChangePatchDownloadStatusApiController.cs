@@ -20,6 +20,7 @@ namespace epswebapp.Controllers
             catch (Exception ex)
             {
                 Log.Error(ex);
+                throw;
             }
         }
 

@@ -81,6 +81,7 @@ namespace epswebapp.Controllers
             catch (Exception ex)
             {
                 Log.Error(ex);
+                throw;
             }
 
             return 0;

@@ -69,6 +69,7 @@ namespace epswebapp.Controllers
             catch (Exception ex)
             {
                 Log.Error(ex);
+                throw;
             }
             return 0;
         }

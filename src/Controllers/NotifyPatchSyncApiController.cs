@@ -45,6 +45,8 @@ namespace epswebapp.Controllers
 
                 //Check Named-Event exists with name 'pmServerId', if YES then return error as 'Previous Sync is in progress'
                 eventWaitHandle = EventWaitHandle.OpenExisting(pmServerId);
+                // Only the running sync keeps the event open, so that it ends with that sync.
+                eventWaitHandle.Close();
 
                 Log.Info("NotifyPatchSyncApi: Check Named-Event exists, returning with Error 'Previous Sync is in progress'.");
                 return 8002;
@@ -61,8 +63,14 @@ namespace epswebapp.Controllers
                 {
                     Log.Info("NotifyPatchSyncApi: Could not open Named-Event, creating it.");
 
-                    //If the Named-Event does not exist, then set state as signal and allowManualReset as true
-                    eventWaitHandle = new EventWaitHandle(true, EventResetMode.ManualReset, pmServerId);
+                    //If the Named-Event does not exist, then set state as signal and allowManualReset as true;
+                    //if another request created it in the meantime, its sync is in progress
+                    eventWaitHandle = new EventWaitHandle(true, EventResetMode.ManualReset, pmServerId, out bool createdNew);
+                    if (!createdNew)
+                    {
+                        eventWaitHandle.Close();
+                        return 8002;
+                    }
 
                     Log.Info("NotifyPatchSyncApi: Calling FnSynchPatchData in separate thread");
 
@@ -72,6 +80,8 @@ namespace epswebapp.Controllers
                 catch (Exception ex)
                 {
                     Log.Error(ex);
+                    eventWaitHandle?.Close();
+                    throw;
                 }
             }
             Log.Info("NotifyPatchSyncApi: Synchronization thread started successfully.");
@@ -98,6 +108,8 @@ namespace epswebapp.Controllers
                 if (responseFromServer == "")
                 {
                     Log.Error("NotifyPatchSyncApi -> (API: GetPatchSyncSettings): responseFromServer is blank");
+                    //The sync is no longer in progress
+                    ApiDbHelper.SetPatchSynchStatus(pmServerId, 0);
                     eventWaitHandle.Close();
                     return;
                 }
@@ -107,7 +119,9 @@ namespace epswebapp.Controllers
                 if (patchFilters == null)
                 {
                     Log.Error("NotifyPatchSyncApi -> (API: GetPatchSyncSettings): responseFromServer is null");
+                    ApiDbHelper.SetPatchSynchStatus(pmServerId, 0);
                     eventWaitHandle.Close();
+                    return;
                 }
                 else
                 {
@@ -152,7 +166,7 @@ namespace epswebapp.Controllers
                         Log.Info("NotifyPatchSyncApi -> (API: GetPatchSyncSettings): Languages sync sucess.");
                     }
 
-                    if (patchFilters.Anchor != "")
+                    if (patchFilters.Anchor != null && patchFilters.Anchor != "")
                     {
                         ApiDbHelper.UpdatePatchFiltersSyncAnchor(pmServerId, patchFilters.Anchor);
 
@@ -176,6 +190,7 @@ namespace epswebapp.Controllers
                 if (responseFromServer == "")
                 {
                     Log.Error("NotifyPatchSyncApi -> (API: GetPatchIdList): 'responseFromServer' is blank");
+                    ApiDbHelper.SetPatchSynchStatus(pmServerId, 0);
                     eventWaitHandle.Close();
                     return;
                 }
@@ -219,6 +234,12 @@ namespace epswebapp.Controllers
                         List<UpdateId> updateIdBatch = new List<UpdateId>();
                         int i = 0, end = 0;
 
+                        // A server that sets no batch size gets every id in one batch
+                        if (updatedPatchInfo.MaxUpdatesPerRequest <= 0)
+                        {
+                            updatedPatchInfo.MaxUpdatesPerRequest = metadataMissingUpdateIDs.Count;
+                        }
+
                         if (updatedPatchInfo.MaxUpdatesPerRequest >= metadataMissingUpdateIDs.Count)
                         {
                             end = metadataMissingUpdateIDs.Count;
@@ -254,10 +275,13 @@ namespace epswebapp.Controllers
                             // Requesting PMS and parsing response
                             responseFromServer = MyFormat.PostJsonToPmsWebService(pmServerId, "pmsvc/PMInterface.svc/GetPatchMetadata", anchor);
 
+                            // A batch the server does not answer ends the sync; the anchor is kept, so the next sync asks again
                             if (responseFromServer == "")
                             {
-                                Thread.Sleep(120000);
-                                continue;
+                                Log.Error("NotifyPatchSyncApi -> (API: GetPatchMetadata): responseFromServer is blank");
+                                ApiDbHelper.SetPatchSynchStatus(pmServerId, 0);
+                                eventWaitHandle.Close();
+                                return;
                             }
 
                             Log.Info("NotifyPatchSyncApi -> (API: GetPatchMetadata): responseFromServer=" + responseFromServer);
@@ -265,8 +289,10 @@ namespace epswebapp.Controllers
                             List<PatchMetadata> lstPatchMetadata = JsonConvert.DeserializeObject<List<PatchMetadata>>(responseFromServer);
                             if (lstPatchMetadata == null || lstPatchMetadata.Count == 0)
                             {
-                                Thread.Sleep(120000);
-                                continue;
+                                Log.Error("NotifyPatchSyncApi -> (API: GetPatchMetadata): no metadata in responseFromServer");
+                                ApiDbHelper.SetPatchSynchStatus(pmServerId, 0);
+                                eventWaitHandle.Close();
+                                return;
                             }
 
                             // Iterate through PMS response json and merge in database for each batch
@@ -301,6 +327,14 @@ namespace epswebapp.Controllers
             }
             catch (Exception ex)
             {
+                try
+                {
+                    ApiDbHelper.SetPatchSynchStatus(pmServerId, 0);
+                }
+                catch (Exception exception)
+                {
+                    Log.Error(exception);
+                }
                 eventWaitHandle.Close();
                 Log.Error(ex);
             }

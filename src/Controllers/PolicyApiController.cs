@@ -19,6 +19,7 @@ namespace epswebapp.Controllers
             catch (Exception ex)
             {
                 Log.Error(ex);
+                throw;
             }
         }
     }
