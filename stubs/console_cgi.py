@@ -8,7 +8,8 @@ the console makes:
   GET  /cgi/clntmngr.cgi?req=installrequests        the install requests recorded so far, as JSON
        [{"random": R, "clients": [{"guid": ..., "scantype": n}]}]
   POST /cgi/rptmng.cgi?req=Settings&type=save&random=R&session=S  form body xml=<ManageRpt><Settings><Chk_Del_Rpt>n
-       </Chk_Del_Rpt>...</Settings></ManageRpt>: keeps the report settings it is sent, answers <Response>OK</Response>
+       </Chk_Del_Rpt>...</Settings></ManageRpt>, URL-encoded: keeps the report settings it is sent, answers
+       <Response>OK</Response>
   GET  /cgi/rptmng.cgi?req=Settings&type=show&random=R&session=S  the settings last saved (the defaults below before
        any save), as <ManageSettings><ChkDelRpt>n</ChkDelRpt>...</ManageSettings>
 """
@@ -85,8 +86,7 @@ class Handler(BaseHTTPRequestHandler):
         if call is None:
             return self.answer(404, 'text/plain', 'not found')
         length = int(self.headers.get('Content-Length') or 0)
-        # The console sends the form value unescaped, so '+' stays as it is.
-        form = parse_qs(self.rfile.read(length).decode('utf-8').replace('+', '%2B')) if length else {}
+        form = parse_qs(self.rfile.read(length).decode('utf-8')) if length else {}
         try:
             self.answer(200, *call(query, form))
         except (KeyError, ValueError, TypeError, AttributeError, ET.ParseError) as error:

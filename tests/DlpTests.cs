@@ -209,6 +209,7 @@ namespace epswebapp.Tests
                 Line(Common.ScanDateAndTime, Common.FileType, Common.FilePath, Common.ContentType, Common.Type, Common.MatchedItem),
                 Line("05 Jan 2024 (09:01:00)", "txt", "c:\\1", "Confidential data", "Financial", "item1"), "" },
                 Csv("DlpODTabularDetailsTableExportCSV", "ScanInfoId=" + scan + "&ContentTypeId=2&RecordCount=1&IPAddress=10.1.1.1").Skip(10));
+            Assert.Equal(Line(Common.IPAddress, Common.All), Csv("DlpODTabularDetailsTableExportCSV", "ScanInfoId=" + scan + "&ContentTypeId=2&RecordCount=1")[10]);
 
             popup = App.Text(App.Get("/Reports.aspx/DlpODChartDetails?matchedItemId=9&matchedItem=item9&contentTypeId=3&recordCount=1&otherItemIds="));
             Assert.Contains(Common.MatchedItem + ": item9", popup);

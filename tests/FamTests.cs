@@ -164,6 +164,8 @@ namespace epswebapp.Tests
             Assert.Contains(Tabbed(Common.UserName, s.User2), csv);
             Assert.Equal(Tabbed(MyFormat.ConvertSystemDateToLocalizedDate(Day.AddHours(13), true), "fam.dom", "C:\\fam\\f.txt", Common.RemovableDrive, "details of f.txt"),
                 csv[csv.IndexOf(Tabbed(Common.DateAndTime, Common.Domain, Common.FileName, Common.Location, Common.EventDetails)) + 1]);
+            Assert.Contains(Tabbed(Common.UserName, Common.All), CsvLines(App.PostForm("/Reports.aspx/FamSummaryDetailsTableExportCSV",
+                s.Filter("ClientId", s.ClientId, "UserId", s.UserId2, "EventId", 0, "LocationId", 0, "RecordCount", 1))));
         }
 
         [Fact]

@@ -170,7 +170,7 @@ namespace epswebapp.Tests
             Func<string> settings = () => App.Text(App.Get("/Reports.aspx/ReportSettings?sessionId=7&random=0.5"));
             Func<string, List<string>> checkedFlags = text => Regex.Matches(text, "name=\"(\\w+)\" value=\"1\" checked").Cast<Match>().Select(m => m.Groups[1].Value).ToList();
             Func<string, string, string> selected = (text, name) => Regex.Match(text, "name=\"" + name + "\">.*?<option value=\"(\\d+)\" selected", RegexOptions.Singleline).Groups[1].Value;
-            string email = App.NewId("admin") + "@example.com";
+            string email = App.NewId("admin") + "+news&co@example.com";
             int hour = random.Next(1, 24);
 
             Assert.Contains("/Reports.aspx/ReportSettings", App.Text(App.Get("/Reports.aspx/ManageReport")));
@@ -180,7 +180,7 @@ namespace epswebapp.Tests
             string page = settings();
             Assert.Equal(new[] { "ChkAutoDeleteReport", "ChkAutoEmailReports", "ServerReport", "VirusScan", "DataAtRestScan", "PatchMgmt" }, checkedFlags(page));
             Assert.Equal(new[] { "120", "14", "3", hour.ToString() }, new[] { "AutoDeleteReportDay", "AutoEmailReportsDay", "DaysId", "TimeId" }.Select(n => selected(page, n)));
-            Assert.Contains("name=\"EmailAddress\" value=\"" + email + "\"", page);
+            Assert.Contains("name=\"EmailAddress\" value=\"" + WebUtility.HtmlEncode(email) + "\"", page);
 
             App.PostForm("/Reports.aspx/SaveSettings", App.Field("AutoDeleteReportDay", 60), App.Field("AutoEmailReportsDay", 1), App.Field("EmailAddress", ""),
                 App.Field("DaysId", 0), App.Field("TimeId", 0), App.Field("FAM", 1), App.Field("SessionId", 7), App.Field("RandomNumber", 0.5));
@@ -228,6 +228,9 @@ namespace epswebapp.Tests
             AddVirus(pc, day);
             AddEvents(day, 1, message);
 
+            // Neither kind chosen: nothing is deleted.
+            App.PostForm("/Reports.aspx/ReportDeleteAction", App.Field("DeleteAllReports", true), App.Field("UserName", App.NewId("user")));
+            Assert.Equal(1, EventCount(message + "1"));
             Assert.Equal("True", App.Text(App.PostForm("/Reports.aspx/ReportDeleteAction", App.Field("DeleteAllReports", true), App.Field("DeleteServerReports", true), App.Field("UserName", serverUser))));
             Assert.Equal(0, EventCount(message + "1"));
             Assert.Equal(1, virusCount());

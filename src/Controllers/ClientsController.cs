@@ -143,7 +143,7 @@ namespace epswebapp.Controllers {
             sw.WriteLine(string.Format("\"{0}\"\t\"{1}\"",Resources.Common.EndpointName,computerName.Replace("\"","\"\"")));
             sw.WriteLine(string.Format("\"{0}\"\t\"{1}\"",Resources.Common.Application,patchFilter.Application));
             sw.WriteLine(string.Format("\"{0}\"\t\"{1}\"",Resources.Common.SearchPatch,patchFilter.SearchPatchByKbIdBulletinId));
-            sw.WriteLine(string.Format("\"{0}\"\t\"{1}\"",Resources.Common.Group,groupName));
+            sw.WriteLine(string.Format("\"{0}\"\t\"{1}\"",Resources.Common.Group,(groupName ?? "").Replace("\"", "\"\"")));
             sw.WriteLine(string.Format("\"{0}\"\t\"{1}\"",Resources.Common.RecordsFound,totalCount));
             sw.WriteLine(string.Format("\"{0}\"\t\"{1}\"","",""));
             sw.WriteLine("\""
@@ -317,20 +317,18 @@ namespace epswebapp.Controllers {
                         var data = System.Text.Encoding.UTF8.GetBytes(xf);
                         request.ContentType = "application/x-www-form-urlencoded";
                         request.ContentLength = data.Length;
-                        Stream newStream = request.GetRequestStream();
-                        newStream.Write(data,0,data.Length);
-                        newStream.Close();
+                        using(Stream newStream = request.GetRequestStream()) {
+                            newStream.Write(data,0,data.Length);
+                        }
                         Log.Debug("Clients -> StartInstall: Calling CGI");
-                        var response = request.GetResponse();
-                        newStream = response.GetResponseStream();
-                        var reader = new StreamReader(newStream);
-                        // The CGI reply is URL-decoded and only logged. It does not change what
-                        // this method does.
-                        string outs = HttpUtility.UrlDecode(reader.ReadToEnd());
-                        Log.Debug("Clients -> StartInstall: CGI Response="+outs);
-                        reader.Close();
-                        newStream.Close();
-                        response.Close();
+                        // The using blocks close the response, its stream and the reader, also when the read fails.
+                        using(var response = request.GetResponse())
+                        using(var reader = new StreamReader(response.GetResponseStream())) {
+                            // The CGI reply is URL-decoded and only logged. It does not change what
+                            // this method does.
+                            string outs = HttpUtility.UrlDecode(reader.ReadToEnd());
+                            Log.Debug("Clients -> StartInstall: CGI Response="+outs);
+                        }
                         Log.Info("Clients -> StartInstall: END");
                     } else {
                         Log.Info("Clients -> StartInstall: No clients found");
@@ -475,7 +473,7 @@ namespace epswebapp.Controllers {
             sw.WriteLine(string.Format("\"{0}\"\t\"{1}\"",Resources.Common.EndpointName,computerName.Replace("\"","\"\"")));
             sw.WriteLine(string.Format("\"{0}\"\t\"{1}\"",Resources.Common.Application,patchFilter.Application));
             sw.WriteLine(string.Format("\"{0}\"\t\"{1}\"",Resources.Common.SearchPatch,patchFilter.SearchPatchByKbIdBulletinId));
-            sw.WriteLine(string.Format("\"{0}\"\t\"{1}\"",Resources.Common.Group,groupName));
+            sw.WriteLine(string.Format("\"{0}\"\t\"{1}\"",Resources.Common.Group,(groupName ?? "").Replace("\"", "\"\"")));
             sw.WriteLine(string.Format("\"{0}\"\t\"{1}\"",Resources.Common.RecordsFound,totalCount));
             sw.WriteLine(string.Format("\"{0}\"\t\"{1}\"","",""));
             sw.WriteLine("\""

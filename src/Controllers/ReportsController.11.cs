@@ -186,7 +186,7 @@ namespace epswebapp.Controllers
                 username = reportFilter.UserName;
             }
 
-            sw.WriteLine(String.Format("\"{0}\"\t\"{1}\"", Common.Group, severity));
+            sw.WriteLine(String.Format("\"{0}\"\t\"{1}\"", Common.Group, (severity ?? "").Replace("\"", "\"\"")));
 
             sw.WriteLine(String.Format("\"{0}\"\t\"{1}\"", Common.EndpointName, computername.Replace("\"", "\"\"")));
 
@@ -335,7 +335,7 @@ namespace epswebapp.Controllers
                 username = reportFilter.UserName;
             }
 
-            sw.WriteLine(String.Format("\"{0}\"\t\"{1}\"", Common.Group, severity));
+            sw.WriteLine(String.Format("\"{0}\"\t\"{1}\"", Common.Group, (severity ?? "").Replace("\"", "\"\"")));
 
             sw.WriteLine(String.Format("\"{0}\"\t\"{1}\"", Common.EndpointName, computername.Replace("\"", "\"\"")));
 

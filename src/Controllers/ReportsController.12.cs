@@ -331,7 +331,7 @@ namespace epswebapp.Controllers
             else
                 userName = reportFilter.UserName;
 
-            sw.WriteLine(string.Format("\"{0}\"\t\"{1}\"", Resources.Common.Group, group));
+            sw.WriteLine(string.Format("\"{0}\"\t\"{1}\"", Resources.Common.Group, (group ?? "").Replace("\"", "\"\"")));
             sw.WriteLine(string.Format("\"{0}\"\t\"{1}\"", Resources.Common.EndpointName, computerName.Replace("\"", "\"\"")));
             sw.WriteLine(string.Format("\"{0}\"\t\"{1}\"", Resources.Common.UserName, userName.Replace("\"", "\"\"")));
             sw.WriteLine(string.Format("\"{0}\"\t\"{1}\"", Resources.Common.RecordsFound, vCount));

@@ -70,7 +70,7 @@ namespace epswebapp.Controllers
 
             // Unlike the endpoint and user fields, the group name is written without doubling its
             // quotes.
-            sw.WriteLine("\"" + Common.Group + "\"" + "\t" + "\"" + grp + "\"");
+            sw.WriteLine("\"" + Common.Group + "\"" + "\t" + "\"" + (grp ?? "").Replace("\"", "\"\"") + "\"");
             sw.WriteLine("\"" + Common.EndpointName + "\"" + "\t" + "\"" + endpoint.Replace("\"", "\"\"") + "\"");
             sw.WriteLine("\"" + Common.UserName + "\"" + "\t" + "\"" + uname.Replace("\"", "\"\"") + "\"");
             sw.WriteLine("\"" + Common.RecordsFound + "\"" + "\t" + "\"" + totalrecords + "\"");
@@ -357,7 +357,7 @@ namespace epswebapp.Controllers
             else
                 endpoint = reportFilter.ComputerName;
 
-            sw.WriteLine("\"" + Common.Group + "\"" + "\t" + "\"" + grp + "\"");
+            sw.WriteLine("\"" + Common.Group + "\"" + "\t" + "\"" + (grp ?? "").Replace("\"", "\"\"") + "\"");
             sw.WriteLine("\"" + Common.EndpointName + "\"" + "\t" + "\"" + endpoint.Replace("\"", "\"\"") + "\"");
             // Unlike the scan export, UserName and IPAddress here are not replaced with "All" when
             // empty, so both must be non-null.

@@ -105,7 +105,7 @@ namespace epswebapp.Controllers
             else
                 userName = reportFilter.UserName;
 
-            sw.WriteLine(string.Format("\"{0}\"\t\"{1}\"", Common.Group, groupName));
+            sw.WriteLine(string.Format("\"{0}\"\t\"{1}\"", Common.Group, (groupName ?? "").Replace("\"", "\"\"")));
             sw.WriteLine(string.Format("\"{0}\"\t\"{1}\"", Common.EndpointName, computerName.Replace("\"", "\"\"")));
             sw.WriteLine(string.Format("\"{0}\"\t\"{1}\"", Common.UserName, userName.Replace("\"", "\"\"")));
             sw.WriteLine(string.Format("\"{0}\"\t\"{1}\"", Common.RecordsFound, recordCountBar));
@@ -229,13 +229,13 @@ namespace epswebapp.Controllers
             else
                 userName = reportFilter.UserName;
 
-            sw.WriteLine(string.Format("\"{0}\"\t\"{1}\"", Common.Group, groupName));
+            sw.WriteLine(string.Format("\"{0}\"\t\"{1}\"", Common.Group, (groupName ?? "").Replace("\"", "\"\"")));
             sw.WriteLine(string.Format("\"{0}\"\t\"{1}\"", Common.EndpointName, computerName.Replace("\"", "\"\"")));
             sw.WriteLine(string.Format("\"{0}\"\t\"{1}\"", Common.UserName, userName.Replace("\"", "\"\"")));
             sw.WriteLine(string.Format("\"{0}\"\t\"{1}\"", Common.RecordsFound, recordCountBar));
             sw.WriteLine(string.Format("\"{0}\"\t\"{1}\"", "", ""));
-            sw.WriteLine(string.Format("\"{0}\"\t\"{1}\"", Common.ApplicationName, reportFilter.ApplicationName));
-            sw.WriteLine(string.Format("\"{0}\"\t\"{1}\"", Common.Channel, reportFilter.Channel));
+            sw.WriteLine(string.Format("\"{0}\"\t\"{1}\"", Common.ApplicationName, (reportFilter.ApplicationName ?? "").Replace("\"", "\"\"")));
+            sw.WriteLine(string.Format("\"{0}\"\t\"{1}\"", Common.Channel, (reportFilter.Channel ?? "").Replace("\"", "\"\"")));
             sw.WriteLine(string.Format("\"{0}\"\t\"{1}\"", "", ""));
 
             sw.WriteLine("\"" + Common.DateAndTime + "\"\t\"" + Common.EndpointName + "\"\t\"" + Common.UserName + "\"\t\"" + Common.Domain + "\"\t\"" + Common.IPAddress + "\"\t\"" + Common.Source + "\"\t\"" + Common.ContentType + "\"\t\"" + Common.MatchedItem + "\"\t\"" + Common.Sender + "\"\t\"" + Common.Receiver + "\"\t\"" + Common.Subject + "\"\t\"" + Common.ActionTaken + "\"");

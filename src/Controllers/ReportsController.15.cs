@@ -56,6 +56,7 @@ namespace epswebapp.Controllers
             string group = "";
             string computerName = "";
             string userName = "";
+            string ipAddress = "";
             string productProductType = "";
             recordCount = reportFilter.RecordCount;
 
@@ -88,11 +89,12 @@ namespace epswebapp.Controllers
             if (reportFilter.GroupId == 0) { group = Common.All; } else { group = reportFilter.GroupName; }
             if (reportFilter.ComputerName == "" || reportFilter.ComputerName == null) { computerName = Common.All; } else { computerName = reportFilter.ComputerName; }
             if (reportFilter.UserName == "" || reportFilter.UserName == null) { userName = Common.All; } else { userName = reportFilter.UserName; }
+            if (reportFilter.IPAddress == "" || reportFilter.IPAddress == null) { ipAddress = Common.All; } else { ipAddress = reportFilter.IPAddress; }
 
-            stringWrite.WriteLine(string.Format("\"{0}\"\t\"{1}\"", Common.Group, group));
+            stringWrite.WriteLine(string.Format("\"{0}\"\t\"{1}\"", Common.Group, (group ?? "").Replace("\"", "\"\"")));
             stringWrite.WriteLine(string.Format("\"{0}\"\t\"{1}\"", Common.EndpointName, computerName.Replace("\"", "\"\"")));
             stringWrite.WriteLine(string.Format("\"{0}\"\t\"{1}\"", Common.UserName, userName.Replace("\"", "\"\"")));
-            stringWrite.WriteLine(string.Format("\"{0}\"\t\"{1}\"", Common.IPAddress, reportFilter.IPAddress.Replace("\"", "\"\"")));
+            stringWrite.WriteLine(string.Format("\"{0}\"\t\"{1}\"", Common.IPAddress, ipAddress.Replace("\"", "\"\"")));
             stringWrite.WriteLine(string.Format("\"{0}\"\t\"{1}\"", Common.RecordsFound, recordCount));
 
             stringWrite.WriteLine(string.Format("\"{0}\"\t\"{1}\"", "", ""));

@@ -12,6 +12,7 @@ using System.IO;
 using System.Net;
 using System.Net.Http;
 using System.Net.Security;
+using System.Security;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Web;
@@ -82,7 +83,7 @@ namespace epswebapp.Controllers
                 usr = reportFilter.UserName;
             }
             
-            sw.WriteLine(string.Format("\"{0}\"\t\"{1}\"", Common.Group, group));            
+            sw.WriteLine(string.Format("\"{0}\"\t\"{1}\"", Common.Group, (group ?? "").Replace("\"", "\"\"")));            
             sw.WriteLine(string.Format("\"{0}\"\t\"{1}\"", Common.EndpointName, comp.Replace("\"", "\"\"")));
             sw.WriteLine(string.Format("\"{0}\"\t\"{1}\"", Common.UserName, usr.Replace("\"", "\"\"")));
             sw.WriteLine(string.Format("\"{0}\"\t\"{1}\"", Common.RecordsFound, recCount));
@@ -257,14 +258,14 @@ namespace epswebapp.Controllers
             HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url);
             request.Method = "POST";
 
-            //Create POST data and convert it to a byte array.
-            string postData = "xml=<ManageRpt><Settings>" +
+            //Create POST data and convert it to a byte array: the XML is the URL-encoded value of the form field xml.
+            string postData = "xml=" + HttpUtility.UrlEncode("<ManageRpt><Settings>" +
 
                             "<Chk_Del_Rpt>" + reportSettings.ChkAutoDeleteReport + "</Chk_Del_Rpt>" +
                             "<Cmb_DelRpt_Days>" + reportSettings.AutoDeleteReportDay + "</Cmb_DelRpt_Days>" +
                             "<Chk_RptEmails>" + reportSettings.ChkAutoEmailReports + "</Chk_RptEmails>" +
                             "<Cmb_RptEmail_Days>" + reportSettings.AutoEmailReportsDay + "</Cmb_RptEmail_Days>" +
-                            "<Txt_EmailID>" + reportSettings.EmailAddress + "</Txt_EmailID>" +
+                            "<Txt_EmailID>" + SecurityElement.Escape(reportSettings.EmailAddress) + "</Txt_EmailID>" +
                             "<Cmb_Days>" + reportSettings.DaysId + "</Cmb_Days>" +
                             "<Cmb_Hours>" + reportSettings.TimeId + "</Cmb_Hours>" +
                             "<Chk_ServerRpt>" + reportSettings.ServerReport + "</Chk_ServerRpt>" +
@@ -283,7 +284,7 @@ namespace epswebapp.Controllers
                             "<Chk_FileActMntrRpt>" + reportSettings.FAM + "</Chk_FileActMntrRpt>" +
                             "<Chk_AssetRpt>" + reportSettings.AssetMgmt + "</Chk_AssetRpt>" +
                             "<Chk_PatchScanRpt>" + reportSettings.PatchMgmt + "</Chk_PatchScanRpt>" +
-                            "</Settings></ManageRpt>";
+                            "</Settings></ManageRpt>");
 
             byte[] postByteArray = Encoding.UTF8.GetBytes(postData);
 
@@ -293,31 +294,21 @@ namespace epswebapp.Controllers
             request.ContentLength = postByteArray.Length;
 
             // Get the request stream.
-            Stream dataStream = request.GetRequestStream();
+            using (Stream dataStream = request.GetRequestStream())
+            {
+                // Write the data to the request stream.
+                dataStream.Write(postByteArray, 0, postByteArray.Length);
+            }
 
-            // Write the data to the request stream.
-            dataStream.Write(postByteArray, 0, postByteArray.Length);
-
-
-            // Close the Stream object.
-            dataStream.Close();
-
-            // Get the response.
-            WebResponse response = request.GetResponse();
-
-            // Get the stream containing content returned by the server.
-            dataStream = response.GetResponseStream();
-
-            // Open the stream using a StreamReader for easy access.
-            StreamReader reader = new StreamReader(dataStream);
-
-            // Read the content.
-            string result = HttpUtility.UrlDecode(reader.ReadToEnd());
-
-            // Clean up the streams.
-            reader.Close();
-            dataStream.Close();
-            response.Close();
+            string result;
+            // Get the response and the stream containing content returned by the server, read through a
+            // StreamReader; the using blocks close all three, also when the read fails.
+            using (WebResponse response = request.GetResponse())
+            using (StreamReader reader = new StreamReader(response.GetResponseStream()))
+            {
+                // Read the content.
+                result = HttpUtility.UrlDecode(reader.ReadToEnd());
+            }
 
             // Parse the Content and add in the model
 
@@ -480,7 +471,15 @@ namespace epswebapp.Controllers
                     ReportsDbHelper.CheckDatabaseConnection();
                     System.Threading.Thread workerThread = new System.Threading.Thread(delegate ()
                     {
-                        FnDeleteReportAsync(deleteSetting);
+                        // An exception on this thread would end the web process: it is logged instead.
+                        try
+                        {
+                            FnDeleteReportAsync(deleteSetting);
+                        }
+                        catch (Exception exception)
+                        {
+                            Filters.Log.Error(exception);
+                        }
                     });
                     //starting the thread
                     workerThread.Start();

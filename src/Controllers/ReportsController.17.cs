@@ -113,7 +113,7 @@ namespace epswebapp.Controllers
                 endpointName = Common.All;
             else
                 endpointName = reportFilter.ComputerName;
-            swOutputText.WriteLine(String.Format("\"{0}\"\t\"{1}\"", Common.Group, groupName));
+            swOutputText.WriteLine(String.Format("\"{0}\"\t\"{1}\"", Common.Group, (groupName ?? "").Replace("\"", "\"\"")));
             swOutputText.WriteLine(String.Format("\"{0}\"\t\"{1}\"", Common.EndpointName, endpointName.Replace("\"", "\"\"")));
             if (-1 == reportFilter.PatchStatus)
                 patchStatus = Common.All;
@@ -233,7 +233,7 @@ namespace epswebapp.Controllers
                 endpointName = Common.All;
             else
                 endpointName = reportFilter.ComputerName;
-            swOutputText.WriteLine(String.Format("\"{0}\"\t\"{1}\"", Common.Group, groupName));
+            swOutputText.WriteLine(String.Format("\"{0}\"\t\"{1}\"", Common.Group, (groupName ?? "").Replace("\"", "\"\"")));
             swOutputText.WriteLine(String.Format("\"{0}\"\t\"{1}\"", Common.EndpointName, endpointName.Replace("\"", "\"\"")));
             if (-1 == reportFilter.PatchStatus)
                 patchStatus = Common.All;

@@ -71,7 +71,7 @@ namespace epswebapp.Controllers
             else
                 computerName = reportFilter.ComputerName;
 
-            swReport.WriteLine(string.Format("\"{0}\"\t\"{1}\"", Resources.Common.Group, groupName));
+            swReport.WriteLine(string.Format("\"{0}\"\t\"{1}\"", Resources.Common.Group, (groupName ?? "").Replace("\"", "\"\"")));
             swReport.WriteLine(string.Format("\"{0}\"\t\"{1}\"", Resources.Common.EndpointName, computerName.Replace("\"", "\"\"")));
 
             // Patch status codes: -1 all, 0 scanned, 1 installed, 2 downloaded, 3 installation
@@ -317,7 +317,7 @@ namespace epswebapp.Controllers
                 computerName = Resources.Common.All;
             else
                 computerName = reportFilter.ComputerName;
-            swReport.WriteLine(string.Format("\"{0}\"\t\"{1}\"", Resources.Common.Group, groupName));
+            swReport.WriteLine(string.Format("\"{0}\"\t\"{1}\"", Resources.Common.Group, (groupName ?? "").Replace("\"", "\"\"")));
             swReport.WriteLine(string.Format("\"{0}\"\t\"{1}\"", Resources.Common.EndpointName, computerName.Replace("\"", "\"\"")));
 
             // Here every status other than -1 and 0 is shown as installed.

@@ -80,7 +80,7 @@ namespace epswebapp.Controllers
             {
                 machineNameDefault = reportFilter.ComputerName;
             }
-            sw.WriteLine(string.Format("\"{0}\"\t\"{1}\"", Common.Group, groupNameDefault));
+            sw.WriteLine(string.Format("\"{0}\"\t\"{1}\"", Common.Group, (groupNameDefault ?? "").Replace("\"", "\"\"")));
             sw.WriteLine(string.Format("\"{0}\"\t\"{1}\"", Common.EndpointName, machineNameDefault.Replace("\"", "\"\"")));
             // A value of -1 means no status filter. Any value other than MISSING is reported as
             // Installed.

@@ -309,7 +309,7 @@ namespace epswebapp.Controllers
             else
                 user = reportFilter.UserName;
 
-            sw.WriteLine(string.Format("\"{0}\"\t\"{1}\"", Resources.Common.Group, group));
+            sw.WriteLine(string.Format("\"{0}\"\t\"{1}\"", Resources.Common.Group, (group ?? "").Replace("\"", "\"\"")));
             sw.WriteLine(string.Format("\"{0}\"\t\"{1}\"", Resources.Common.EndpointName, agent.Replace("\"", "\"\"")));
             sw.WriteLine(string.Format("\"{0}\"\t\"{1}\"", Resources.Common.UserName, user.Replace("\"", "\"\"")));
             sw.WriteLine(string.Format("\"{0}\"\t\"{1}\"", Resources.Common.RecordsFound, totalRecordCount));

@@ -83,7 +83,7 @@ namespace epswebapp.Controllers
                 strUserName = reportFilter.UserName;
             }
 
-            stringWrite.WriteLine(String.Format("\"{0}\"\t\"{1}\"", Common.Group, strGroupName));
+            stringWrite.WriteLine(String.Format("\"{0}\"\t\"{1}\"", Common.Group, (strGroupName ?? "").Replace("\"", "\"\"")));
             stringWrite.WriteLine(String.Format("\"{0}\"\t\"{1}\"", Common.EndpointName, strComputerName.Replace("\"", "\"\"")));
             stringWrite.WriteLine(String.Format("\"{0}\"\t\"{1}\"", Common.UserName, strUserName.Replace("\"", "\"\"")));
             stringWrite.WriteLine(String.Format("\"{0}\"\t\"{1}\"", Common.RecordsFound, recordCount));
@@ -175,6 +175,7 @@ namespace epswebapp.Controllers
             int recordCount = 0;
             string strGroupName = "";
             string strComputerName = "";
+            string strUserName = "";
             string strProductType = "";
 
             recordCount = reportFilter.RecordCount;
@@ -219,12 +220,18 @@ namespace epswebapp.Controllers
             {
                 strComputerName = reportFilter.ComputerName;
             }
+            if (reportFilter.UserName == "" || reportFilter.UserName == null)
+            {
+                strUserName = Common.All;
+            }
+            else
+            {
+                strUserName = reportFilter.UserName;
+            }
 
-            stringWrite.WriteLine(String.Format("\"{0}\"\t\"{1}\"", Common.Group, strGroupName));
+            stringWrite.WriteLine(String.Format("\"{0}\"\t\"{1}\"", Common.Group, (strGroupName ?? "").Replace("\"", "\"\"")));
             stringWrite.WriteLine(String.Format("\"{0}\"\t\"{1}\"", Common.EndpointName, strComputerName.Replace("\"", "\"\"")));
-            // Unlike the computer name, the user name is used as given with no All fallback, so a
-            // null UserName throws here.
-            stringWrite.WriteLine(String.Format("\"{0}\"\t\"{1}\"", Common.UserName, reportFilter.UserName.Replace("\"", "\"\"")));
+            stringWrite.WriteLine(String.Format("\"{0}\"\t\"{1}\"", Common.UserName, strUserName.Replace("\"", "\"\"")));
             stringWrite.WriteLine(String.Format("\"{0}\"\t\"{1}\"", Common.RecordsFound, recordCount));
             stringWrite.WriteLine(String.Format("\"{0}\"\t\"{1}\"", "", ""));
 
@@ -396,7 +403,7 @@ namespace epswebapp.Controllers
                 strComputerName = reportFilter.ComputerName;
             }
 
-            stringWrite.WriteLine(String.Format("\"{0}\"\t\"{1}\"", Common.Group, strGroupName));
+            stringWrite.WriteLine(String.Format("\"{0}\"\t\"{1}\"", Common.Group, (strGroupName ?? "").Replace("\"", "\"\"")));
             stringWrite.WriteLine(String.Format("\"{0}\"\t\"{1}\"", Common.EndpointName, strComputerName.Replace("\"", "\"\"")));
             stringWrite.WriteLine(String.Format("\"{0}\"\t\"{1}\"", Common.RecordsFound, recordCount));
             stringWrite.WriteLine(String.Format("\"{0}\"\t\"{1}\"", "", ""));

@@ -145,7 +145,7 @@ namespace epswebapp.Controllers
             else 
                 userName = reportFilter.UserName;
 
-            swExportCSV.WriteLine(string.Format("\"{0}\"\t\"{1}\"", Common.Group, groupName));   
+            swExportCSV.WriteLine(string.Format("\"{0}\"\t\"{1}\"", Common.Group, (groupName ?? "").Replace("\"", "\"\"")));   
             swExportCSV.WriteLine(string.Format("\"{0}\"\t\"{1}\"", Common.EndpointName, endpointName.Replace("\"", "\"\""))); // first replace function is used to escape special char 
             swExportCSV.WriteLine(string.Format("\"{0}\"\t\"{1}\"", Common.UserName, userName.Replace("\"", "\"\""))); // All username could be searched so possibility of special char is common
             swExportCSV.WriteLine(string.Format("\"{0}\"\t\"{1}\"", Common.RecordsFound, totalRecordCount));   
@@ -251,6 +251,7 @@ namespace epswebapp.Controllers
             int totalRecordCount = 0;
             string groupName = "";
             string endpointName = "";
+            string userName = "";
             string soleproduct = "";
             totalRecordCount = reportFilter.RecordCount;
             // Config Report starting and total number of rows
@@ -298,11 +299,15 @@ namespace epswebapp.Controllers
             else 
                 endpointName = reportFilter.ComputerName;
 
-            swExportCSV.WriteLine(string.Format("\"{0}\"\t\"{1}\"", Common.Group, groupName));   
+            // A null or empty user name means every user was selected.
+            if(reportFilter.UserName == "" || reportFilter.UserName == null) 
+                userName = Common.All;
+            else 
+                userName = reportFilter.UserName;
+
+            swExportCSV.WriteLine(string.Format("\"{0}\"\t\"{1}\"", Common.Group, (groupName ?? "").Replace("\"", "\"\"")));   
             swExportCSV.WriteLine(string.Format("\"{0}\"\t\"{1}\"", Common.EndpointName, endpointName.Replace("\"", "\"\""))); // first replace function is used to escape special char 
-            // The user name is written as received. A null value prints as an empty field, because
-            // string.Format treats null as empty.
-            swExportCSV.WriteLine(string.Format("\"{0}\"\t\"{1}\"", Common.UserName, reportFilter.UserName));   
+            swExportCSV.WriteLine(string.Format("\"{0}\"\t\"{1}\"", Common.UserName, userName.Replace("\"", "\"\"")));   
             swExportCSV.WriteLine(string.Format("\"{0}\"\t\"{1}\"", Common.RecordsFound, totalRecordCount));   
             swExportCSV.WriteLine(string.Format("\"{0}\"\t\"{1}\"", "", "")); 
 
@@ -441,7 +446,7 @@ namespace epswebapp.Controllers
             else 
                 userName = reportFilter.UserName;
 
-            swExportCSV.WriteLine(string.Format("\"{0}\"\t\"{1}\"", Common.Group, groupName));   
+            swExportCSV.WriteLine(string.Format("\"{0}\"\t\"{1}\"", Common.Group, (groupName ?? "").Replace("\"", "\"\"")));   
             swExportCSV.WriteLine(string.Format("\"{0}\"\t\"{1}\"", Common.EndpointName, endpointName.Replace("\"", "\"\""))); // first replace function is used to escape special char 
             swExportCSV.WriteLine(string.Format("\"{0}\"\t\"{1}\"", Common.UserName, userName.Replace("\"", "\"\""))); // All username could be searched so possibility of special char is common
             swExportCSV.WriteLine(string.Format("\"{0}\"\t\"{1}\"", Common.RecordsFound, totalRecordCount));   

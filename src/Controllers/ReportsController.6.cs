@@ -174,7 +174,7 @@ namespace epswebapp.Controllers
             else
                 userName = reportFilter.UserName;
 
-            stringWriter.WriteLine(String.Format("\"{0}\"\t\"{1}\"", Common.Group, groupName));
+            stringWriter.WriteLine(String.Format("\"{0}\"\t\"{1}\"", Common.Group, (groupName ?? "").Replace("\"", "\"\"")));
             stringWriter.WriteLine(String.Format("\"{0}\"\t\"{1}\"", Common.EndpointName, computerName.Replace("\"", "\"\""))); // Computer Name
             stringWriter.WriteLine(String.Format("\"{0}\"\t\"{1}\"", Common.UserName, userName.Replace("\"", "\"\""))); // User Name
             stringWriter.WriteLine(String.Format("\"{0}\"\t\"{1}\"", Common.RecordsFound, totalRecordCount));
@@ -315,7 +315,7 @@ namespace epswebapp.Controllers
             else
                 computerName = reportFilter.ComputerName;
 
-            stringWriter.WriteLine(String.Format("\"{0}\"\t\"{1}\"", Common.Group, groupName));
+            stringWriter.WriteLine(String.Format("\"{0}\"\t\"{1}\"", Common.Group, (groupName ?? "").Replace("\"", "\"\"")));
             stringWriter.WriteLine(String.Format("\"{0}\"\t\"{1}\"", Common.EndpointName, computerName.Replace("\"", "\"\""))); // Computer Name
             stringWriter.WriteLine(String.Format("\"{0}\"\t\"{1}\"", Common.RecordsFound, totalRecordCount));
             stringWriter.WriteLine(String.Format("\"{0}\"\t\"{1}\"", "", "")); // Empty line

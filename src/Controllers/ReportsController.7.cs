@@ -88,7 +88,7 @@ namespace epswebapp.Controllers
             {
                 computerName = reportFilter.ComputerName;
             }
-            csvRowStringWriter.WriteLine(String.Format("\"{0}\"\t\"{1}\"", Common.Group, group));
+            csvRowStringWriter.WriteLine(String.Format("\"{0}\"\t\"{1}\"", Common.Group, (group ?? "").Replace("\"", "\"\"")));
             csvRowStringWriter.WriteLine(String.Format("\"{0}\"\t\"{1}\"", Common.EndpointName, computerName.Replace("\"", "\"\"")));
             csvRowStringWriter.WriteLine(String.Format("\"{0}\"\t\"{1}\"", Common.RecordsFound, recordCount));
             csvRowStringWriter.WriteLine(String.Format("\"{0}\"\t\"{1}\"", "", ""));
@@ -233,7 +233,7 @@ namespace epswebapp.Controllers
             {
                 userName = reportFilter.UserName;
             }
-            csvRowStringWriter.WriteLine(String.Format("\"{0}\"\t\"{1}\"", Common.Group, group));
+            csvRowStringWriter.WriteLine(String.Format("\"{0}\"\t\"{1}\"", Common.Group, (group ?? "").Replace("\"", "\"\"")));
             csvRowStringWriter.WriteLine(String.Format("\"{0}\"\t\"{1}\"", Common.EndpointName, computerName.Replace("\"", "\"\"")));
             csvRowStringWriter.WriteLine(String.Format("\"{0}\"\t\"{1}\"", Common.UserName, userName.Replace("\"", "\"\"")));
             csvRowStringWriter.WriteLine(String.Format("\"{0}\"\t\"{1}\"", Common.RecordsFound, recordCount));
@@ -368,7 +368,7 @@ namespace epswebapp.Controllers
             {
                 userName = reportFilter.UserName;
             }
-            csvRowStringWriter.WriteLine(String.Format("\"{0}\"\t\"{1}\"", Common.Group, group));
+            csvRowStringWriter.WriteLine(String.Format("\"{0}\"\t\"{1}\"", Common.Group, (group ?? "").Replace("\"", "\"\"")));
             csvRowStringWriter.WriteLine(String.Format("\"{0}\"\t\"{1}\"", Common.EndpointName, computerName.Replace("\"", "\"\"")));
             csvRowStringWriter.WriteLine(String.Format("\"{0}\"\t\"{1}\"", Common.UserName, userName.Replace("\"", "\"\"")));
             csvRowStringWriter.WriteLine(String.Format("\"{0}\"\t\"{1}\"", Common.RecordsFound, recordCount));

@@ -108,7 +108,7 @@ namespace epswebapp.Controllers
                 user = Common.All;
             else
                 user = reportFilter.UserName;
-            builder.WriteLine(string.Format("\"{0}\"\t\"{1}\"", Common.Group, group));
+            builder.WriteLine(string.Format("\"{0}\"\t\"{1}\"", Common.Group, (group ?? "").Replace("\"", "\"\"")));
             builder.WriteLine(string.Format("\"{0}\"\t\"{1}\"", Common.EndpointName, endpoint.Replace("\"", "\"\"")));
             builder.WriteLine(string.Format("\"{0}\"\t\"{1}\"", Common.UserName, user.Replace("\"", "\"\"")));
             builder.WriteLine(string.Format("\"{0}\"\t\"{1}\"", Common.RecordsFound, totalRecords));   
@@ -215,7 +215,7 @@ namespace epswebapp.Controllers
                 user = Common.All;
             else
                 user = reportFilter.UserName;
-            builder.WriteLine(string.Format("\"{0}\"\t\"{1}\"", Common.Group, group));
+            builder.WriteLine(string.Format("\"{0}\"\t\"{1}\"", Common.Group, (group ?? "").Replace("\"", "\"\"")));
             builder.WriteLine(string.Format("\"{0}\"\t\"{1}\"", Common.EndpointName, endpoint.Replace("\"", "\"\"")));
             builder.WriteLine(string.Format("\"{0}\"\t\"{1}\"", Common.UserName, user.Replace("\"", "\"\"")));
             builder.WriteLine(string.Format("\"{0}\"\t\"{1}\"", Common.RecordsFound, totalRecords));

@@ -322,7 +322,7 @@ namespace epswebapp.Controllers
             {
                 usrName = reportFilter.UserName;
             }
-            csvData.WriteLine(string.Format("\"{0}\"\t\"{1}\"", Common.Group, grp));
+            csvData.WriteLine(string.Format("\"{0}\"\t\"{1}\"", Common.Group, (grp ?? "").Replace("\"", "\"\"")));
             csvData.WriteLine(string.Format("\"{0}\"\t\"{1}\"", Common.EndpointName, compName.Replace("\"", "\"\"")));
             csvData.WriteLine(string.Format("\"{0}\"\t\"{1}\"", Common.UserName, usrName.Replace("\"", "\"\"")));
             csvData.WriteLine(string.Format("\"{0}\"\t\"{1}\"", Common.RecordsFound, recordCount));
@@ -432,7 +432,7 @@ namespace epswebapp.Controllers
             {
                 compName = reportFilter.ComputerName;
             }
-            csvData.WriteLine(string.Format("\"{0}\"\t\"{1}\"", Common.Group, groupName));
+            csvData.WriteLine(string.Format("\"{0}\"\t\"{1}\"", Common.Group, (groupName ?? "").Replace("\"", "\"\"")));
             csvData.WriteLine(string.Format("\"{0}\"\t\"{1}\"", Common.EndpointName, compName.Replace("\"", "\"\"")));
             csvData.WriteLine(string.Format("\"{0}\"\t\"{1}\"", Common.RecordsFound, recordCount));
             csvData.WriteLine(string.Format("\"{0}\"\t\"{1}\"", "", ""));

@@ -154,7 +154,7 @@ namespace epswebapp.Controllers
                 userName = reportFilter.UserName;
             }
 
-            sw.WriteLine(string.Format("\"{0}\"\t\"{1}\"", Resources.Common.Group, groupName));
+            sw.WriteLine(string.Format("\"{0}\"\t\"{1}\"", Resources.Common.Group, (groupName ?? "").Replace("\"", "\"\"")));
             sw.WriteLine(string.Format("\"{0}\"\t\"{1}\"", Resources.Common.EndpointName, computerName.Replace("\"", "\"\"")));
             sw.WriteLine(string.Format("\"{0}\"\t\"{1}\"", Resources.Common.UserName, userName.Replace("\"", "\"\"")));
             sw.WriteLine(string.Format("\"{0}\"\t\"{1}\"", Resources.Common.RecordsFound, reportCount));
@@ -307,7 +307,7 @@ namespace epswebapp.Controllers
                 userName = reportFilter.UserName;
             }
 
-            sw.WriteLine(string.Format("\"{0}\"\t\"{1}\"", Resources.Common.Group, groupName));
+            sw.WriteLine(string.Format("\"{0}\"\t\"{1}\"", Resources.Common.Group, (groupName ?? "").Replace("\"", "\"\"")));
             sw.WriteLine(string.Format("\"{0}\"\t\"{1}\"", Resources.Common.EndpointName, computerName.Replace("\"", "\"\"")));
             sw.WriteLine(string.Format("\"{0}\"\t\"{1}\"", Resources.Common.UserName, userName.Replace("\"", "\"\"")));
             sw.WriteLine(string.Format("\"{0}\"\t\"{1}\"", Resources.Common.RecordsFound, reportCount));
