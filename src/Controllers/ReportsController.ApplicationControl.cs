@@ -13,6 +13,7 @@ using epswebapp.Resources;
 using Newtonsoft.Json;
 using System.IO;
 using System.Text;
+using epswebapp.Enums;
 
 namespace epswebapp.Controllers
 {
@@ -188,8 +189,8 @@ namespace epswebapp.Controllers
                 List<KeyValuePair<string, int>> ReportList = new List<KeyValuePair<string, int>>();
                 // The numbers are the report-type values the view posts back: 2 selects the chart
                 // and 1 selects the table.
-                ReportList.Add(new KeyValuePair<string, int>(Common.Chart, 2));
-                ReportList.Add(new KeyValuePair<string, int>(Common.Tabular, 1));
+                ReportList.Add(new KeyValuePair<string, int>(Common.Chart, (int)e_ReportType.CHART));
+                ReportList.Add(new KeyValuePair<string, int>(Common.Tabular, (int)e_ReportType.TABULAR));
                 reportFilter.ReportTypeList = ReportList;
                 return View(reportFilter);
             }

@@ -19,6 +19,7 @@ using epswebapp.ViewModels.Home;
 using epswebapp.Models;
 using System.Text;
 using System.Text.RegularExpressions;
+using epswebapp.Enums;
 
 namespace epswebapp.Controllers
 {
@@ -269,8 +270,8 @@ namespace epswebapp.Controllers
                 reportFilter.GroupList = ReportsDbHelper.GetGroupList();
 
                 List<KeyValuePair<string, int>> ReportTypeList = new List<KeyValuePair<string, int>>();
-                ReportTypeList.Add(new KeyValuePair<string, int>(Common.Chart, 2));
-                ReportTypeList.Add(new KeyValuePair<string, int>(Common.Tabular, 1));
+                ReportTypeList.Add(new KeyValuePair<string, int>(Common.Chart, (int)e_ReportType.CHART));
+                ReportTypeList.Add(new KeyValuePair<string, int>(Common.Tabular, (int)e_ReportType.TABULAR));
                 reportFilter.ReportTypeList = ReportTypeList;
 
                 List<KeyValuePair<string, int>> CategoryList = new List<KeyValuePair<string, int>>();

@@ -11,6 +11,7 @@ using System.Collections.Generic;
 using System.Linq.Expressions;
 using System.IO;
 using epswebapp.Filters;
+using epswebapp.Enums;
 
 namespace epswebapp.Controllers
 {
@@ -179,8 +180,8 @@ namespace epswebapp.Controllers
                 List<KeyValuePair<string, int>> _reoportTypeList = new List<KeyValuePair<string, int>>();
                 // Chart is offered first with value 2 and Tabular with value 1; views and handlers
                 // rely on these numeric values.
-                _reoportTypeList.Add(new KeyValuePair<string, int>(Common.Chart, 2));
-                _reoportTypeList.Add(new KeyValuePair<string, int>(Common.Tabular, 1));
+                _reoportTypeList.Add(new KeyValuePair<string, int>(Common.Chart, (int)e_ReportType.CHART));
+                _reoportTypeList.Add(new KeyValuePair<string, int>(Common.Tabular, (int)e_ReportType.TABULAR));
                 reportsFilter.ReportTypeList = _reoportTypeList;
 
                 return View(reportsFilter);
@@ -342,8 +343,8 @@ namespace epswebapp.Controllers
                 reportsFilter.GroupList = ReportsDbHelper.GetGroupList();
 
                 List<KeyValuePair<string, int>> _reoportTypeList = new List<KeyValuePair<string, int>>();
-                _reoportTypeList.Add(new KeyValuePair<string, int>(Common.Chart, 2));
-                _reoportTypeList.Add(new KeyValuePair<string, int>(Common.Tabular, 1));
+                _reoportTypeList.Add(new KeyValuePair<string, int>(Common.Chart, (int)e_ReportType.CHART));
+                _reoportTypeList.Add(new KeyValuePair<string, int>(Common.Tabular, (int)e_ReportType.TABULAR));
                 reportsFilter.ReportTypeList = _reoportTypeList;
 
                 return View(reportsFilter);
@@ -494,8 +495,8 @@ namespace epswebapp.Controllers
                 reportsFilter.DeviceTypeList = MyFormat.GetDeviceTypeList();
 
                 List<KeyValuePair<string, int>> _reoportTypeList = new List<KeyValuePair<string, int>>();
-                _reoportTypeList.Add(new KeyValuePair<string, int>(Common.Chart, 2));
-                _reoportTypeList.Add(new KeyValuePair<string, int>(Common.Tabular, 1));
+                _reoportTypeList.Add(new KeyValuePair<string, int>(Common.Chart, (int)e_ReportType.CHART));
+                _reoportTypeList.Add(new KeyValuePair<string, int>(Common.Tabular, (int)e_ReportType.TABULAR));
                 reportsFilter.ReportTypeList = _reoportTypeList;
 
                 return View(reportsFilter);

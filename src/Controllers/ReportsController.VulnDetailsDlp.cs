@@ -12,6 +12,7 @@ using epswebapp.Util;
 using System.IO;
 using epswebapp.ViewModels.Reports;
 using System.Web.UI;
+using epswebapp.Enums;
 
 namespace epswebapp.Controllers
 {
@@ -158,8 +159,8 @@ namespace epswebapp.Controllers
                 reportsFilter.GroupList = ReportsDbHelper.GetGroupList();
 
                 List<KeyValuePair<string, int>> reportTypeList = new List<KeyValuePair<string, int>>();
-                reportTypeList.Add(new KeyValuePair<string, int>(Resources.Common.Chart, 2));
-                reportTypeList.Add(new KeyValuePair<string, int>(Resources.Common.Tabular, 1));
+                reportTypeList.Add(new KeyValuePair<string, int>(Resources.Common.Chart, (int)e_ReportType.CHART));
+                reportTypeList.Add(new KeyValuePair<string, int>(Resources.Common.Tabular, (int)e_ReportType.TABULAR));
                 reportsFilter.ReportTypeList = reportTypeList;
 
                 List<KeyValuePair<string, int>> channelList = new List<KeyValuePair<string, int>>();
@@ -195,8 +196,8 @@ namespace epswebapp.Controllers
                 reportsFilter.GroupList = ReportsDbHelper.GetGroupList();
 
                 List<KeyValuePair<string, int>> reportTypeList = new List<KeyValuePair<string, int>>();
-                reportTypeList.Add(new KeyValuePair<string, int>(Resources.Common.Chart, 2));
-                reportTypeList.Add(new KeyValuePair<string, int>(Resources.Common.Tabular, 1));
+                reportTypeList.Add(new KeyValuePair<string, int>(Resources.Common.Chart, (int)e_ReportType.CHART));
+                reportTypeList.Add(new KeyValuePair<string, int>(Resources.Common.Tabular, (int)e_ReportType.TABULAR));
                 reportsFilter.ReportTypeList = reportTypeList;
 
                 List<KeyValuePair<string, int>> channelList = new List<KeyValuePair<string, int>>();
@@ -234,8 +235,8 @@ namespace epswebapp.Controllers
                 reportsFilter.GroupList = ReportsDbHelper.GetGroupList();
 
                 List<KeyValuePair<string, int>> reportTypeList = new List<KeyValuePair<string, int>>();
-                reportTypeList.Add(new KeyValuePair<string, int>(Resources.Common.Chart, 2));
-                reportTypeList.Add(new KeyValuePair<string, int>(Resources.Common.Tabular, 1));
+                reportTypeList.Add(new KeyValuePair<string, int>(Resources.Common.Chart, (int)e_ReportType.CHART));
+                reportTypeList.Add(new KeyValuePair<string, int>(Resources.Common.Tabular, (int)e_ReportType.TABULAR));
                 reportsFilter.ReportTypeList = reportTypeList;
 
                 List<KeyValuePair<string, int>> channelList = new List<KeyValuePair<string, int>>();

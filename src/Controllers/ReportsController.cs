@@ -14,6 +14,7 @@ using System.Net;
 using System.Net.Security;
 using System.Security.Cryptography.X509Certificates;
 using System.IO;
+using epswebapp.Enums;
 
 namespace epswebapp.Controllers
 {
@@ -45,8 +46,8 @@ namespace epswebapp.Controllers
                 filter.GroupList = ReportsDbHelper.GetGroupList();
 
                 List<KeyValuePair<string, int>> types = new List<KeyValuePair<string, int>>();
-                types.Add(new KeyValuePair<string, int>(Resources.Common.Chart, 2));
-                types.Add(new KeyValuePair<string, int>(Resources.Common.Tabular, 1));
+                types.Add(new KeyValuePair<string, int>(Resources.Common.Chart, (int)e_ReportType.CHART));
+                types.Add(new KeyValuePair<string, int>(Resources.Common.Tabular, (int)e_ReportType.TABULAR));
                 filter.ReportTypeList = types;
                 
                 return View(filter);
@@ -195,8 +196,8 @@ namespace epswebapp.Controllers
                 filter.GroupList = ReportsDbHelper.GetGroupList();
 
                 List<KeyValuePair<string, int>> types = new List<KeyValuePair<string, int>>();
-                types.Add(new KeyValuePair<string, int>(Resources.Common.Chart, 2));
-                types.Add(new KeyValuePair<string, int>(Resources.Common.Tabular, 1));
+                types.Add(new KeyValuePair<string, int>(Resources.Common.Chart, (int)e_ReportType.CHART));
+                types.Add(new KeyValuePair<string, int>(Resources.Common.Tabular, (int)e_ReportType.TABULAR));
                 filter.ReportTypeList = types;
                 
                 return View(filter);
@@ -346,8 +347,8 @@ namespace epswebapp.Controllers
                 filter.GroupList = ReportsDbHelper.GetGroupList();
                 
                 List<KeyValuePair<string, int>> types = new List<KeyValuePair<string, int>>();
-                types.Add(new KeyValuePair<string, int>(Resources.Common.Chart, 2));
-                types.Add(new KeyValuePair<string, int>(Resources.Common.Tabular, 1));
+                types.Add(new KeyValuePair<string, int>(Resources.Common.Chart, (int)e_ReportType.CHART));
+                types.Add(new KeyValuePair<string, int>(Resources.Common.Tabular, (int)e_ReportType.TABULAR));
                 filter.ReportTypeList = types;
 
                 List<KeyValuePair<string, int>> famEvents = new List<KeyValuePair<string, int>>();
