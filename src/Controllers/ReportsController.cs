@@ -353,16 +353,16 @@ namespace epswebapp.Controllers
 
                 List<KeyValuePair<string, int>> famEvents = new List<KeyValuePair<string, int>>();
                 famEvents.Add(new KeyValuePair<string, int>(Resources.Common.All, 0));
-                famEvents.Add(new KeyValuePair<string, int>(Resources.Common.Copy, 1));
-                famEvents.Add(new KeyValuePair<string, int>(Resources.Common.Delete, 2));
-                famEvents.Add(new KeyValuePair<string, int>(Resources.Common.Rename, 3));
+                famEvents.Add(new KeyValuePair<string, int>(Resources.Common.Copy, (int)FAMEvent.EventId.copyFile));
+                famEvents.Add(new KeyValuePair<string, int>(Resources.Common.Delete, (int)FAMEvent.EventId.deleteFile));
+                famEvents.Add(new KeyValuePair<string, int>(Resources.Common.Rename, (int)FAMEvent.EventId.renameFile));
                 filter.FamEventList = famEvents;
 
                 List<KeyValuePair<string, int>> famLocations = new List<KeyValuePair<string, int>>();
                 famLocations.Add(new KeyValuePair<string, int>(Resources.Common.AllDrive, 0));
-                famLocations.Add(new KeyValuePair<string, int>(Resources.Common.LocalDrive, 1));
-                famLocations.Add(new KeyValuePair<string, int>(Resources.Common.RemovableDrive, 2));
-                famLocations.Add(new KeyValuePair<string, int>(Resources.Common.NetworkDrive, 3));
+                famLocations.Add(new KeyValuePair<string, int>(Resources.Common.LocalDrive, (int)FAMEvent.LocationId.local));
+                famLocations.Add(new KeyValuePair<string, int>(Resources.Common.RemovableDrive, (int)FAMEvent.LocationId.removable));
+                famLocations.Add(new KeyValuePair<string, int>(Resources.Common.NetworkDrive, (int)FAMEvent.LocationId.network));
                 filter.FamLocationList = famLocations;
                 
                 return View(filter);
