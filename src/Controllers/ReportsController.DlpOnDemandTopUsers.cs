@@ -80,7 +80,7 @@ namespace epswebapp.Controllers
             // ContentTypeId 2 exports only confidential-data counts and 3 only data-dictionary
             // counts. Any other value exports both columns, so the header and rows here must keep
             // the same column order.
-            if (reportFilter.ContentTypeId == 2)       //CD
+            if (reportFilter.ContentTypeId == (int)Constants.EnumProtectionType.ConfidentialData)       //CD
             {
                 sw.WriteLine("\"" + Common.DateAndTime + "\"" + "\t" + "\"" + Common.EndpointName + "\"" + "\t" + "\"" + Common.UserName + "\"" + "\t" + "\"" + Common.Domain + "\"" + "\t" + "\"" + Common.IPAddress + "\"" + "\t" + "\"" + Common.ScanType + "\"" + "\t" + "\"" + Common.ConfidentialDataIncidents + "\"");
                 Response.Write(sw.ToString());
@@ -115,7 +115,7 @@ namespace epswebapp.Controllers
                     reportFilter.StartIndex += reportFilter.MaxRecords;
                 }
             }
-            else if (reportFilter.ContentTypeId == 3)      //DICT
+            else if (reportFilter.ContentTypeId == (int)Constants.EnumProtectionType.UserDefinedDict)      //DICT
             {
                 sw.WriteLine("\"" + Common.DateAndTime + "\"" + "\t" + "\"" + Common.EndpointName + "\"" + "\t" + "\"" + Common.UserName + "\"" + "\t" + "\"" + Common.Domain + "\"" + "\t" + "\"" + Common.IPAddress + "\"" + "\t" + "\"" + Common.ScanType + "\"" + "\t" + "\"" + Common.DataDictionaryIncidents + "\"");
                 Response.Write(sw.ToString());
@@ -190,13 +190,13 @@ namespace epswebapp.Controllers
                 string Otheritems = "0";
 
                 // For Confidential Data
-                if (reportFilter.ContentTypeId == 2 || reportFilter.ContentTypeId == 0)
+                if (reportFilter.ContentTypeId == (int)Constants.EnumProtectionType.ConfidentialData || reportFilter.ContentTypeId == 0)
                 {
                     int ConDataIncidents = 0;   //get all confidential incidents
                     // The full count comes from a separate query, and the sum of the listed slices
                     // is subtracted from it. For example, 120 total minus 45+30+25 listed gives an
                     // Other slice of 20.
-                    ConDataIncidents = ReportsDbHelper.GetDlpOnDemandScanCount_forOther(reportFilter, 2);
+                    ConDataIncidents = ReportsDbHelper.GetDlpOnDemandScanCount_forOther(reportFilter, (int)Constants.EnumProtectionType.ConfidentialData);
                     foreach (var item in chartData.keyValuePairListForConfData)
                     {
                         totalCount += item.Value;
@@ -232,10 +232,10 @@ namespace epswebapp.Controllers
 
 
                 // For User Defined Dictionary
-                if (reportFilter.ContentTypeId == 3 || reportFilter.ContentTypeId == 0)
+                if (reportFilter.ContentTypeId == (int)Constants.EnumProtectionType.UserDefinedDict || reportFilter.ContentTypeId == 0)
                 {
                     int dataDictIncidents = 0;
-                    dataDictIncidents = ReportsDbHelper.GetDlpOnDemandScanCount_forOther(reportFilter, 3);
+                    dataDictIncidents = ReportsDbHelper.GetDlpOnDemandScanCount_forOther(reportFilter, (int)Constants.EnumProtectionType.UserDefinedDict);
                     // The running total and the id list carry over from the confidential-data
                     // block, so both must be reset here before the dictionary sums are built.
                     totalCount = 0;

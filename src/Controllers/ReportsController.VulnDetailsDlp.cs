@@ -166,7 +166,7 @@ namespace epswebapp.Controllers
                 List<KeyValuePair<string, int>> channelList = new List<KeyValuePair<string, int>>();
                 channelList.Add(new KeyValuePair<string, int>(Resources.Common.AllChannels, 0));
                 channelList.Add(new KeyValuePair<string, int>(Resources.Common.RemovableDevices, 1));
-                channelList.Add(new KeyValuePair<string, int>(Resources.Common.Applications, 2));
+                channelList.Add(new KeyValuePair<string, int>(Resources.Common.Applications, (int)ChannelType.Application));
                 channelList.Add(new KeyValuePair<string, int>(Resources.Common.NetworkShare, 3));
                 channelList.Add(new KeyValuePair<string, int>(Resources.Common.Clipboard, 4));
                 reportsFilter.ChannelList = channelList;
@@ -203,7 +203,7 @@ namespace epswebapp.Controllers
                 List<KeyValuePair<string, int>> channelList = new List<KeyValuePair<string, int>>();
                 channelList.Add(new KeyValuePair<string, int>(Resources.Common.AllChannels, 0));
                 channelList.Add(new KeyValuePair<string, int>(Resources.Common.RemovableDevices, 1));
-                channelList.Add(new KeyValuePair<string, int>(Resources.Common.Applications, 2));
+                channelList.Add(new KeyValuePair<string, int>(Resources.Common.Applications, (int)ChannelType.Application));
                 channelList.Add(new KeyValuePair<string, int>(Resources.Common.NetworkShare, 3));
                 channelList.Add(new KeyValuePair<string, int>(Resources.Common.Clipboard, 4));
                 channelList.Add(new KeyValuePair<string, int>(Resources.Common.PrintScreen, 5));
@@ -241,8 +241,8 @@ namespace epswebapp.Controllers
 
                 List<KeyValuePair<string, int>> channelList = new List<KeyValuePair<string, int>>();
                 channelList.Add(new KeyValuePair<string, int>(Resources.Common.All, 0));
-                channelList.Add(new KeyValuePair<string, int>(Resources.Common.ConfidentialData, 2));
-                channelList.Add(new KeyValuePair<string, int>(Resources.Common.UserDefinedDictionary, 3));
+                channelList.Add(new KeyValuePair<string, int>(Resources.Common.ConfidentialData, (int)Constants.EnumProtectionType.ConfidentialData));
+                channelList.Add(new KeyValuePair<string, int>(Resources.Common.UserDefinedDictionary, (int)Constants.EnumProtectionType.UserDefinedDict));
                 reportsFilter.ContentTypeList = channelList;
 
                 return View(reportsFilter);
