@@ -10,6 +10,7 @@ using epswebapp.DBHelpers;
 using System.IO;
 using epswebapp.Filters;
 using epswebapp.Resources;
+using epswebapp.Models;
 
 namespace epswebapp.Controllers
 {
@@ -25,15 +26,15 @@ namespace epswebapp.Controllers
                 rf.GroupList = ReportsDbHelper.GetGroupList();
                 List<KeyValuePair<string, int>> patchStatusList = new List<KeyValuePair<string, int>>();
                 patchStatusList.Add(new KeyValuePair<string, int>(Common.All, -1));
-                patchStatusList.Add(new KeyValuePair<string, int>(Common.Missing, 0));
+                patchStatusList.Add(new KeyValuePair<string, int>(Common.Missing, (int)Constants.PATCH_STATUS.MISSING));
                 patchStatusList.Add(new KeyValuePair<string, int>(Common.Installed, 1));
                 rf.PatchStatusList = patchStatusList;
                 List<KeyValuePair<string, int>> severityList = new List<KeyValuePair<string, int>>();
                 severityList.Add(new KeyValuePair<string, int>(Common.All, -1));
-                severityList.Add(new KeyValuePair<string, int>(Common.Critical, 3));
-                severityList.Add(new KeyValuePair<string, int>(Common.Important, 2));
-                severityList.Add(new KeyValuePair<string, int>(Common.Moderate, 1));
-                severityList.Add(new KeyValuePair<string, int>(Common.Low, 0));
+                severityList.Add(new KeyValuePair<string, int>(Common.Critical, (int)Constants.SEVERITY.CRITICAL));
+                severityList.Add(new KeyValuePair<string, int>(Common.Important, (int)Constants.SEVERITY.IMPORTANT));
+                severityList.Add(new KeyValuePair<string, int>(Common.Moderate, (int)Constants.SEVERITY.MODERATE));
+                severityList.Add(new KeyValuePair<string, int>(Common.Low, (int)Constants.SEVERITY.LOW));
                 severityList.Add(new KeyValuePair<string, int>(Common.Unspecified, 4));
                 rf.SeverityList = severityList;
                 List<KeyValuePair<string, int>> reportTypeList = new List<KeyValuePair<string, int>>();
@@ -117,19 +118,19 @@ namespace epswebapp.Controllers
             swOutputText.WriteLine(String.Format("\"{0}\"\t\"{1}\"", Common.EndpointName, endpointName.Replace("\"", "\"\"")));
             if (-1 == reportFilter.PatchStatus)
                 patchStatus = Common.All;
-            else if (reportFilter.PatchStatus == 0)
+            else if (reportFilter.PatchStatus == (int)Constants.PATCH_STATUS.MISSING)
                 patchStatus = Common.Missing;
             else
                 patchStatus = Common.Installed;
             if (-1 == reportFilter.SeverityId)
                 severity = Common.All;
-            else if (reportFilter.SeverityId == 0)
+            else if (reportFilter.SeverityId == (int)Constants.SEVERITY.LOW)
                 severity = Common.Low; 
-            else if (1 == reportFilter.SeverityId)
+            else if ((int)Constants.SEVERITY.MODERATE == reportFilter.SeverityId)
                 severity = Common.Moderate; 
-            else if (2 == reportFilter.SeverityId)
+            else if ((int)Constants.SEVERITY.IMPORTANT == reportFilter.SeverityId)
                 severity = Common.Important; 
-            else if (3 == reportFilter.SeverityId)
+            else if ((int)Constants.SEVERITY.CRITICAL == reportFilter.SeverityId)
                 severity = Common.Critical;
             else
                 severity = Common.Unspecified;
@@ -237,19 +238,19 @@ namespace epswebapp.Controllers
             swOutputText.WriteLine(String.Format("\"{0}\"\t\"{1}\"", Common.EndpointName, endpointName.Replace("\"", "\"\"")));
             if (-1 == reportFilter.PatchStatus)
                 patchStatus = Common.All;
-            else if (reportFilter.PatchStatus == 0)
+            else if (reportFilter.PatchStatus == (int)Constants.PATCH_STATUS.MISSING)
                 patchStatus = Common.Missing;
             else
                 patchStatus = Common.Installed;
             if (-1 == reportFilter.SeverityId)
                 severity = Common.All;
-            else if (reportFilter.SeverityId == 0)
+            else if (reportFilter.SeverityId == (int)Constants.SEVERITY.LOW)
                 severity = Common.Low;
-            else if (1 == reportFilter.SeverityId)
+            else if ((int)Constants.SEVERITY.MODERATE == reportFilter.SeverityId)
                 severity = Common.Moderate;
-            else if (2 == reportFilter.SeverityId)
+            else if ((int)Constants.SEVERITY.IMPORTANT == reportFilter.SeverityId)
                 severity = Common.Important;
-            else if (3 == reportFilter.SeverityId)
+            else if ((int)Constants.SEVERITY.CRITICAL == reportFilter.SeverityId)
                 severity = Common.Critical;
             else
                 severity = Common.Unspecified;

@@ -104,19 +104,19 @@ namespace epswebapp.Controllers
             {
                 severity = Resources.Common.All;
             }
-            else if (0 == reportFilter.SeverityId)
+            else if ((int)Constants.SEVERITY.LOW == reportFilter.SeverityId)
             {
                 severity = Resources.Common.Low;
             }
-            else if (1 == reportFilter.SeverityId)
+            else if ((int)Constants.SEVERITY.MODERATE == reportFilter.SeverityId)
             {
                 severity = Resources.Common.Moderate;
             }
-            else if (2 == reportFilter.SeverityId)
+            else if ((int)Constants.SEVERITY.IMPORTANT == reportFilter.SeverityId)
             {
                 severity = Resources.Common.Important;
             }
-            else if (3 == reportFilter.SeverityId)
+            else if ((int)Constants.SEVERITY.CRITICAL == reportFilter.SeverityId)
             {
                 severity = Resources.Common.Critical;
 
@@ -338,19 +338,19 @@ namespace epswebapp.Controllers
             {
                 severity = Resources.Common.All;
             }
-            else if (0 == reportFilter.SeverityId)
+            else if ((int)Constants.SEVERITY.LOW == reportFilter.SeverityId)
             {
                 severity = Resources.Common.Low;
             }
-            else if (1 == reportFilter.SeverityId)
+            else if ((int)Constants.SEVERITY.MODERATE == reportFilter.SeverityId)
             {
                 severity = Resources.Common.Moderate;
             }
-            else if (2 == reportFilter.SeverityId)
+            else if ((int)Constants.SEVERITY.IMPORTANT == reportFilter.SeverityId)
             {
                 severity = Resources.Common.Important;
             }
-            else if (3 == reportFilter.SeverityId)
+            else if ((int)Constants.SEVERITY.CRITICAL == reportFilter.SeverityId)
             {
                 severity = Resources.Common.Critical;
             }
