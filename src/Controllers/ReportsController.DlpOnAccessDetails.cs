@@ -116,7 +116,7 @@ namespace epswebapp.Controllers
             Response.Flush();
             reportFilter.StartIndex = 0;
 
-            for (int i = 0; i < Math.Ceiling(Convert.ToDouble(recordCountBar) / 100000); i++)
+            for (int i = 0; i < Math.Ceiling(Convert.ToDouble(recordCountBar) / CSVRecordsPerBatch); i++)
             {
                 reportFilter.MaxRecords = CSVRecordsPerBatch;
                 List<DataLossPrev> DataLossPrevList = new List<DataLossPrev>();
@@ -244,7 +244,7 @@ namespace epswebapp.Controllers
             Response.Flush();
             reportFilter.StartIndex = 0;
 
-            for (int i = 0; i < Math.Ceiling(Convert.ToDouble(recordCountBar) / 100000); i++)
+            for (int i = 0; i < Math.Ceiling(Convert.ToDouble(recordCountBar) / CSVRecordsPerBatch); i++)
             {
                 reportFilter.MaxRecords = CSVRecordsPerBatch;
                 List<DataLossPrev> DataLossPrevList = ReportsDbHelper.GetDlpOAApplicationTable(reportFilter);
