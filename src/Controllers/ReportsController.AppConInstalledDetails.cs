@@ -47,11 +47,10 @@ namespace epswebapp.Controllers
                     resultCount = ReportsDbHelper.GetAppConAppInstalledDetailsCount(reportFilter);
                 }
 
-                var recordsPerPage = RecordsPerPage;
                 // The start index is derived from the page number and RecordsPerPage, and
                 // MaxRecords limits the query to one page.
-                reportFilter.StartIndex = MyFormat.GetStartIndex(reportFilter.PageNumber, recordsPerPage);
-                reportFilter.MaxRecords = recordsPerPage;
+                reportFilter.StartIndex = MyFormat.GetStartIndex(reportFilter.PageNumber, RecordsPerPage);
+                reportFilter.MaxRecords = RecordsPerPage;
 
                 ViewBag.TotalRecordCount = resultCount;
 
@@ -77,9 +76,8 @@ namespace epswebapp.Controllers
                     resultCount = reportFilter.RecordCount;
                 }
 
-                var recordsPerPage = RecordsPerPage;
-                reportFilter.StartIndex = MyFormat.GetStartIndex(reportFilter.PageNumber, recordsPerPage);
-                reportFilter.MaxRecords = recordsPerPage;
+                reportFilter.StartIndex = MyFormat.GetStartIndex(reportFilter.PageNumber, RecordsPerPage);
+                reportFilter.MaxRecords = RecordsPerPage;
 
                 ViewBag.TotalRecordCount = resultCount;
 
@@ -191,9 +189,8 @@ namespace epswebapp.Controllers
                     resultCount = reportFilter.RecordCount;
                 }
 
-                var recordsPerPage = RecordsPerPage;
-                reportFilter.StartIndex = MyFormat.GetStartIndex(reportFilter.PageNumber, recordsPerPage);
-                reportFilter.MaxRecords = recordsPerPage;
+                reportFilter.StartIndex = MyFormat.GetStartIndex(reportFilter.PageNumber, RecordsPerPage);
+                reportFilter.MaxRecords = RecordsPerPage;
 
                 ViewBag.TotalRecordCount = resultCount;
 
@@ -343,9 +340,8 @@ namespace epswebapp.Controllers
                     resultCount = reportFilter.RecordCount;
                 }
 
-                var recordsPerPage = RecordsPerPage;
-                reportFilter.StartIndex = MyFormat.GetStartIndex(reportFilter.PageNumber, recordsPerPage);
-                reportFilter.MaxRecords = recordsPerPage;
+                reportFilter.StartIndex = MyFormat.GetStartIndex(reportFilter.PageNumber, RecordsPerPage);
+                reportFilter.MaxRecords = RecordsPerPage;
 
                 ViewBag.TotalRecordCount = resultCount;
 

@@ -249,11 +249,10 @@ namespace epswebapp.Controllers
                 {
                     totalRecords = ReportsDbHelper.GetAppConOnAccessScanReportsCount(reportFilter);
                 }
-                int recordsPerPage = RecordsPerPage;
                 // Convert the page number into a row offset, then fetch one page of RecordsPerPage
                 // rows.
-                reportFilter.StartIndex = MyFormat.GetStartIndex(reportFilter.PageNumber, recordsPerPage);
-                reportFilter.MaxRecords = recordsPerPage;
+                reportFilter.StartIndex = MyFormat.GetStartIndex(reportFilter.PageNumber, RecordsPerPage);
+                reportFilter.MaxRecords = RecordsPerPage;
                 ViewBag.TotalRecordCount = totalRecords;
                 return View(ReportsDbHelper.GetAppConOnAccessScanReportsTable(reportFilter));
             }
@@ -376,9 +375,8 @@ namespace epswebapp.Controllers
                 {
                     totalRecords = ReportsDbHelper.GetAppConApplicationInstalledReportsCount(reportFilter);
                 }
-                int recordsPerPage = RecordsPerPage;
-                reportFilter.StartIndex = MyFormat.GetStartIndex(reportFilter.PageNumber, recordsPerPage);
-                reportFilter.MaxRecords = recordsPerPage;
+                reportFilter.StartIndex = MyFormat.GetStartIndex(reportFilter.PageNumber, RecordsPerPage);
+                reportFilter.MaxRecords = RecordsPerPage;
                 ViewBag.TotalRecordCount = totalRecords;
                 return View(ReportsDbHelper.GetAppConApplicationInstalledReportsTable(reportFilter));
             }

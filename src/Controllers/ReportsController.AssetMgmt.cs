@@ -152,11 +152,10 @@ namespace epswebapp.Controllers
                 {
                     recordCount = ReportsDbHelper.GetAssetMgmtReportsCount(reportFilter);
                 }
-                int recordsPerPage = RecordsPerPage;
                 // Page number and page size are turned into a row offset here, so paging does not
                 // depend on any StartIndex the client sent.
-                reportFilter.StartIndex = MyFormat.GetStartIndex(reportFilter.PageNumber, recordsPerPage);
-                reportFilter.MaxRecords = recordsPerPage;
+                reportFilter.StartIndex = MyFormat.GetStartIndex(reportFilter.PageNumber, RecordsPerPage);
+                reportFilter.MaxRecords = RecordsPerPage;
                 ViewBag.TotalRecordCount = recordCount;
 
                 return View(ReportsDbHelper.GetAssetMgmtReportsTable(reportFilter));
@@ -287,9 +286,8 @@ namespace epswebapp.Controllers
                 {
                     recordCount = ReportsDbHelper.GetAssetMgmtReportsCount(reportFilter);
                 }
-                int recordsPerPage = RecordsPerPage;
-                reportFilter.StartIndex = MyFormat.GetStartIndex(reportFilter.PageNumber, recordsPerPage);
-                reportFilter.MaxRecords = recordsPerPage;
+                reportFilter.StartIndex = MyFormat.GetStartIndex(reportFilter.PageNumber, RecordsPerPage);
+                reportFilter.MaxRecords = RecordsPerPage;
                 ViewBag.TotalRecordCount = recordCount;
 
                 return View(ReportsDbHelper.GetAssetMgmtReportsTable(reportFilter));

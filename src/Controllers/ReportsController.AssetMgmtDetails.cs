@@ -51,9 +51,8 @@ namespace epswebapp.Controllers
                 if (reportFilter.GetCount)
                     totalRecords = reportFilter.RecordCount;
 
-                var noOfRecords = RecordsPerPage;
-                reportFilter.StartIndex = MyFormat.GetStartIndex(reportFilter.PageNumber, noOfRecords);
-                reportFilter.MaxRecords = noOfRecords;
+                reportFilter.StartIndex = MyFormat.GetStartIndex(reportFilter.PageNumber, RecordsPerPage);
+                reportFilter.MaxRecords = RecordsPerPage;
                 ViewBag.TotalRecordCount = totalRecords;
                 return View(ReportsDbHelper.GetAssetMgmtReportsChartTable(reportFilter));
             }
@@ -158,9 +157,8 @@ namespace epswebapp.Controllers
                 if (reportFilter.GetCount)
                     totalRecords = reportFilter.RecordCount;
 
-                var noOfRecords = RecordsPerPage;
-                reportFilter.StartIndex = MyFormat.GetStartIndex(reportFilter.PageNumber, noOfRecords);
-                reportFilter.MaxRecords = noOfRecords;
+                reportFilter.StartIndex = MyFormat.GetStartIndex(reportFilter.PageNumber, RecordsPerPage);
+                reportFilter.MaxRecords = RecordsPerPage;
                 ViewBag.TotalRecordCount = totalRecords;
                 return View(ReportsDbHelper.GetAssetMgmtReportsChartTable(reportFilter));
             }
@@ -321,9 +319,8 @@ namespace epswebapp.Controllers
                 if (reportFilter.GetCount)
                     totalRecords = ReportsDbHelper.GetCurrentAssetReportsCount(reportFilter);
 
-                var noOfRecords = RecordsPerPage;
-                reportFilter.StartIndex = MyFormat.GetStartIndex(reportFilter.PageNumber, noOfRecords);
-                reportFilter.MaxRecords = noOfRecords;
+                reportFilter.StartIndex = MyFormat.GetStartIndex(reportFilter.PageNumber, RecordsPerPage);
+                reportFilter.MaxRecords = RecordsPerPage;
                 ViewBag.TotalRecordCount = totalRecords;
                 return View(ReportsDbHelper.GetCurrentAssetReportsTable(reportFilter));
             }

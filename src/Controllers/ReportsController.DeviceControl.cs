@@ -42,7 +42,6 @@ namespace epswebapp.Controllers
                 if(reportFilter.GetCount == true)
                     iCount = ReportsDbHelper.GetDeviceControlReportsCount(reportFilter);
                 // Calculate the access denied totals shown above the table
-                lstCount = new List<KeyValuePair<string, int>>();
                 lstCount = ReportsDbHelper.GetDeviceControlTabularCount(reportFilter);
 
                 // Turn the 1-based page number into the offset of its first row, and fetch one

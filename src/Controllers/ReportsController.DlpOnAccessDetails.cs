@@ -32,10 +32,9 @@ namespace epswebapp.Controllers
         {
             try
             {
-                int recordCntBar = recordCount;
                 reportFilter.StartIndex = MyFormat.GetStartIndex(reportFilter.PageNumber, RecordsPerPage);
                 reportFilter.MaxRecords = RecordsPerPage;
-                ViewBag.TotalRecordCount = recordCntBar;
+                ViewBag.TotalRecordCount = recordCount;
 
                 if( (reportFilter.ChannelId == 5 || reportFilter.ChannelId == 6)  || (reportFilter.ContentTypeId == 4 || reportFilter.ContentTypeId == 5))
                 {
@@ -165,10 +164,9 @@ namespace epswebapp.Controllers
         {
             try
             {
-                int recordCntBar = recordCount;
                 reportFilter.StartIndex = MyFormat.GetStartIndex(reportFilter.PageNumber, RecordsPerPage);
                 reportFilter.MaxRecords = RecordsPerPage;
-                ViewBag.TotalRecordCount = recordCntBar;
+                ViewBag.TotalRecordCount = recordCount;
 
                 return View(ReportsDbHelper.GetDlpOAApplicationTable(reportFilter));
             }

@@ -33,12 +33,10 @@ namespace epswebapp.Controllers
         {
             try
             {
-                int count = recordCount;
-
                 reportFilter.StartIndex = MyFormat.GetStartIndex(reportFilter.PageNumber, ReportsController.RecordsPerPage);
                 reportFilter.MaxRecords = ReportsController.RecordsPerPage;
 
-                ViewBag.TotalRecordCount = count;
+                ViewBag.TotalRecordCount = recordCount;
                 ViewBag.Type = "TABLE";
 
                 return View("DlpODDetailsTable", ReportsDbHelper.GetDlpODTabularDetailsTable(reportFilter));
@@ -159,11 +157,9 @@ namespace epswebapp.Controllers
         {
             try
             {
-                int count = recordCount;
-
                 reportFilter.StartIndex = MyFormat.GetStartIndex(reportFilter.PageNumber, ReportsController.RecordsPerPage);
                 reportFilter.MaxRecords = ReportsController.RecordsPerPage;
-                ViewBag.TotalRecordCount = count;
+                ViewBag.TotalRecordCount = recordCount;
                 ViewBag.Type = "CHART";
 
                 if (reportFilter.MatchedItemId == -1)

@@ -182,8 +182,7 @@ namespace epswebapp.Controllers
             try
             {
                 ViewBag.ContentTypeId = reportFilter.ContentTypeId;
-                DlpOnDemandChart chartData = new DlpOnDemandChart();
-                chartData = ReportsDbHelper.GetOnDemandChart(reportFilter);
+                DlpOnDemandChart chartData = ReportsDbHelper.GetOnDemandChart(reportFilter);
 
                 var Other = new KeyValuePair<string, int>();
                 int totalCount = 0;
@@ -295,12 +294,11 @@ namespace epswebapp.Controllers
         {
             try
             {
-                int tmprc = recordCount;
                 // Turns the requested page number into the offset that the database helper
                 // applies, with RecordsPerPage rows per page.
                 reportFilter.StartIndex = MyFormat.GetStartIndex(reportFilter.PageNumber, RecordsPerPage);
                 reportFilter.MaxRecords = RecordsPerPage;
-                ViewBag.TotalRecordCount = tmprc;
+                ViewBag.TotalRecordCount = recordCount;
 
                 return View(ReportsDbHelper.GetDlpOATopUsersTable(reportFilter));
             }

@@ -206,11 +206,10 @@ namespace epswebapp.Controllers
                 {
                     _totalRecordCount = ReportsDbHelper.GetWiFiReportsCount(reportFilter);
                 }
-                int _recordsPerPage = RecordsPerPage;
                 // StartIndex is derived from the page number and page size, overriding any value
                 // the client sent.
-                reportFilter.StartIndex = MyFormat.GetStartIndex(reportFilter.PageNumber, _recordsPerPage);
-                reportFilter.MaxRecords = _recordsPerPage;
+                reportFilter.StartIndex = MyFormat.GetStartIndex(reportFilter.PageNumber, RecordsPerPage);
+                reportFilter.MaxRecords = RecordsPerPage;
 
                 // Add total count to view
 
@@ -383,9 +382,8 @@ namespace epswebapp.Controllers
                 {
                     _totalRecordCount = ReportsDbHelper.GetTuneUpReportsCount(reportsFilter);
                 }
-                int _recordsPerPage = RecordsPerPage;
-                reportsFilter.StartIndex = MyFormat.GetStartIndex(reportsFilter.PageNumber, _recordsPerPage);
-                reportsFilter.MaxRecords = _recordsPerPage;
+                reportsFilter.StartIndex = MyFormat.GetStartIndex(reportsFilter.PageNumber, RecordsPerPage);
+                reportsFilter.MaxRecords = RecordsPerPage;
 
                 ViewBag.TotalRecordCount = _totalRecordCount;
 

@@ -136,8 +136,7 @@ namespace epswebapp.Controllers
             Response.ContentType = "text/csv";
             // UTF-16 encoding together with the leading BOM lets spreadsheet programs detect the
             // encoding of localized text. Fields are tab-separated and quoted.
-            System.Text.Encoding encoding = new System.Text.UnicodeEncoding();
-            Response.ContentEncoding = encoding;
+            Response.ContentEncoding = new System.Text.UnicodeEncoding();
             Response.AddHeader("Pragma", "public");
 
             // Add BOM to make Unicode text file.
@@ -285,8 +284,7 @@ namespace epswebapp.Controllers
             Response.ClearContent();
             Response.AddHeader("content-disposition", csvName);
             Response.ContentType = "text/csv";
-            System.Text.Encoding encoding = new System.Text.UnicodeEncoding();
-            Response.ContentEncoding = encoding;
+            Response.ContentEncoding = new System.Text.UnicodeEncoding();
             Response.AddHeader("Pragma", "public");
 
             // Add BOM to make Unicode text file.

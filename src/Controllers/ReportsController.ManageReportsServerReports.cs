@@ -317,9 +317,7 @@ namespace epswebapp.Controllers
             loadXmlDocument.LoadXml(result);
             XmlNode node = loadXmlDocument.DocumentElement.SelectSingleNode("/Response");
 
-            string saveResponse = node.InnerText;
-
-            return saveResponse;
+            return node.InnerText;
         }
 
         //  Export Report

@@ -313,10 +313,9 @@ namespace epswebapp.Controllers
         {
             try
             {
-                Int32 recCount = reportFilter.RecordCount;
                 reportFilter.StartIndex = MyFormat.GetStartIndex(reportFilter.PageNumber, RecordsPerPage);
                 reportFilter.MaxRecords = RecordsPerPage;
-                ViewBag.TotalRecordCount = recCount;
+                ViewBag.TotalRecordCount = reportFilter.RecordCount;
                 ViewBag.PatchStatus = reportFilter.PatchStatus;
                 return View(ReportsDbHelper.GetPMPatchListPopupTable(reportFilter));
             }

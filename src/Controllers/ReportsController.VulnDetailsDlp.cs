@@ -25,12 +25,10 @@ namespace epswebapp.Controllers
         {
             try
             {
-                int vCount = count;
-
                 reportsFilter.StartIndex = MyFormat.GetStartIndex(reportsFilter.PageNumber, RecordsPerPage);
                 reportsFilter.MaxRecords = RecordsPerPage;
 
-                ViewBag.TotalRecordCount = vCount;
+                ViewBag.TotalRecordCount = count;
 
                 ViewBag.RowId = rowId;
 
