@@ -332,7 +332,7 @@ namespace epswebapp.Controllers
             // example, 2500 records with a batch size of 1000 gives 3 queries of 1000, 1000 and
             // 500 rows. When RecordCount is 0 the loop never runs, and the file holds only the
             // header block.
-            for (int i = 0; i < Math.Ceiling(Convert.ToDouble(totalRecordCount) / (double)CSVRecordsPerBatch); i++)
+            for (int i = 0; i < Math.Ceiling(Convert.ToDouble(totalRecordCount) / CSVRecordsPerBatch); i++)
             {
                 reportFilter.MaxRecords = CSVRecordsPerBatch;
                 List<FileActivity> results = ReportsDbHelper.GetFamReportsTable(reportFilter);
