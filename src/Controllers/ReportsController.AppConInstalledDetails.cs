@@ -98,7 +98,7 @@ namespace epswebapp.Controllers
         public void AppConAppInstalledDetailsUnauthTableExportCSV(ReportsFilter reportFilter)
         {
             int resultCount = 0;
-            string title = "";
+            string productName = "";
 
             // The row count is taken from the filter posted by the client, not queried from the
             // database. It decides both the count shown in the file and how many batches are read.
@@ -125,9 +125,9 @@ namespace epswebapp.Controllers
             // encoding, this lets spreadsheet applications detect the encoding. Fields are quoted
             // and separated by tabs.
             stringWrite.WriteLine("\uFEFF" + String.Format("\"{0}\"", Resources.Common.ApplicationControlApplicationInstalledReport));
-            title = Resources.Common.EndpointSecurity;
-            title += " - " + MyFormat.GetProductType(reportFilter.ProductType);
-            stringWrite.WriteLine(String.Format("\"{0}\"\t\"{1}\"", Resources.Common.ProductName, title));
+            productName = Resources.Common.EndpointSecurity;
+            productName += " - " + MyFormat.GetProductType(reportFilter.ProductType);
+            stringWrite.WriteLine(String.Format("\"{0}\"\t\"{1}\"", Resources.Common.ProductName, productName));
             stringWrite.WriteLine(String.Format("\"{0}\"\t\"{1}\"", Resources.Common.Generatedon, MyFormat.ConvertSystemDateToLocalizedDate(System.DateTime.Now, false)));
             // Quotes inside a value are doubled so the value stays inside its own quoted field.
             stringWrite.WriteLine(String.Format("\"{0}\"\t\"{1}\"", Resources.Common.Generatedby, reportFilter.LoggedInUser.Replace("\"", "\"\"")));
@@ -206,7 +206,7 @@ namespace epswebapp.Controllers
         public void AppConAppInstalledDetailsAuthUnauthTableExportCSV(ReportsFilter reportFilter)
         {
             int resultCount = 0;
-            string title = "";
+            string productName = "";
 
             resultCount = reportFilter.RecordCountUnAuth;
 
@@ -228,9 +228,9 @@ namespace epswebapp.Controllers
             Response.AddHeader("Pragma", "public");
 
             stringWrite.WriteLine("\uFEFF" + String.Format("\"{0}\"", Resources.Common.ApplicationControlApplicationInstalledReport));
-            title = Resources.Common.EndpointSecurity;
-            title += " - " + MyFormat.GetProductType(reportFilter.ProductType);
-            stringWrite.WriteLine(String.Format("\"{0}\"\t\"{1}\"", Resources.Common.ProductName, title));
+            productName = Resources.Common.EndpointSecurity;
+            productName += " - " + MyFormat.GetProductType(reportFilter.ProductType);
+            stringWrite.WriteLine(String.Format("\"{0}\"\t\"{1}\"", Resources.Common.ProductName, productName));
             stringWrite.WriteLine(String.Format("\"{0}\"\t\"{1}\"", Resources.Common.Generatedon, MyFormat.ConvertSystemDateToLocalizedDate(System.DateTime.Now, false)));
             stringWrite.WriteLine(String.Format("\"{0}\"\t\"{1}\"", Resources.Common.Generatedby, reportFilter.LoggedInUser.Replace("\"", "\"\"")));
             stringWrite.WriteLine(String.Format("\"{0}\"\t\"{1}\"", "", ""));
@@ -356,7 +356,7 @@ namespace epswebapp.Controllers
         public void AppConAppInstalledDetailsInstalledTableExportCSV(ReportsFilter reportFilter)
         {
             int resultCount = 0;
-            string title = "";
+            string productName = "";
 
             resultCount = reportFilter.RecordCount;
 
@@ -376,9 +376,9 @@ namespace epswebapp.Controllers
             Response.AddHeader("Pragma", "public");
 
             stringWrite.WriteLine("\uFEFF" + String.Format("\"{0}\"", Resources.Common.ApplicationControlApplicationInstalledReport));
-            title = Resources.Common.EndpointSecurity;
-            title += " - " + MyFormat.GetProductType(reportFilter.ProductType);
-            stringWrite.WriteLine(String.Format("\"{0}\"\t\"{1}\"", Resources.Common.ProductName, title));
+            productName = Resources.Common.EndpointSecurity;
+            productName += " - " + MyFormat.GetProductType(reportFilter.ProductType);
+            stringWrite.WriteLine(String.Format("\"{0}\"\t\"{1}\"", Resources.Common.ProductName, productName));
             stringWrite.WriteLine(String.Format("\"{0}\"\t\"{1}\"", Resources.Common.Generatedon, MyFormat.ConvertSystemDateToLocalizedDate(System.DateTime.Now, false)));
             stringWrite.WriteLine(String.Format("\"{0}\"\t\"{1}\"", Resources.Common.Generatedby, reportFilter.LoggedInUser.Replace("\"", "\"\"")));
             stringWrite.WriteLine(String.Format("\"{0}\"\t\"{1}\"", "", ""));

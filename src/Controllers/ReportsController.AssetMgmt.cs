@@ -29,7 +29,7 @@ namespace epswebapp.Controllers
             int recordCount = 0;
             string group = "";
             string computerName = "";
-            string httpResponseText = "";
+            string productName = "";
             StringBuilder rowStringBuilder = null;
 
             // Get the records count and set the filter attributes accordingly
@@ -56,9 +56,9 @@ namespace epswebapp.Controllers
 
             // Write headers
             csvRowStringWriter.WriteLine("\ufeff" + String.Format("\"{0}\"", Common.IDSIPSDDOSAttackReport));
-            httpResponseText = Common.EndpointSecurity;
-            httpResponseText = httpResponseText + " - " + MyFormat.GetProductType(reportFilter.ProductType);
-            csvRowStringWriter.WriteLine(String.Format("\"{0}\"\t\"{1}\"", Common.ProductName, httpResponseText));
+            productName = Common.EndpointSecurity;
+            productName = productName + " - " + MyFormat.GetProductType(reportFilter.ProductType);
+            csvRowStringWriter.WriteLine(String.Format("\"{0}\"\t\"{1}\"", Common.ProductName, productName));
             csvRowStringWriter.WriteLine(String.Format("\"{0}\"\t\"{1}\"", Common.Generatedon, MyFormat.ConvertSystemDateToLocalizedDate(DateTime.Now, false)));
             // Every user-supplied or database value is wrapped in quotes with embedded quotes
             // doubled, so a quote inside a name cannot break the column layout.
@@ -177,7 +177,7 @@ namespace epswebapp.Controllers
             string group = "";
             string computerName = "";
             string userName = "";
-            string httpResponseText = "";
+            string productName = "";
             StringBuilder rowStringBuilder = null;
 
             // Get the records count and set the filter attributes accordingly
@@ -199,9 +199,9 @@ namespace epswebapp.Controllers
 
             // Write headers
             csvRowStringWriter.WriteLine("\ufeff" + String.Format("\"{0}\"", Common.AssetManagementReport));
-            httpResponseText = Common.EndpointSecurity;
-            httpResponseText = httpResponseText + " - " + MyFormat.GetProductType(reportFilter.ProductType);
-            csvRowStringWriter.WriteLine(String.Format("\"{0}\"\t\"{1}\"", Common.ProductName, httpResponseText));
+            productName = Common.EndpointSecurity;
+            productName = productName + " - " + MyFormat.GetProductType(reportFilter.ProductType);
+            csvRowStringWriter.WriteLine(String.Format("\"{0}\"\t\"{1}\"", Common.ProductName, productName));
             csvRowStringWriter.WriteLine(String.Format("\"{0}\"\t\"{1}\"", Common.Generatedon, MyFormat.ConvertSystemDateToLocalizedDate(DateTime.Now, false)));
             csvRowStringWriter.WriteLine(String.Format("\"{0}\"\t\"{1}\"", Common.Generatedby, reportFilter.LoggedInUser.Replace("\"", "\"\"")));
             csvRowStringWriter.WriteLine(String.Format("\"{0}\"\t\"{1}\"", "", ""));
@@ -310,7 +310,7 @@ namespace epswebapp.Controllers
             string group = "";
             string computerName = "";
             string userName = "";
-            string httpResponseText = "";
+            string productName = "";
             StringBuilder rowStringBuilder = null;
 
             // Get the records count and set the filter attributes accordingly
@@ -334,9 +334,9 @@ namespace epswebapp.Controllers
 
             // Write headers
             csvRowStringWriter.WriteLine("\ufeff" + String.Format("\"{0}\"", Common.AssetManagementReport));
-            httpResponseText = Common.EndpointSecurity;
-            httpResponseText = httpResponseText + " - " + MyFormat.GetProductType(reportFilter.ProductType);
-            csvRowStringWriter.WriteLine(String.Format("\"{0}\"\t\"{1}\"", Common.ProductName, httpResponseText));
+            productName = Common.EndpointSecurity;
+            productName = productName + " - " + MyFormat.GetProductType(reportFilter.ProductType);
+            csvRowStringWriter.WriteLine(String.Format("\"{0}\"\t\"{1}\"", Common.ProductName, productName));
             csvRowStringWriter.WriteLine(String.Format("\"{0}\"\t\"{1}\"", Common.Generatedon, MyFormat.ConvertSystemDateToLocalizedDate(DateTime.Now, false)));
             csvRowStringWriter.WriteLine(String.Format("\"{0}\"\t\"{1}\"", Common.Generatedby, reportFilter.LoggedInUser.Replace("\"", "\"\"")));
             csvRowStringWriter.WriteLine(String.Format("\"{0}\"\t\"{1}\"", "", ""));

@@ -82,7 +82,7 @@ namespace epswebapp.Controllers
             
             string groupName = "";
             string endpointName = "";
-            string soleproduct = "";
+            string productName = "";
             string userName = "";
 
             totalRecordCount = reportFilter.RecordCount;
@@ -115,9 +115,9 @@ namespace epswebapp.Controllers
 
             // output the CSV header (no need to show ID field).
             swExportCSV.WriteLine("\uFEFF" + string.Format("\"{0}\"", Common.AdvancedDeviceControlReport));
-            soleproduct = Common.EndpointSecurity;
-            soleproduct += " - " + MyFormat.GetProductType(reportFilter.ProductType);
-            swExportCSV.WriteLine(string.Format("\"{0}\"\t\"{1}\"", Common.ProductName, soleproduct));  
+            productName = Common.EndpointSecurity;
+            productName += " - " + MyFormat.GetProductType(reportFilter.ProductType);
+            swExportCSV.WriteLine(string.Format("\"{0}\"\t\"{1}\"", Common.ProductName, productName));  
             swExportCSV.WriteLine(string.Format("\"{0}\"\t\"{1}\"", Common.Generatedon, MyFormat.ConvertSystemDateToLocalizedDate(System.DateTime.Now, false)));   
             // Each value is wrapped in double quotes and any embedded quote is doubled. A name
             // like a"b becomes "a""b", so tabs and quotes inside a value cannot split the field.
@@ -251,7 +251,7 @@ namespace epswebapp.Controllers
             string groupName = "";
             string endpointName = "";
             string userName = "";
-            string soleproduct = "";
+            string productName = "";
             totalRecordCount = reportFilter.RecordCount;
             // Config Report starting and total number of rows
             reportFilter.StartIndex = 0;
@@ -279,9 +279,9 @@ namespace epswebapp.Controllers
 
             // output the CSV header (no need to show ID field).
             swExportCSV.WriteLine("\uFEFF" + string.Format("\"{0}\"", Common.DeviceControlReport));
-            soleproduct = Common.EndpointSecurity;
-            soleproduct += " - " + MyFormat.GetProductType(reportFilter.ProductType);
-            swExportCSV.WriteLine(string.Format("\"{0}\"\t\"{1}\"", Common.ProductName, soleproduct));  
+            productName = Common.EndpointSecurity;
+            productName += " - " + MyFormat.GetProductType(reportFilter.ProductType);
+            swExportCSV.WriteLine(string.Format("\"{0}\"\t\"{1}\"", Common.ProductName, productName));  
             swExportCSV.WriteLine(string.Format("\"{0}\"\t\"{1}\"", Common.Generatedon, MyFormat.ConvertSystemDateToLocalizedDate(System.DateTime.Now, false)));   
             swExportCSV.WriteLine(string.Format("\"{0}\"\t\"{1}\"", Common.Generatedby, reportFilter.LoggedInUser.Replace("\"", "\"\""))); 
             swExportCSV.WriteLine(string.Format("\"{0}\"\t\"{1}\"", "", ""));  
@@ -391,7 +391,7 @@ namespace epswebapp.Controllers
             int totalRecordCount = 0;
             string groupName = "";
             string endpointName = "";
-            string soleproduct = "";
+            string productName = "";
             string userName = "";
 
             totalRecordCount = reportFilter.RecordCount;
@@ -421,9 +421,9 @@ namespace epswebapp.Controllers
 
             // output the CSV header (no need to show ID field).
             swExportCSV.WriteLine("\uFEFF" + string.Format("\"{0}\"", Common.DeviceControlReport));
-            soleproduct = Common.EndpointSecurity;
-            soleproduct += " - " + MyFormat.GetProductType(reportFilter.ProductType);
-            swExportCSV.WriteLine(string.Format("\"{0}\"\t\"{1}\"", Common.ProductName, soleproduct));  
+            productName = Common.EndpointSecurity;
+            productName += " - " + MyFormat.GetProductType(reportFilter.ProductType);
+            swExportCSV.WriteLine(string.Format("\"{0}\"\t\"{1}\"", Common.ProductName, productName));  
             swExportCSV.WriteLine(string.Format("\"{0}\"\t\"{1}\"", Common.Generatedon, MyFormat.ConvertSystemDateToLocalizedDate(System.DateTime.Now, false)));   
             swExportCSV.WriteLine(string.Format("\"{0}\"\t\"{1}\"", Common.Generatedby, reportFilter.LoggedInUser.Replace("\"", "\"\""))); 
             swExportCSV.WriteLine(string.Format("\"{0}\"\t\"{1}\"", "", ""));  

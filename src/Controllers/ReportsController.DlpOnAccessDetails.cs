@@ -79,9 +79,9 @@ namespace epswebapp.Controllers
 
             sw.WriteLine("\uFEFF" + string.Format("\"{0}\"", Common.DataLossPreventionReport));
 
-            string HeaderValue = Common.EndpointSecurity;
-            HeaderValue = HeaderValue + " - " + MyFormat.GetProductType(reportFilter.ProductType);
-            sw.WriteLine(string.Format("\"{0}\"\t\"{1}\"", Common.ProductName, HeaderValue));
+            string productName = Common.EndpointSecurity;
+            productName = productName + " - " + MyFormat.GetProductType(reportFilter.ProductType);
+            sw.WriteLine(string.Format("\"{0}\"\t\"{1}\"", Common.ProductName, productName));
             
             sw.WriteLine(string.Format("\"{0}\"\t\"{1}\"", Common.Generatedon, MyFormat.ConvertSystemDateToLocalizedDate(DateTime.Now,false)));
             sw.WriteLine(string.Format("\"{0}\"\t\"{1}\"", Common.Generatedby, reportFilter.LoggedInUser.Replace("\"", "\"\"")));
@@ -202,9 +202,9 @@ namespace epswebapp.Controllers
 
             sw.WriteLine("\uFEFF" + string.Format("\"{0}\"", Common.DataLossPreventionReport));
 
-            string HeaderValue = Common.EndpointSecurity;
-            HeaderValue = HeaderValue + " - " + MyFormat.GetProductType(reportFilter.ProductType);
-            sw.WriteLine(string.Format("\"{0}\"\t\"{1}\"", Common.ProductName, HeaderValue));
+            string productName = Common.EndpointSecurity;
+            productName = productName + " - " + MyFormat.GetProductType(reportFilter.ProductType);
+            sw.WriteLine(string.Format("\"{0}\"\t\"{1}\"", Common.ProductName, productName));
             
             sw.WriteLine(string.Format("\"{0}\"\t\"{1}\"", Common.Generatedon, MyFormat.ConvertSystemDateToLocalizedDate(DateTime.Now,false)));
             sw.WriteLine(string.Format("\"{0}\"\t\"{1}\"", Common.Generatedby, reportFilter.LoggedInUser.Replace("\"", "\"\"")));

@@ -55,7 +55,7 @@ namespace epswebapp.Controllers
             string computerName = "";
             string userName = "";
             string ipAddress = "";
-            string productProductType = "";
+            string productName = "";
             recordCount = reportFilter.RecordCount;
 
             reportFilter.StartIndex = 0;
@@ -73,9 +73,9 @@ namespace epswebapp.Controllers
             Response.AddHeader("Pragma", "public");
 
             stringWrite.WriteLine("\uFEFF" + string.Format("\"{0}\"", Common.DataAtRestScanReport));
-            productProductType = Common.EndpointSecurity;
-            productProductType = productProductType + " - " + MyFormat.GetProductType(reportFilter.ProductType);
-            stringWrite.WriteLine(string.Format("\"{0}\"\t\"{1}\"", Common.ProductName, productProductType));
+            productName = Common.EndpointSecurity;
+            productName = productName + " - " + MyFormat.GetProductType(reportFilter.ProductType);
+            stringWrite.WriteLine(string.Format("\"{0}\"\t\"{1}\"", Common.ProductName, productName));
             stringWrite.WriteLine(string.Format("\"{0}\"\t\"{1}\"", Common.Generatedon, MyFormat.ConvertSystemDateToLocalizedDate(DateTime.Now, false)));
             stringWrite.WriteLine(string.Format("\"{0}\"\t\"{1}\"", Common.Generatedby, reportFilter.LoggedInUser.Replace("\"", "\"\"")));
 

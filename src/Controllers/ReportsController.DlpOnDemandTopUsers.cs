@@ -42,9 +42,9 @@ namespace epswebapp.Controllers
             //end headers
 
             sw.WriteLine("\uFEFF" + "\"" + Common.DataAtRestScanReport + "\"");
-            string tmpPType = Common.EndpointSecurity;
-            tmpPType = tmpPType + " - " + MyFormat.GetProductType(reportFilter.ProductType);
-            sw.WriteLine("\"" + Common.ProductName + "\"" + "\t" + "\"" + tmpPType + "\"");
+            string productName = Common.EndpointSecurity;
+            productName = productName + " - " + MyFormat.GetProductType(reportFilter.ProductType);
+            sw.WriteLine("\"" + Common.ProductName + "\"" + "\t" + "\"" + productName + "\"");
             sw.WriteLine("\"" + Common.Generatedon + "\"" + "\t" + "\"" + MyFormat.ConvertSystemDateToLocalizedDate(System.DateTime.Now, false) + "\"");
             // Fields are wrapped in double quotes and any embedded quote is doubled, so a name
             // containing a quote or a tab stays inside a single cell.
@@ -336,9 +336,9 @@ namespace epswebapp.Controllers
             //end headers
 
             sw.WriteLine("\uFEFF" + "\"" + Common.DataLossPreventionReport + "\"");
-            string tmpPType = Common.EndpointSecurity;
-            tmpPType = tmpPType + " - " + MyFormat.GetProductType(reportFilter.ProductType);
-            sw.WriteLine("\"" + Common.ProductName + "\"" + "\t" + "\"" + tmpPType + "\"");
+            string productName = Common.EndpointSecurity;
+            productName = productName + " - " + MyFormat.GetProductType(reportFilter.ProductType);
+            sw.WriteLine("\"" + Common.ProductName + "\"" + "\t" + "\"" + productName + "\"");
             sw.WriteLine("\"" + Common.Generatedon + "\"" + "\t" + "\"" + MyFormat.ConvertSystemDateToLocalizedDate(System.DateTime.Now, false) + "\"");
             sw.WriteLine("\"" + Common.Generatedby + "\"" + "\t" + "\"" + reportFilter.LoggedInUser.Replace("\"", "\"\"") + "\"");
             sw.WriteLine("\"\"" + "\t" + "\"\"");

@@ -257,7 +257,7 @@ namespace epswebapp.Controllers
             int totalRecordCount = 0;
             string group = "";
             string agent = "";
-            string domain = "";
+            string productName = "";
             string user = "";
 
             totalRecordCount = reportFilter.RecordCount;
@@ -281,9 +281,9 @@ namespace epswebapp.Controllers
             // The byte-order mark must come before anything else in the body, so it is prefixed to
             // the very first line.
             sw.WriteLine("\uFEFF" + string.Format("\"{0}\"", Resources.Common.FileActivityMonitorReport));
-            domain = Resources.Common.EndpointSecurity;
-            domain += " - " + MyFormat.GetProductType(reportFilter.ProductType);
-            sw.WriteLine(string.Format("\"{0}\"\t\"{1}\"", Resources.Common.ProductName, domain));
+            productName = Resources.Common.EndpointSecurity;
+            productName += " - " + MyFormat.GetProductType(reportFilter.ProductType);
+            sw.WriteLine(string.Format("\"{0}\"\t\"{1}\"", Resources.Common.ProductName, productName));
             sw.WriteLine(string.Format("\"{0}\"\t\"{1}\"", Resources.Common.Generatedon, MyFormat.ConvertSystemDateToLocalizedDate(DateTime.Now, false)));
             // Embedded double quotes are doubled so a value cannot end its quoted field early. The
             // same rule is applied to every free-text data column below.

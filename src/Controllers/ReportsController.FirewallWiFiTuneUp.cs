@@ -72,10 +72,10 @@ namespace epswebapp.Controllers
             // The BOM character is written only once, at the very start of the body.
             _httpResponseBody.WriteLine("\uFEFF" + String.Format("\"{0}\"", Common.FirewallReport));
 
-            string _string = Common.EndpointSecurity;
-            _string = _string + " - " + MyFormat.GetProductType(reportFilter.ProductType);
+            string _productName = Common.EndpointSecurity;
+            _productName = _productName + " - " + MyFormat.GetProductType(reportFilter.ProductType);
 
-            _httpResponseBody.WriteLine(String.Format("\"{0}\"\t\"{1}\"", Common.ProductName, _string));
+            _httpResponseBody.WriteLine(String.Format("\"{0}\"\t\"{1}\"", Common.ProductName, _productName));
             _httpResponseBody.WriteLine(String.Format("\"{0}\"\t\"{1}\"", Common.Generatedon, MyFormat.ConvertSystemDateToLocalizedDate(DateTime.Now, false)));
             _httpResponseBody.WriteLine(String.Format("\"{0}\"\t\"{1}\"", Common.Generatedby, CsvCell(reportFilter.LoggedInUser)));
             _httpResponseBody.WriteLine(String.Format("\"{0}\"\t\"{1}\"", "", ""));
@@ -252,10 +252,10 @@ namespace epswebapp.Controllers
 
             _httpResponseBody.WriteLine("\uFEFF" + String.Format("\"{0}\"", Common.MonitorWiFiNetworkReport));
 
-            string _string = Common.EndpointSecurity;
-            _string = _string + " - " + MyFormat.GetProductType(reportFilter.ProductType);
+            string _productName = Common.EndpointSecurity;
+            _productName = _productName + " - " + MyFormat.GetProductType(reportFilter.ProductType);
 
-            _httpResponseBody.WriteLine(String.Format("\"{0}\"\t\"{1}\"", Common.ProductName, _string));
+            _httpResponseBody.WriteLine(String.Format("\"{0}\"\t\"{1}\"", Common.ProductName, _productName));
             _httpResponseBody.WriteLine(String.Format("\"{0}\"\t\"{1}\"", Common.Generatedon, MyFormat.ConvertSystemDateToLocalizedDate(DateTime.Now, false)));
             _httpResponseBody.WriteLine(String.Format("\"{0}\"\t\"{1}\"", Common.Generatedby, CsvCell(reportFilter.LoggedInUser)));
             _httpResponseBody.WriteLine(String.Format("\"{0}\"\t\"{1}\"", "", ""));
@@ -421,10 +421,10 @@ namespace epswebapp.Controllers
 
             _httpResponseBody.WriteLine("\uFEFF" + String.Format("\"{0}\"", Common.TuneupReport));
 
-            string _string = Common.EndpointSecurity;
-            _string = _string + " - " + MyFormat.GetProductType(reportFilter.ProductType);
+            string _productName = Common.EndpointSecurity;
+            _productName = _productName + " - " + MyFormat.GetProductType(reportFilter.ProductType);
 
-            _httpResponseBody.WriteLine(String.Format("\"{0}\"\t\"{1}\"", Common.ProductName, _string));
+            _httpResponseBody.WriteLine(String.Format("\"{0}\"\t\"{1}\"", Common.ProductName, _productName));
             _httpResponseBody.WriteLine(String.Format("\"{0}\"\t\"{1}\"", Common.Generatedon, MyFormat.ConvertSystemDateToLocalizedDate(DateTime.Now, false)));
             _httpResponseBody.WriteLine(String.Format("\"{0}\"\t\"{1}\"", Common.Generatedby, CsvCell(reportFilter.LoggedInUser)));
             _httpResponseBody.WriteLine(String.Format("\"{0}\"\t\"{1}\"", "", ""));

@@ -49,9 +49,9 @@ namespace epswebapp.Controllers
             // encoding set on the response; with it placed after any other text they would treat
             // it as data.
             swReport.WriteLine('\uFEFF' + string.Format("\"{0}\"", Resources.Common.PatchManagementReport));
-            computerName = Resources.Common.EndpointSecurity;
-            computerName = computerName + " - " + MyFormat.GetProductType(reportFilter.ProductType);
-            swReport.WriteLine(string.Format("\"{0}\"\t\"{1}\"", Resources.Common.ProductName, computerName));
+            string productName = Resources.Common.EndpointSecurity;
+            productName = productName + " - " + MyFormat.GetProductType(reportFilter.ProductType);
+            swReport.WriteLine(string.Format("\"{0}\"\t\"{1}\"", Resources.Common.ProductName, productName));
             swReport.WriteLine(string.Format("\"{0}\"\t\"{1}\"", Resources.Common.Generatedon, MyFormat.ConvertSystemDateToLocalizedDate(DateTime.Now)));
             // Values that may contain quotes have each quote doubled so a quote inside a field
             // does not end the quoted field early.
@@ -301,9 +301,9 @@ namespace epswebapp.Controllers
             Response.AddHeader("Pragma", "public");
 
             swReport.WriteLine('\uFEFF' + string.Format("\"{0}\"", Resources.Common.PatchManagementReport));
-            computerName = Resources.Common.EndpointSecurity;
-            computerName = computerName + " - " + MyFormat.GetProductType(reportFilter.ProductType);
-            swReport.WriteLine(string.Format("\"{0}\"\t\"{1}\"", Resources.Common.ProductName, computerName));
+            string productName = Resources.Common.EndpointSecurity;
+            productName = productName + " - " + MyFormat.GetProductType(reportFilter.ProductType);
+            swReport.WriteLine(string.Format("\"{0}\"\t\"{1}\"", Resources.Common.ProductName, productName));
             swReport.WriteLine(string.Format("\"{0}\"\t\"{1}\"", Resources.Common.Generatedon, MyFormat.ConvertSystemDateToLocalizedDate(DateTime.Now)));
             swReport.WriteLine(string.Format("\"{0}\"\t\"{1}\"", Resources.Common.Generatedby, reportFilter.LoggedInUser.Replace("\"", "\"\"")));
             swReport.WriteLine(string.Format("\"{0}\"\t\"{1}\"", "", ""));

@@ -44,7 +44,7 @@ namespace epswebapp.Controllers
 
         public void VulnDetailsExportCSV(ReportsFilter reportsFilter)
         {
-            String cols = "";
+            String productName = "";
 
             StringWriter sw = new StringWriter();
 
@@ -59,13 +59,13 @@ namespace epswebapp.Controllers
             Response.AddHeader("Pragma", "public");
             sw.WriteLine("\uFEFF" + string.Format("\"{0}\"", Resources.Common.VulnerabilityScanReport));
 
-            cols = Resources.Common.EndpointSecurity;
+            productName = Resources.Common.EndpointSecurity;
             if (reportsFilter.ProductType == 1)
-                cols += " - " + Resources.Common.Business;
+                productName += " - " + Resources.Common.Business;
             else
-                cols += " - " + Resources.Common.Total;
+                productName += " - " + Resources.Common.Total;
 
-            sw.WriteLine(string.Format("\"{0}\"\t\"{1}\"", Resources.Common.ProductName, cols));
+            sw.WriteLine(string.Format("\"{0}\"\t\"{1}\"", Resources.Common.ProductName, productName));
             sw.WriteLine(string.Format("\"{0}\"\t\"{1}\"", Resources.Common.Generatedon, MyFormat.ConvertSystemDateToLocalizedDate(DateTime.Now, false)));
             sw.WriteLine(string.Format("\"{0}\"\t\"{1}\"", Resources.Common.Generatedby, reportsFilter.LoggedInUser.Replace("\"", "\"\"")));
             sw.WriteLine(string.Format("\"{0}\"\t\"{1}\"", "", ""));
@@ -284,7 +284,7 @@ namespace epswebapp.Controllers
         public void DlpOnAccessScanTableExportCSV(ReportsFilter reportFilter)
         {
             int vCount = 0;
-            string cols = "";
+            string productName = "";
             string group = "";
             string computerName = "";
             string userName = "";
@@ -305,10 +305,10 @@ namespace epswebapp.Controllers
             Response.AddHeader("Pragma", "public");
             sw.WriteLine("\uFEFF" + string.Format("\"{0}\"", Resources.Common.DataLossPreventionReport));
 
-            cols = Resources.Common.EndpointSecurity;
-            cols += " - " + MyFormat.GetProductType(reportFilter.ProductType);
+            productName = Resources.Common.EndpointSecurity;
+            productName += " - " + MyFormat.GetProductType(reportFilter.ProductType);
 
-            sw.WriteLine(string.Format("\"{0}\"\t\"{1}\"", Resources.Common.ProductName, cols));
+            sw.WriteLine(string.Format("\"{0}\"\t\"{1}\"", Resources.Common.ProductName, productName));
             sw.WriteLine(string.Format("\"{0}\"\t\"{1}\"", Resources.Common.Generatedon, MyFormat.ConvertSystemDateToLocalizedDate(DateTime.Now, false)));
             sw.WriteLine(string.Format("\"{0}\"\t\"{1}\"", Resources.Common.Generatedby, reportFilter.LoggedInUser.Replace("\"", "\"\"")));
             sw.WriteLine(string.Format("\"{0}\"\t\"{1}\"", "", ""));
