@@ -43,11 +43,11 @@ namespace epswebapp.Controllers
 
             // Generate CSV
             StringWriter csvRowStringWriter = new StringWriter();
-            string headerStringWriter = "attachment; filename=" + "DDOSAttack" + ".csv";
+            string attachment = "attachment; filename=" + "DDOSAttack" + ".csv";
             Response.Clear();
             Response.ClearHeaders();
             Response.ClearContent();
-            Response.AddHeader("content-disposition", headerStringWriter);
+            Response.AddHeader("content-disposition", attachment);
             Response.ContentType = "text/csv";
             // UTF-16 output together with the leading byte-order mark written below lets
             // spreadsheet programs read non-ASCII names and tab-separated columns correctly.
@@ -188,11 +188,11 @@ namespace epswebapp.Controllers
             reportFilter.MaxRecords = recordCount;
 
             StringWriter csvRowStringWriter = new StringWriter();
-            string headerStringWriter = "attachment; filename=" + "AssetManagement" + ".csv";
+            string attachment = "attachment; filename=" + "AssetManagement" + ".csv";
             Response.Clear();
             Response.ClearHeaders();
             Response.ClearContent();
-            Response.AddHeader("content-disposition", headerStringWriter);
+            Response.AddHeader("content-disposition", attachment);
             Response.ContentType = "text/csv";
             Response.ContentEncoding = Encoding.Unicode;
             Response.AddHeader("Pragma", "public");
@@ -323,11 +323,11 @@ namespace epswebapp.Controllers
             StringWriter csvRowStringWriter = new StringWriter();
             // The file name is the same as the hardware export's, so both downloads arrive as
             // AssetManagement.csv.
-            string headerStringWriter = "attachment; filename=" + "AssetManagement" + ".csv";
+            string attachment = "attachment; filename=" + "AssetManagement" + ".csv";
             Response.Clear();
             Response.ClearHeaders();
             Response.ClearContent();
-            Response.AddHeader("content-disposition", headerStringWriter);
+            Response.AddHeader("content-disposition", attachment);
             Response.ContentType = "text/csv";
             Response.ContentEncoding = Encoding.Unicode;
             Response.AddHeader("Pragma", "public");

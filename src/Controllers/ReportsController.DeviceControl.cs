@@ -99,7 +99,7 @@ namespace epswebapp.Controllers
             // with the response we will both 'write' to the client browser and 
             // set the headers, thereby telling the browser that this
             // is not a normal response but rather a file.     
-            var filename = "attachment; filename=AdvancedDeviceControl.csv";
+            var attachment = "attachment; filename=AdvancedDeviceControl.csv";
 
             // clear out the response completely
             Response.Clear(); 
@@ -108,7 +108,7 @@ namespace epswebapp.Controllers
             Response.ClearHeaders();
             Response.ClearContent(); 
 
-            Response.AddHeader("content-disposition", filename);
+            Response.AddHeader("content-disposition", attachment);
             Response.ContentType = "text/csv";
             Response.ContentEncoding = Encoding.Unicode;
             Response.AddHeader("Pragma", "public");
@@ -265,14 +265,14 @@ namespace epswebapp.Controllers
             // with the response we will both 'write' to the client browser and 
             // set the headers, thereby telling the browser that this
             // is not a normal response but rather a file.     
-            var filename = "attachment; filename=AdvancedDeviceControl.csv";
+            var attachment = "attachment; filename=AdvancedDeviceControl.csv";
 
             // clear out the response completely
             Response.Clear(); 
             Response.ClearHeaders();
             Response.ClearContent(); 
 
-            Response.AddHeader("content-disposition", filename);
+            Response.AddHeader("content-disposition", attachment);
             Response.ContentType = "text/csv";
             Response.ContentEncoding = Encoding.Unicode;
             Response.AddHeader("Pragma", "public");
@@ -407,14 +407,14 @@ namespace epswebapp.Controllers
             // with the response we will both 'write' to the client browser and 
             // set the headers, thereby telling the browser that this
             // is not a normal response but rather a file.     
-            var filename = "attachment; filename=AdvancedDeviceControl.csv";
+            var attachment = "attachment; filename=AdvancedDeviceControl.csv";
 
             // clear out the response completely
             Response.Clear(); 
             Response.ClearHeaders();
             Response.ClearContent(); 
 
-            Response.AddHeader("content-disposition", filename);
+            Response.AddHeader("content-disposition", attachment);
             Response.ContentType = "text/csv";
             Response.ContentEncoding = Encoding.Unicode;
             Response.AddHeader("Pragma", "public");

@@ -127,12 +127,12 @@ namespace epswebapp.Controllers
 
             var stringWriter = new StringWriter();
 
-            var csvName = "attachment; filename=IntrusionPrevention.csv";
+            var attachment = "attachment; filename=IntrusionPrevention.csv";
 
             Response.Clear();
             Response.ClearHeaders();
             Response.ClearContent();
-            Response.AddHeader("content-disposition", csvName);
+            Response.AddHeader("content-disposition", attachment);
             Response.ContentType = "text/csv";
             // UTF-16 encoding together with the leading BOM lets spreadsheet programs detect the
             // encoding of localized text. Fields are tab-separated and quoted.
@@ -277,12 +277,12 @@ namespace epswebapp.Controllers
 
             var stringWriter = new StringWriter();
 
-            var csvName = "attachment; filename=PortScan.csv";
+            var attachment = "attachment; filename=PortScan.csv";
 
             Response.Clear();
             Response.ClearHeaders();
             Response.ClearContent();
-            Response.AddHeader("content-disposition", csvName);
+            Response.AddHeader("content-disposition", attachment);
             Response.ContentType = "text/csv";
             Response.ContentEncoding = new System.Text.UnicodeEncoding();
             Response.AddHeader("Pragma", "public");
