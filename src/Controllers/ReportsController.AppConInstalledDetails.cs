@@ -153,10 +153,10 @@ namespace epswebapp.Controllers
                 
                 reportFilter.MaxRecords = CSVRecordsPerBatch;
 
-                List<AppConApplicationInstalled> systemsInfoList = ReportsDbHelper.GetAppConAppInstalledDetailsReportsTable(reportFilter);
+                List<AppConApplicationInstalled> installedApps = ReportsDbHelper.GetAppConAppInstalledDetailsReportsTable(reportFilter);
 
                 StringBuilder sb;
-                foreach (var row in systemsInfoList)
+                foreach (var row in installedApps)
                 {
                     sb = stringWrite.GetStringBuilder();
                     // The writer's buffer is emptied before each row so that ToString returns only
@@ -258,10 +258,10 @@ namespace epswebapp.Controllers
 
                 reportFilter.MaxRecords = CSVRecordsPerBatch;
 
-                List<AppConApplicationInstalled> systemsInfoList = ReportsDbHelper.GetAppConAppInstalledDetailsReportsTable(reportFilter);
+                List<AppConApplicationInstalled> installedApps = ReportsDbHelper.GetAppConAppInstalledDetailsReportsTable(reportFilter);
 
                 
-                foreach (var row in systemsInfoList)
+                foreach (var row in installedApps)
                 {
                     sb = stringWrite.GetStringBuilder();
                     // The writer's buffer is emptied before each row so that ToString returns only
@@ -303,10 +303,10 @@ namespace epswebapp.Controllers
             {                
                 reportFilter.MaxRecords = CSVRecordsPerBatch;
 
-                List<AppConApplicationInstalled> systemsInfoList = ReportsDbHelper.GetAppConAppInstalledDetailsReportsTable(reportFilter);
+                List<AppConApplicationInstalled> installedApps = ReportsDbHelper.GetAppConAppInstalledDetailsReportsTable(reportFilter);
 
 
-                foreach (var row in systemsInfoList)
+                foreach (var row in installedApps)
                 {
                     sb = stringWrite.GetStringBuilder();
                     // The writer's buffer is emptied before each row so that ToString returns only
@@ -401,10 +401,10 @@ namespace epswebapp.Controllers
             {                
                 reportFilter.MaxRecords = CSVRecordsPerBatch;
 
-                List<AppConApplicationInstalled> systemsInfoList = ReportsDbHelper.GetAppConAppInstalledDetailsReportsTable(reportFilter);
+                List<AppConApplicationInstalled> installedApps = ReportsDbHelper.GetAppConAppInstalledDetailsReportsTable(reportFilter);
 
                 StringBuilder sb;
-                foreach (var row in systemsInfoList)
+                foreach (var row in installedApps)
                 {
                     sb = stringWrite.GetStringBuilder();
                     // The writer's buffer is emptied before each row so that ToString returns only

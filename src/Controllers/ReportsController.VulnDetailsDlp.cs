@@ -237,11 +237,11 @@ namespace epswebapp.Controllers
                 reportTypeList.Add(new KeyValuePair<string, int>(Resources.Common.Tabular, (int)e_ReportType.TABULAR));
                 reportsFilter.ReportTypeList = reportTypeList;
 
-                List<KeyValuePair<string, int>> channelList = new List<KeyValuePair<string, int>>();
-                channelList.Add(new KeyValuePair<string, int>(Resources.Common.All, 0));
-                channelList.Add(new KeyValuePair<string, int>(Resources.Common.ConfidentialData, (int)Constants.EnumProtectionType.ConfidentialData));
-                channelList.Add(new KeyValuePair<string, int>(Resources.Common.UserDefinedDictionary, (int)Constants.EnumProtectionType.UserDefinedDict));
-                reportsFilter.ContentTypeList = channelList;
+                List<KeyValuePair<string, int>> contentTypeList = new List<KeyValuePair<string, int>>();
+                contentTypeList.Add(new KeyValuePair<string, int>(Resources.Common.All, 0));
+                contentTypeList.Add(new KeyValuePair<string, int>(Resources.Common.ConfidentialData, (int)Constants.EnumProtectionType.ConfidentialData));
+                contentTypeList.Add(new KeyValuePair<string, int>(Resources.Common.UserDefinedDictionary, (int)Constants.EnumProtectionType.UserDefinedDict));
+                reportsFilter.ContentTypeList = contentTypeList;
 
                 return View(reportsFilter);
             }
