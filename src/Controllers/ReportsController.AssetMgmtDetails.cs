@@ -56,10 +56,10 @@ namespace epswebapp.Controllers
                 ViewBag.TotalRecordCount = totalRecords;
                 return View(ReportsDbHelper.GetAssetMgmtReportsChartTable(reportFilter));
             }
-            catch (Exception sqlx)
+            catch (Exception ex)
             {
-                Log.Error(sqlx);
-                return MyFormat.SetAndReturnErrorResponseStatus(sqlx);
+                Log.Error(ex);
+                return MyFormat.SetAndReturnErrorResponseStatus(ex);
             }
         }
 
@@ -162,10 +162,10 @@ namespace epswebapp.Controllers
                 ViewBag.TotalRecordCount = totalRecords;
                 return View(ReportsDbHelper.GetAssetMgmtReportsChartTable(reportFilter));
             }
-            catch (Exception sqlx)
+            catch (Exception ex)
             {
-                Log.Error(sqlx);
-                return MyFormat.SetAndReturnErrorResponseStatus(sqlx);
+                Log.Error(ex);
+                return MyFormat.SetAndReturnErrorResponseStatus(ex);
             }
         }
 
@@ -279,10 +279,10 @@ namespace epswebapp.Controllers
 
                 return View(reportFilter);
             }
-            catch (Exception sqlx)
+            catch (Exception ex)
             {
-                Log.Error(sqlx);
-                return MyFormat.SetAndReturnErrorResponseStatus(sqlx);
+                Log.Error(ex);
+                return MyFormat.SetAndReturnErrorResponseStatus(ex);
             }
         }
         public ActionResult AssetCurrentStatus()
@@ -305,10 +305,10 @@ namespace epswebapp.Controllers
                 reportFilter.LastShutdownBefore = MyFormat.ConvertSystemDateToLocalizedDate(DateTime.Now, false);
                 return View(reportFilter);
             }
-            catch (Exception sqlx)
+            catch (Exception ex)
             {
-                Log.Error(sqlx);
-                return MyFormat.SetAndReturnErrorResponseStatus(sqlx);
+                Log.Error(ex);
+                return MyFormat.SetAndReturnErrorResponseStatus(ex);
             }
         }
         public ActionResult AssetsCurrentStatusTable(ReportsFilter reportFilter)
@@ -324,10 +324,10 @@ namespace epswebapp.Controllers
                 ViewBag.TotalRecordCount = totalRecords;
                 return View(ReportsDbHelper.GetCurrentAssetReportsTable(reportFilter));
             }
-            catch (Exception sqlx)
+            catch (Exception ex)
             {
-                Log.Error(sqlx);
-                return MyFormat.SetAndReturnErrorResponseStatus(sqlx);
+                Log.Error(ex);
+                return MyFormat.SetAndReturnErrorResponseStatus(ex);
             }
         }
         #endregion
