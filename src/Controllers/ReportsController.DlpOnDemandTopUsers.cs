@@ -68,8 +68,6 @@ namespace epswebapp.Controllers
             else
                 uname = reportFilter.UserName;
 
-            // Unlike the endpoint and user fields, the group name is written without doubling its
-            // quotes.
             sw.WriteLine("\"" + Common.Group + "\"" + "\t" + "\"" + (grp ?? "").Replace("\"", "\"\"") + "\"");
             sw.WriteLine("\"" + Common.EndpointName + "\"" + "\t" + "\"" + endpoint.Replace("\"", "\"\"") + "\"");
             sw.WriteLine("\"" + Common.UserName + "\"" + "\t" + "\"" + uname.Replace("\"", "\"\"") + "\"");
