@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Net.Security;
 using System.Text;
@@ -250,7 +249,6 @@ namespace epswebapp.Controllers {
                 Dictionary<string,NotDownloadedPatchInfo> notDownloadedPatchDic = GetNotDownloadedPatchDic();
                 Log.Debug("Clients -> StartDownload: notDownloadedPatchDic.Count="+notDownloadedPatchDic.Count);
                 foreach(KeyValuePair<string,NotDownloadedPatchInfo> item in notDownloadedPatchDic) {
-                    HttpClient pmClient = new HttpClient();
                     DownloadUpdateInfo pmDownloadPatchInfo = new DownloadUpdateInfo();
                     // The array is sized to the server's update list, and each slot below is
                     // filled from that list at the same index.
