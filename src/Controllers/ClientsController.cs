@@ -31,10 +31,10 @@ namespace epswebapp.Controllers {
                 List<KeyValuePair<string,int>> SeverityList = new List<KeyValuePair<string,int>>();
                 // The stored severity codes do not follow display order: Critical is 3 and Low is
                 // 0, while Unspecified is 4 and is listed last.
-                SeverityList.Add(new KeyValuePair<string,int>(Resources.Common.Critical,3));
-                SeverityList.Add(new KeyValuePair<string,int>(Resources.Common.Important,2));
-                SeverityList.Add(new KeyValuePair<string,int>(Resources.Common.Moderate,1));
-                SeverityList.Add(new KeyValuePair<string,int>(Resources.Common.Low,0));
+                SeverityList.Add(new KeyValuePair<string,int>(Resources.Common.Critical,(int)Constants.SEVERITY.CRITICAL));
+                SeverityList.Add(new KeyValuePair<string,int>(Resources.Common.Important,(int)Constants.SEVERITY.IMPORTANT));
+                SeverityList.Add(new KeyValuePair<string,int>(Resources.Common.Moderate,(int)Constants.SEVERITY.MODERATE));
+                SeverityList.Add(new KeyValuePair<string,int>(Resources.Common.Low,(int)Constants.SEVERITY.LOW));
                 SeverityList.Add(new KeyValuePair<string,int>(Resources.Common.Unspecified,4));
                 patchFilter.SeverityList = SeverityList;
                 //RestartRequired
