@@ -96,7 +96,7 @@ namespace epswebapp.Controllers {
             int totalCount = 0;
             string groupName = "";
             string computerName = "";
-            string pName = "";
+            string productName = "";
             // The record count comes from the client's filter, not from a fresh query, and it
             // decides how many batches the loop below reads. Rows beyond this count are never
             // exported.
@@ -115,9 +115,9 @@ namespace epswebapp.Controllers {
 
             //Write BOM to csv file before writing text data in it
             sw.WriteLine("\uFEFF" + string.Format("\"{0}\"",Resources.Common.PatchInstall));
-            pName = Resources.Common.EndpointSecurity;
-            pName += " - " + MyFormat.GetProductType(patchFilter.ProductType);
-            sw.WriteLine(string.Format("\"{0}\"\t\"{1}\"",Resources.Common.ProductName,pName));
+            productName = Resources.Common.EndpointSecurity;
+            productName += " - " + MyFormat.GetProductType(patchFilter.ProductType);
+            sw.WriteLine(string.Format("\"{0}\"\t\"{1}\"",Resources.Common.ProductName,productName));
             sw.WriteLine(string.Format("\"{0}\"\t\"{1}\"",Resources.Common.Generatedon,MyFormat.ConvertSystemDateToLocalizedDate(DateTime.Now,false)));
             // Inner double quotes are doubled so the value stays inside one quoted field. Only the
             // fields that call Replace are escaped this way.
@@ -434,7 +434,7 @@ namespace epswebapp.Controllers {
             int totalCount = 0;
             string groupName = "";
             string computerName = "";
-            string pName = "";
+            string productName = "";
             totalCount = patchFilter.TotalCount;
             StringWriter sw = new StringWriter();
             string filename = "attachment; filename=AffectedEndpoints.csv";
@@ -448,9 +448,9 @@ namespace epswebapp.Controllers {
 
             //Write BOM to csv file before writing text data in it
             sw.WriteLine("\uFEFF" + string.Format("\"{0}\"",Resources.Common.AffectedEndpoints));
-            pName = Resources.Common.EndpointSecurity;
-            pName += " - " + MyFormat.GetProductType(patchFilter.ProductType);
-            sw.WriteLine(string.Format("\"{0}\"\t\"{1}\"",Resources.Common.ProductName,pName));
+            productName = Resources.Common.EndpointSecurity;
+            productName += " - " + MyFormat.GetProductType(patchFilter.ProductType);
+            sw.WriteLine(string.Format("\"{0}\"\t\"{1}\"",Resources.Common.ProductName,productName));
             sw.WriteLine(string.Format("\"{0}\"\t\"{1}\"",Resources.Common.Generatedon,MyFormat.ConvertSystemDateToLocalizedDate(DateTime.Now,false)));
             sw.WriteLine(string.Format("\"{0}\"\t\"{1}\"",Resources.Common.Generatedby,patchFilter.LoggedInUser.Replace("\"","\"\"")));
             if(patchFilter.GroupId == 0) {
