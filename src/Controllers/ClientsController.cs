@@ -295,24 +295,24 @@ namespace epswebapp.Controllers {
             try {
                 Log.Info("Clients -> StartInstall: START");
                 if(allSelectedPatchIds.Count > 0) {
-                    List<KeyValuePair<string,int>> dataList = new List<KeyValuePair<string,int>>();
+                    List<KeyValuePair<string,int>> clients = new List<KeyValuePair<string,int>>();
                     // The current timestamp in yyyyMMddHHmmss form becomes the random query value,
                     // for example 20240131142530, so repeated calls within one second share it.
                     var random = Int64.Parse(DateTime.Now.ToString("yyyyMMddHHmmss"));
-                    dataList = ClientsDbHelper.GetClientGuidFromPatchIds(allSelectedPatchIds);
-                    if(dataList.Count > 0) {
+                    clients = ClientsDbHelper.GetClientGuidFromPatchIds(allSelectedPatchIds);
+                    if(clients.Count > 0) {
                         var cgiUrl = MyFormat.getUrl("cgiurl") + "/cgi/clntmngr.cgi?req=installpatch&random=" + random;
                         Log.Info("Clients -> StartInstall: cgiUrl="+cgiUrl);
                         var request = (System.Net.HttpWebRequest)System.Net.WebRequest.Create(cgiUrl);
                         request.Method = "POST";
-                        var xf = "xml=<patchinstall><GUIDs>";
-                        foreach(var d in dataList) {
+                        var formData = "xml=<patchinstall><GUIDs>";
+                        foreach(var client in clients) {
                             // Each key is the client GUID, and each value becomes the scantype
                             // attribute.
-                            xf += "<ClientGUID scantype ='" + d.Value + "'>" + d.Key + "</ClientGUID>";
+                            formData += "<ClientGUID scantype ='" + client.Value + "'>" + client.Key + "</ClientGUID>";
                         }
-                        xf += "</GUIDs></patchinstall>";
-                        var data = System.Text.Encoding.UTF8.GetBytes(xf);
+                        formData += "</GUIDs></patchinstall>";
+                        var data = System.Text.Encoding.UTF8.GetBytes(formData);
                         request.ContentType = "application/x-www-form-urlencoded";
                         request.ContentLength = data.Length;
                         using(Stream newStream = request.GetRequestStream()) {
@@ -324,8 +324,8 @@ namespace epswebapp.Controllers {
                         using(var reader = new StreamReader(response.GetResponseStream())) {
                             // The CGI reply is URL-decoded and only logged. It does not change what
                             // this method does.
-                            string outs = HttpUtility.UrlDecode(reader.ReadToEnd());
-                            Log.Debug("Clients -> StartInstall: CGI Response="+outs);
+                            string cgiResponse = HttpUtility.UrlDecode(reader.ReadToEnd());
+                            Log.Debug("Clients -> StartInstall: CGI Response="+cgiResponse);
                         }
                         Log.Info("Clients -> StartInstall: END");
                     } else {
@@ -365,28 +365,28 @@ namespace epswebapp.Controllers {
         [HttpGet]
         public ActionResult PatchEULA(int patchId) {
             try {
-                Patch pData = ClientsDbHelper.GetPatchEulaAgreement(patchId);
-                pData.PatchId = patchId;
+                Patch patch = ClientsDbHelper.GetPatchEulaAgreement(patchId);
+                patch.PatchId = patchId;
                 ViewBag.TimeOutUrl = TimeOutUrl;
                 // When the agreement text is not yet stored, it is fetched from the patch server
                 // and then cached in the database.
-                if(!pData.EulaDownloaded) {
+                if(!patch.EulaDownloaded) {
                     //Get EULA Agreement from the patch server if the EULA agreement is not existing in the database
-                    PMServerInfo pMSeverDetails = ClientsDbHelper.GetPMServerInfo(patchId);
+                    PMServerInfo pmServerInfo = ClientsDbHelper.GetPMServerInfo(patchId);
                     // An empty server name means no patch server is known, so the agreement stays
                     // empty and nothing is stored.
-                    if(pMSeverDetails.PMServer != "") {
-                        pData.EulaAgreement = MyFormat.GetEulaAgreement(pData.EulaUrl,pMSeverDetails);
+                    if(pmServerInfo.PMServer != "") {
+                        patch.EulaAgreement = MyFormat.GetEulaAgreement(patch.EulaUrl,pmServerInfo);
                     } else {
-                        pData.EulaAgreement = "";
+                        patch.EulaAgreement = "";
                     }
                     // Only a non-empty agreement is saved, so a failed fetch is tried again on the
                     // next visit.
-                    if(pData.EulaAgreement != "") {
-                        ClientsDbHelper.SetPatchEulaAgreement(pData.PatchId,pData.EulaAgreement);
+                    if(patch.EulaAgreement != "") {
+                        ClientsDbHelper.SetPatchEulaAgreement(patch.PatchId,patch.EulaAgreement);
                     }
                 }
-                return View(pData);
+                return View(patch);
             } catch(Exception ex) {
                 Log.Error(ex);
                 return MyFormat.SetAndReturnErrorResponseStatus(ex);
@@ -632,8 +632,8 @@ namespace epswebapp.Controllers {
                         onErrorPMs.Add(item.PatchServerId);
                     } else {
                         if(!pms.ContainsKey(item.PatchServer)) {
-                            var pmHost = new NotDownloadedPatchInfo(item.PatchServerId);
-                            pms.Add(item.PatchServer,pmHost);
+                            var notDownloadedPatchInfo = new NotDownloadedPatchInfo(item.PatchServerId);
+                            pms.Add(item.PatchServer,notDownloadedPatchInfo);
                         }
                         // The list is created on first use, in case the NotDownloadedPatchInfo
                         // constructor leaves it null.
