@@ -553,12 +553,11 @@ namespace epswebapp.Controllers {
         /* PatchInstallExclusionList */
         public ActionResult PatchInstallExclusionList() {
             try {
-                KeyValuePair<bool,bool> PatchInstallExclusionList = new KeyValuePair<bool,bool>();
-                PatchInstallExclusionList = ClientsDbHelper.GetPatchInstallExclusionSettings();
+                KeyValuePair<bool,bool> exclusionSettings = ClientsDbHelper.GetPatchInstallExclusionSettings();
                 // The flags are passed to the view as lowercase "true" or "false", which fits
                 // their use as script literals.
-                ViewBag.ExcludeBelowEndpoints = PatchInstallExclusionList.Key.ToString().ToLower();
-                ViewBag.ExcludeEndpointsServerOs = PatchInstallExclusionList.Value.ToString().ToLower();
+                ViewBag.ExcludeBelowEndpoints = exclusionSettings.Key.ToString().ToLower();
+                ViewBag.ExcludeEndpointsServerOs = exclusionSettings.Value.ToString().ToLower();
                 ViewBag.TimeOutUrl = TimeOutUrl;
                 return View();
             } catch(Exception ex) {
