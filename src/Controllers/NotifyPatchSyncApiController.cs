@@ -38,7 +38,7 @@ namespace epswebapp.Controllers
                 return 8001;
             }
 
-            bool chkNameOpened = false;
+            bool namedEventMissing = false;
             try
             {
                 Log.Info("NotifyPatchSyncApi: Check Named-Event exists with name: " + pmServerId);
@@ -54,10 +54,10 @@ namespace epswebapp.Controllers
             catch (WaitHandleCannotBeOpenedException)
             {
                 // 'WaitHandleCannotBeOpenedException' exception is expected if the event is not created
-                chkNameOpened = true;
+                namedEventMissing = true;
             }
 
-            if (chkNameOpened)
+            if (namedEventMissing)
             {
                 try
                 {
@@ -182,10 +182,10 @@ namespace epswebapp.Controllers
 
                 string metadataSyncAnchor = ApiDbHelper.GetPatchMetatdataSyncAnchor(pmServerId);
 
-                string anchor = JsonConvert.SerializeObject(metadataSyncAnchor);
-                anchor = "{\"Anchor\":" + anchor + "}";
+                string requestJson = JsonConvert.SerializeObject(metadataSyncAnchor);
+                requestJson = "{\"Anchor\":" + requestJson + "}";
 
-                responseFromServer = MyFormat.PostJsonToPmsWebService(pmServerId, "pmsvc/PMInterface.svc/GetPatchIdList", anchor);
+                responseFromServer = MyFormat.PostJsonToPmsWebService(pmServerId, "pmsvc/PMInterface.svc/GetPatchIdList", requestJson);
 
                 if (responseFromServer == "")
                 {
@@ -249,10 +249,10 @@ namespace epswebapp.Controllers
                             end = updatedPatchInfo.MaxUpdatesPerRequest;
                         }
 
-                        int countLoop = 1;
+                        int batchNumber = 1;
                         while (i < metadataMissingUpdateIDs.Count)
                         {
-                            Log.Info("NotifyPatchSyncApi -> Calling Metadata Batch No: " + countLoop);
+                            Log.Info("NotifyPatchSyncApi -> Calling Metadata Batch No: " + batchNumber);
 
                             // Set the 'end' index for this batch
                             end = i + updatedPatchInfo.MaxUpdatesPerRequest;
@@ -269,11 +269,11 @@ namespace epswebapp.Controllers
                                 updateIdBatch.Add(metadataMissingUpdateIDs[j]);
                             }
 
-                            anchor = JsonConvert.SerializeObject(updateIdBatch);
-                            anchor = "{\"UpdateIDs\":" + anchor + "}";
+                            requestJson = JsonConvert.SerializeObject(updateIdBatch);
+                            requestJson = "{\"UpdateIDs\":" + requestJson + "}";
 
                             // Requesting PMS and parsing response
-                            responseFromServer = MyFormat.PostJsonToPmsWebService(pmServerId, "pmsvc/PMInterface.svc/GetPatchMetadata", anchor);
+                            responseFromServer = MyFormat.PostJsonToPmsWebService(pmServerId, "pmsvc/PMInterface.svc/GetPatchMetadata", requestJson);
 
                             // A batch the server does not answer ends the sync; the anchor is kept, so the next sync asks again
                             if (responseFromServer == "")
@@ -301,10 +301,10 @@ namespace epswebapp.Controllers
                                 ApiDbHelper.SyncPatchMetadata(metadata);
                             }
 
-                            Log.Info("NotifyPatchSyncApi -> Metadata Batch No: " + countLoop + ", merging successful.");
+                            Log.Info("NotifyPatchSyncApi -> Metadata Batch No: " + batchNumber + ", merging successful.");
 
                             i = i + updatedPatchInfo.MaxUpdatesPerRequest;
-                            countLoop++;
+                            batchNumber++;
                         }
 
                         #endregion
