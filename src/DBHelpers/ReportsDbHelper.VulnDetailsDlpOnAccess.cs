@@ -17,7 +17,7 @@ namespace epswebapp.DBHelpers
         /// </summary>
         public static Vulnerability GetVulnDetails(int rowId, int clientId, int userId)
         {
-            var arg = new Vulnerability();
+            var vulnerability = new Vulnerability();
             using (MySqlConnection conn = GetConnection())
             {
                 string sp = "vuln_rpt_get_vuln_details_pr";
@@ -35,25 +35,25 @@ namespace epswebapp.DBHelpers
                     while (objMyDataReader.Read())
                     {
 
-                        arg.IncDateTime = objMyDataReader.GetDateTime("incident_date");
-                        arg.OS = objMyDataReader.GetString("osVersion");
-                        arg.ScanTypeId = objMyDataReader.GetInt32("scan_type");
-                        arg.CveId = objMyDataReader.GetString("cve_id");
-                        arg.VulnerabilityTitle = objMyDataReader.GetString("vuln_title");
-                        arg.SeverityId = objMyDataReader.GetInt32("severity");
+                        vulnerability.IncDateTime = objMyDataReader.GetDateTime("incident_date");
+                        vulnerability.OS = objMyDataReader.GetString("osVersion");
+                        vulnerability.ScanTypeId = objMyDataReader.GetInt32("scan_type");
+                        vulnerability.CveId = objMyDataReader.GetString("cve_id");
+                        vulnerability.VulnerabilityTitle = objMyDataReader.GetString("vuln_title");
+                        vulnerability.SeverityId = objMyDataReader.GetInt32("severity");
                         // base_metrics may be NULL and is mapped to an empty string. The other
                         // columns here are read with GetString/GetInt32, which throw on a NULL
                         // value.
-                        arg.BaseMetrics = objMyDataReader.IsDBNull(objMyDataReader.GetOrdinal("base_metrics")) ? "" : objMyDataReader.GetString("base_metrics");
-                        arg.Vendor = objMyDataReader.GetString("vendor_name");
+                        vulnerability.BaseMetrics = objMyDataReader.IsDBNull(objMyDataReader.GetOrdinal("base_metrics")) ? "" : objMyDataReader.GetString("base_metrics");
+                        vulnerability.Vendor = objMyDataReader.GetString("vendor_name");
                         // These three lookups each open their own connection. This reader is still
                         // open on conn, and MySQL allows only one active reader per connection.
                         // Each lookup is a separate round trip per row.
-                        arg.AffectedProducts = GetVulnAffectedProducts(objMyDataReader.GetString("cve_id"));
-                        arg.AffectedPlatforms = GetVulnAffectedPlatforms(objMyDataReader.GetString("cve_id"));
-                        arg.ReferenceLinks = GetVulnReferenceLinks(objMyDataReader.GetString("cve_id"));
-                        arg.Description = objMyDataReader.GetString("description");
-                        arg.Client = new Client()
+                        vulnerability.AffectedProducts = GetVulnAffectedProducts(objMyDataReader.GetString("cve_id"));
+                        vulnerability.AffectedPlatforms = GetVulnAffectedPlatforms(objMyDataReader.GetString("cve_id"));
+                        vulnerability.ReferenceLinks = GetVulnReferenceLinks(objMyDataReader.GetString("cve_id"));
+                        vulnerability.Description = objMyDataReader.GetString("description");
+                        vulnerability.Client = new Client()
                         {
                             ClientId = objMyDataReader.GetInt32("client_id"),
                             ComputerName = objMyDataReader.GetString("computer_name"),
@@ -67,7 +67,7 @@ namespace epswebapp.DBHelpers
                     objMyDataReader.Dispose();
                 }
             }
-            return arg;
+            return vulnerability;
         }
 
 
@@ -77,7 +77,7 @@ namespace epswebapp.DBHelpers
         /// </summary>
         public static List<string> GetVulnAffectedProducts(string cveId)
         {
-            var arg = new List<string>();
+            var products = new List<string>();
             using (MySqlConnection conn = GetConnection())
             {
                 string sp = "vuln_rpt_get_affected_products_pr";
@@ -90,10 +90,10 @@ namespace epswebapp.DBHelpers
                     MySqlDataReader objMyDataReader = cmd.ExecuteReader();
                     while (objMyDataReader.Read())
                     {
-                        arg.Add(objMyDataReader.GetString(0));
+                        products.Add(objMyDataReader.GetString(0));
                     }
                 }
-                return arg;
+                return products;
             }
         }
 
@@ -104,7 +104,7 @@ namespace epswebapp.DBHelpers
         /// </summary>
         public static List<string> GetVulnAffectedPlatforms(string cveId)
         {
-            var arg = new List<string>();
+            var platforms = new List<string>();
             using (MySqlConnection conn = GetConnection())
             {
                 string sp = "vuln_rpt_get_affected_platforms_pr";
@@ -117,10 +117,10 @@ namespace epswebapp.DBHelpers
                     MySqlDataReader objMyDataReader = cmd.ExecuteReader();
                     while (objMyDataReader.Read())
                     {
-                        arg.Add(objMyDataReader.GetString(0));
+                        platforms.Add(objMyDataReader.GetString(0));
                     }
                 }
-                return arg;
+                return platforms;
             }
         }
 
@@ -131,7 +131,7 @@ namespace epswebapp.DBHelpers
         /// </summary>
         public static List<string> GetVulnReferenceLinks(string cveId)
         {
-            var arg = new List<string>();
+            var referenceLinks = new List<string>();
             using (MySqlConnection conn = GetConnection())
             {
                 string sp = "vuln_rpt_get_references_pr";
@@ -144,10 +144,10 @@ namespace epswebapp.DBHelpers
                     MySqlDataReader objMyDataReader = cmd.ExecuteReader();
                     while (objMyDataReader.Read())
                     {
-                        arg.Add(objMyDataReader.GetString(0));
+                        referenceLinks.Add(objMyDataReader.GetString(0));
                     }
                 }
-                return arg;
+                return referenceLinks;
             }
         }
 
@@ -158,7 +158,7 @@ namespace epswebapp.DBHelpers
         /// </summary>
         public static List<Vulnerability> GetVulnDetailsClient(ReportsFilter reportFilter, int rowId)
         {
-            var arg = new List<Vulnerability>();
+            var vulnerabilities = new List<Vulnerability>();
             using (MySqlConnection conn = GetConnection())
             {
                 string sp = "vuln_rpt_get_topvuln_clients_pr";
@@ -192,13 +192,13 @@ namespace epswebapp.DBHelpers
 
                         vulnerability.OS = objMyDataReader.GetString("osVersion");
 
-                        arg.Add(vulnerability);
+                        vulnerabilities.Add(vulnerability);
                     }
                     objMyDataReader.Close();
                     objMyDataReader.Dispose();
                 }
             }
-            return arg;
+            return vulnerabilities;
         }
 
         /// <summary>
@@ -276,7 +276,7 @@ namespace epswebapp.DBHelpers
         /// </summary>
         public static List<DataLossPrev> GetDlpOnAccessScanTable(ReportsFilter reportFilter)
         {
-            var arg = new List<DataLossPrev>();
+            var incidents = new List<DataLossPrev>();
             using (MySqlConnection conn = GetConnection())
             {
                 string sp = "dlp_oa_rpt_get_table_pr";
@@ -319,13 +319,13 @@ namespace epswebapp.DBHelpers
                             DomainName = objMyDataReader.GetString("domain_name"),
                             Username = objMyDataReader.GetString("username"),
                         };
-                        arg.Add(dataLossPrev);
+                        incidents.Add(dataLossPrev);
                     }
                     objMyDataReader.Close();
                     objMyDataReader.Dispose();
                 }
             }
-            return arg;
+            return incidents;
         }
 
 
@@ -364,24 +364,24 @@ namespace epswebapp.DBHelpers
                     // the scalar counts keep the last row's values.
                     while (objMyDataReader.Read())
                     {
-                        var keyValuePair = new KeyValuePair<string, int>(Resources.Common.RemovableDevices,
+                        var removableDevices = new KeyValuePair<string, int>(Resources.Common.RemovableDevices,
                                                                          objMyDataReader.GetInt32("removable_device_count"));
-                        keyValuePairList.Add(keyValuePair);
-                        var keyValuePair1 = new KeyValuePair<string, int>(Resources.Common.Applications,
+                        keyValuePairList.Add(removableDevices);
+                        var applications = new KeyValuePair<string, int>(Resources.Common.Applications,
                                                                          objMyDataReader.GetInt32("application_count"));
-                        keyValuePairList.Add(keyValuePair1);
-                        var keyValuePair2 = new KeyValuePair<string, int>(Resources.Common.NetworkShare,
+                        keyValuePairList.Add(applications);
+                        var networkShare = new KeyValuePair<string, int>(Resources.Common.NetworkShare,
                                                                          objMyDataReader.GetInt32("network_share_count"));
-                        keyValuePairList.Add(keyValuePair2);
-                        var keyValuePair3 = new KeyValuePair<string, int>(Resources.Common.Clipboard,
+                        keyValuePairList.Add(networkShare);
+                        var clipboard = new KeyValuePair<string, int>(Resources.Common.Clipboard,
                                                                          objMyDataReader.GetInt32("clipboard_count"));
-                        keyValuePairList.Add(keyValuePair3);
-                        var keyValuePair4 = new KeyValuePair<string, int>(Resources.Common.PrintScreen,
+                        keyValuePairList.Add(clipboard);
+                        var printScreen = new KeyValuePair<string, int>(Resources.Common.PrintScreen,
                                                                          objMyDataReader.GetInt32("print_screen_count"));
-                        keyValuePairList.Add(keyValuePair4);
-                        var keyValuePair5 = new KeyValuePair<string, int>(Resources.Common.PrinterActivity,
+                        keyValuePairList.Add(printScreen);
+                        var printerActivity = new KeyValuePair<string, int>(Resources.Common.PrinterActivity,
                                                                          objMyDataReader.GetInt32("print_count"));
-                        keyValuePairList.Add(keyValuePair5);
+                        keyValuePairList.Add(printerActivity);
                         // Print screen and printer counts are also kept as separate properties,
                         // apart from the pair list. If there are no rows, these and
                         // keyValuePairList keep their defaults.
@@ -410,14 +410,14 @@ namespace epswebapp.DBHelpers
                     MySqlDataReader objMyDataReader = cmd.ExecuteReader();
                     while (objMyDataReader.Read())
                     {
-                        var arg = new ReportChartSummary();
-                        arg.userId = objMyDataReader.GetInt32("user_id");
-                        arg.Username = objMyDataReader.GetString("username");
-                        arg.ComputerId = objMyDataReader.GetInt32("client_id");
-                        arg.IPAddress = objMyDataReader.GetString("str_ip_address");
-                        arg.ComputerName = objMyDataReader.GetString("computer_name");
-                        arg.Count = objMyDataReader.GetInt32("record_count");
-                        dlpOnAccessChart.dlpUserWiseSummary.Add(arg);
+                        var userSummary = new ReportChartSummary();
+                        userSummary.userId = objMyDataReader.GetInt32("user_id");
+                        userSummary.Username = objMyDataReader.GetString("username");
+                        userSummary.ComputerId = objMyDataReader.GetInt32("client_id");
+                        userSummary.IPAddress = objMyDataReader.GetString("str_ip_address");
+                        userSummary.ComputerName = objMyDataReader.GetString("computer_name");
+                        userSummary.Count = objMyDataReader.GetInt32("record_count");
+                        dlpOnAccessChart.dlpUserWiseSummary.Add(userSummary);
                     }
                     objMyDataReader.Close();
                     objMyDataReader.Dispose();
@@ -469,13 +469,13 @@ namespace epswebapp.DBHelpers
                         MySqlDataReader objMyDataReader = cmd.ExecuteReader();
                         while (objMyDataReader.Read())
                         {
-                            var arg = new ReportChartSummary();
-                            arg.ApplicationId = objMyDataReader.GetInt32("application_id");
-                            arg.ApplicationName = objMyDataReader.GetString("application_name");
-                            arg.ChannelType = objMyDataReader.GetString("channel_type");
-                            arg.Count = objMyDataReader.GetInt32("record_count");
+                            var applicationSummary = new ReportChartSummary();
+                            applicationSummary.ApplicationId = objMyDataReader.GetInt32("application_id");
+                            applicationSummary.ApplicationName = objMyDataReader.GetString("application_name");
+                            applicationSummary.ChannelType = objMyDataReader.GetString("channel_type");
+                            applicationSummary.Count = objMyDataReader.GetInt32("record_count");
 
-                            dlpOnAccessChart.dlpApplicationSummary.Add(arg);
+                            dlpOnAccessChart.dlpApplicationSummary.Add(applicationSummary);
                         }
                         objMyDataReader.Close();
                         objMyDataReader.Dispose();
