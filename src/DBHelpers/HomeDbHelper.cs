@@ -551,7 +551,7 @@ namespace epswebapp.DBHelpers
                         {
                             dlpFilter.Key = Common.FilesCopied;
                         }
-                        else if (contenttypeId == 2)
+                        else if (contenttypeId == (int)Constants.EnumProtectionType.ConfidentialData)
                         {
                             dlpFilter.Key = Common.ConfidentialData;
                         }

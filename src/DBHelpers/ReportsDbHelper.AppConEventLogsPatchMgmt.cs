@@ -397,7 +397,7 @@ namespace epswebapp.DBHelpers
                         {
                             listCount = dr.GetInt32("missing_count") + dr.GetInt32("install_count");
                         }
-                        else if (reportFilter.PatchStatus == 0)
+                        else if (reportFilter.PatchStatus == (int)Constants.PATCH_STATUS.MISSING)
                         {
                             listCount = dr.GetInt32("missing_count");
                         }
