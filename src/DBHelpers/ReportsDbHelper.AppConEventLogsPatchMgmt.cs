@@ -328,7 +328,6 @@ namespace epswebapp.DBHelpers
                         // throws on a NULL; when it is NULL IncDateTime keeps its default value.
                         if (!dr.IsDBNull(dr.GetOrdinal("incident_date")))
                         {
-                            Object dateTime = dr["incident_date"];
                             allRecords.IncDateTime = dr.GetDateTime("incident_date");
                         }
                         // Nullable columns are mapped to 0 or an empty string so a missing patch

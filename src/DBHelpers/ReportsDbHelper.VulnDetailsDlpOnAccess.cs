@@ -440,7 +440,7 @@ namespace epswebapp.DBHelpers
                     while (objMyDataReader.Read())
                     {
                         // If several rows come back, the last row's values win.
-                        dlpOnAccessChart.FileCopied = objMyDataReader.GetInt32("files_copied_count"); ;
+                        dlpOnAccessChart.FileCopied = objMyDataReader.GetInt32("files_copied_count");
                         dlpOnAccessChart.ConfidentialData = objMyDataReader.GetInt32("confidential_data_count");
                         dlpOnAccessChart.UserDefinedDictionary = objMyDataReader.GetInt32("user_define_dictionary_count");
 
