@@ -990,7 +990,7 @@ namespace epswebapp.DBHelpers
         public static int SetAutoRestartSystem(int autoRestartSystem)
         {
             int updateStatus = 0;
-            int autoRestartSystemStatus = 0;
+            int settingsRowFound = 0;
 
             using (MySqlConnection mySqlConnection = GetConnection())
             {
@@ -1005,7 +1005,7 @@ namespace epswebapp.DBHelpers
                     // value is not read.
                     if (mySqlDataReader.Read())
                     {
-                        autoRestartSystemStatus = 1;
+                        settingsRowFound = 1;
                     }
                     mySqlDataReader.Close();
 
@@ -1017,7 +1017,7 @@ namespace epswebapp.DBHelpers
             using (MySqlConnection mySqlConnection = GetConnection())
             {
                 string strMysqlStatement = "";
-                if (autoRestartSystemStatus == 1)
+                if (settingsRowFound == 1)
                 {
                     // The UPDATE has no WHERE clause, so every row in the table gets the new
                     // value.
@@ -1146,7 +1146,7 @@ namespace epswebapp.DBHelpers
         public static int ApplyExclusionSettings(bool excludeBelowEndpoints, bool excludeEndpointsServerOs)
         {
             int updateStatus = 0;
-            int updateStatus1 = 0;
+            int settingsRowFound = 0;
 
 
             // This only tests whether a settings row exists. The value read is ignored.
@@ -1161,7 +1161,7 @@ namespace epswebapp.DBHelpers
                     MySqlDataReader mySqlDataReader = mySqlCommand.ExecuteReader();
                     if (mySqlDataReader.Read())
                     {
-                        updateStatus1 = 1;
+                        settingsRowFound = 1;
                     }
                     mySqlDataReader.Close();
                     mySqlDataReader.Dispose();
@@ -1176,7 +1176,7 @@ namespace epswebapp.DBHelpers
             using (MySqlConnection mySqlConnection = GetConnection())
             {
                 StringBuilder strMysqlStatement = new StringBuilder();
-                if (updateStatus1 == 1)
+                if (settingsRowFound == 1)
                 {
                     strMysqlStatement.AppendLine("UPDATE pm_exclusion_settings");
                     strMysqlStatement.AppendLine("SET exclude_below_endpoints = " + excludeBelowEndpoints + ",");

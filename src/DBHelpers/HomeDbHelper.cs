@@ -1150,7 +1150,7 @@ namespace epswebapp.DBHelpers
         /// </summary>
         public static List<DashboardChart> GetSoftwaresInstalledChartItems(int type)
         {
-            List<DashboardChart> platformsFilters = new List<DashboardChart>();
+            List<DashboardChart> softwareFilters = new List<DashboardChart>();
 
             using (var mySqlConnection = GetConnection())
             {
@@ -1187,18 +1187,18 @@ namespace epswebapp.DBHelpers
 
                     while (myReader.Read())
                     {
-                        DashboardChart platformFilter = new DashboardChart();
-                        platformFilter.Value = myReader.GetInt32("cnt");
-                        platformFilter.Key = myReader.GetString("Name");
+                        DashboardChart softwareFilter = new DashboardChart();
+                        softwareFilter.Value = myReader.GetInt32("cnt");
+                        softwareFilter.Key = myReader.GetString("Name");
                         // Id is not set on these items, so it keeps its default.
-                        platformsFilters.Add(platformFilter);
+                        softwareFilters.Add(softwareFilter);
                     }
                     myReader.Close();
                     myReader.Dispose();
                 }
             }
 
-            return platformsFilters;
+            return softwareFilters;
         }
 
         /// <summary>
