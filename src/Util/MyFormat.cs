@@ -677,8 +677,8 @@ namespace epswebapp.Util
                 // Only the path segments of the given url are kept. The scheme, host and port come
                 // from pmserverinfo, and the query string is dropped. For example, the segments
                 // "/", "a/", "b" join back to "/a/b".
-                var tokens = new Uri(url);
-                var links = tokens.Segments;
+                var uri = new Uri(url);
+                var segments = uri.Segments;
 
                 // Only SslEnabled 0 selects http. Every other value, including null, uses https.
                 if (pmserverinfo.SslEnabled == 0)
@@ -690,7 +690,7 @@ namespace epswebapp.Util
                     url = "https://";
                 }
 
-                url = url + pmserverinfo.PMServer + ":" + pmserverinfo.Port + string.Join("", links);
+                url = url + pmserverinfo.PMServer + ":" + pmserverinfo.Port + string.Join("", segments);
 
                 //request
                 HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url);
