@@ -361,8 +361,6 @@ namespace epswebapp.Util
 
         public static HttpStatusCodeResult SetAndReturnErrorResponseStatus(Exception ex)
         {
-            var msg = ex.Message;
-
             Log.Error(ex);
 
             // The non-standard status 555 lets the client tell database failures apart from other
