@@ -75,12 +75,9 @@ namespace epswebapp.Util
 
         public static string ConvertSystemDateToLocalizedShortDate(DateTime systemDate)
         {
-            string locDate = "";
             // Day and localized month only, such as "05 " + month name. Unlike the long form,
             // MinValue is not special-cased here.
-            locDate = systemDate.ToString("dd ") + GetMonthLocalizedNameByNumber(systemDate.Month);
-
-            return locDate;
+            return systemDate.ToString("dd ") + GetMonthLocalizedNameByNumber(systemDate.Month);
         }
 
         public static int GetMonthNumberByLocalizedName(string locName)
