@@ -398,7 +398,7 @@ namespace epswebapp.Util
             return inStr;
         }
 
-        public static string SpecialCharactors(string inStr)
+        public static string RestoreSpecialCharactors(string inStr)
         {
             if (inStr == null)
                 return inStr;
