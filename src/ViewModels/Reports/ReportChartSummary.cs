@@ -26,7 +26,7 @@ namespace epswebapp.ViewModels.Reports
         public int ApplicationId { get; set; }
         public string ApplicationName { get; set; }
 
-        // FAM Related
+        // DLP Related
         public string ChannelType { get; set; }
         public string MatchedItem { get; set; }
         public int MatchedItemId { get; set; }
